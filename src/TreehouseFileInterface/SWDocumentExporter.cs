@@ -260,9 +260,7 @@ namespace TreehouseFileInterface
                     }
                 }
 
-                // Throws if two children share an ExistingFullPath, because Dictionary.Add rejects
-                // duplicate keys.
-                nonExistingDocumentPaths.Add(childNode.ExistingFullPath, isSaveAsNewDoc);
+                nonExistingDocumentPaths[childNode.ExistingFullPath] = isSaveAsNewDoc;
             }
 
             SwDMClassFactory swClassFactory = new SwDMClassFactoryClass();

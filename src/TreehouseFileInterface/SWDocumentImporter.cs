@@ -546,7 +546,7 @@ namespace TreehouseFileInterface
 				if (extRefsArg != null)
 				{
 					List<string> references;
-					List<string> extRefFileName = null;
+					List<string> extRefFileName = new List<string>();
 					string[] references1 = (string[])extRefsArg;
 					string[] references2 = (string[])extRefFileNameArray;
 					if (references1.Length == 0)
@@ -575,8 +575,7 @@ namespace TreehouseFileInterface
 					{
 						extRefFileName = new List<string>(references2);
 					}
-					// If GetAllExternalReferences5 returned no file names, extRefFileName is still
-					// null here. Names are then matched to references by position only, so a
+					// Names are matched to references by position only, so a
 					// removed reference shifts which name goes with which node.
 					List<string>.Enumerator extRefFileNameEnumerator = extRefFileName.GetEnumerator();
 					foreach (string c in references)
@@ -712,8 +711,7 @@ namespace TreehouseFileInterface
 			List<String> drawingFilePaths = getDrawingFilePaths(foldersToSearch);
 			Dictionary<String, String[]> drawingVsExtReferences = new Dictionary<String, String[]>();
 			// Above 20 drawings, files are read in parallel ranges, and access to the shared
-			// dictionary is locked. Each path appears once in the list, so Add cannot meet a
-			// duplicate key.
+			// dictionary is locked. Nested folders can list a path twice, so it is set, not added.
 			if (drawingFilePaths.Count > 20)
 			{
 				Parallel.ForEach(Partitioner.Create(0, drawingFilePaths.Count), (range, loopState) =>
@@ -725,7 +723,7 @@ namespace TreehouseFileInterface
 						{
 							lock (drawingVsExtReferences)
 							{
-								drawingVsExtReferences.Add(drawingFilePaths[j], extFiles);
+								drawingVsExtReferences[drawingFilePaths[j]] = extFiles;
 							}
 						}
 					}
@@ -789,7 +787,7 @@ namespace TreehouseFileInterface
 						//Bug 38036 - Merge,drw file superceding the existing association, This check quickly identifies if association already exists in the current doc node
 						foreach (var child in documentEntry.Value.GetChildComponent())
 						{
-							if (documentEntry.Value.IsDrawing)
+							if (child.IsDrawing)
 							{
 								if (child.ExistingFullPath == drawingEntry.Key)
 								{

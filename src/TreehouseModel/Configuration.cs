@@ -1093,7 +1093,7 @@ namespace TreehouseModel
 
 		#region Stub handling
 		/// <summary>
-		/// Returns the child document whose file name matches that of the given node,
+		/// Returns another child document whose file name matches that of the given node,
 		/// or null if there is none.
 		/// </summary>
 		private DocumentNode ChildWithFilenameOfNodeAlreadyExists(DocumentNode node)
@@ -1101,7 +1101,7 @@ namespace TreehouseModel
 			var filename = node.Filename.ToLowerInvariant();
 			foreach (var child in childDocuments)
 			{
-				if (child.Key.Filename.ToLowerInvariant() == filename)
+				if (child.Key != node && child.Key.Filename.ToLowerInvariant() == filename)
 				{
 					return child.Key;
 				}
@@ -1135,7 +1135,7 @@ namespace TreehouseModel
 					swdoc.SwitchExistingDocumentStubForLoadedExistingDocument(swdoc.Document.CorrespondingLoadedDocument);
 				}
 				DocumentNode conflictingDocument = null;
-				// A child document with the same file name, compared case-insensitively, blocks
+				// Another child document with the same file name, compared case-insensitively, blocks
 				// the merge of this component. The message goes to the document already in the
 				// tree, and the component is skipped.
 				if ((conflictingDocument = ChildWithFilenameOfNodeAlreadyExists(swdoc.Document)) != null)

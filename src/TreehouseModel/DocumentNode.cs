@@ -1142,6 +1142,7 @@ namespace TreehouseModel
 				AddLoadingMessage(string.Format(Application.Current.FindResource("The configuration {0} that was initially copied from {1} no longer exists. The active configuration has been used instead.").ToString(),
 					configToAdd.Name, parentConfigName));
 			}
+			added.Add(configToAdd);
 			return configToAddName;
 		}
 
@@ -1411,6 +1412,9 @@ namespace TreehouseModel
 			activeConfiguration = DefaultConfigName;
 			IsExistingDocument = true;
 			this.isMissingComponent = true;
+			ExistingChildNodesThatContainChanges = new HashSet<DocumentNode>();
+			ConfigurationsThatContainChanges = new HashSet<Configuration>();
+			AddedConfigurations = new HashSet<Configuration>();
 		}
 		
 		public DocumentNode(string existingFullPath) : this(existingFullPath, true, false) { }

@@ -570,7 +570,7 @@ namespace TreehouseUI
                     bottomLeft.X = nodePos.X + bb.Offset;
                 if (nodePos.Y < bottomLeft.Y)
                     bottomLeft.Y = nodePos.Y;
-                if (nodePos.X + bb.Offset + bb.Width + ownerTree.DesiredSize.Width > topRight.X)
+                if (nodePos.X + bb.Offset + bb.Width > topRight.X)
                     topRight.X = nodePos.X + bb.Offset + bb.Width;
                 if (nodePos.Y + ownerTree.DesiredSize.Height > topRight.Y)
                     topRight.Y = nodePos.Y + ownerTree.DesiredSize.Height;
@@ -1760,7 +1760,7 @@ namespace TreehouseUI
 
             if (result == MessageBoxResult.Yes)
 			{
-				if (ParentWindow.SaveStructure())
+				if (ParentWindow.SaveStructure(false))
 				{
 					return false;
 				}

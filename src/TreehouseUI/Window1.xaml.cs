@@ -49,12 +49,12 @@ namespace TreehouseUI
             InitializeComponent();
             InitializeTreehouseWindowPre();
 
-            // Any .sldasm or .asm path passed on the command line is imported at startup. The
-            // ".asm" check is case-sensitive, while ".sldasm" is compared in lower case.
+            // Any .sldasm or .asm path passed on the command line is imported at startup; both are
+            // compared in lower case.
             foreach (string arg in Environment.GetCommandLineArgs())
             {
                 string extension = System.IO.Path.GetExtension(arg);
-                if (extension.ToLower() == ".sldasm" || extension == ".asm")
+                if (extension.ToLower() == ".sldasm" || extension.ToLower() == ".asm")
                 {
                     visualTreeViewer.ImportDoc(arg);
                 }
@@ -94,7 +94,7 @@ namespace TreehouseUI
         {
             bool templatesFound = visualTreeViewer.TemplatePicker.PartTemplates.Count > 0 ||
                 visualTreeViewer.TemplatePicker.AssemblyTemplates.Count > 0 ||
-                visualTreeViewer.TemplatePicker.PartTemplates.Count > 0;
+                visualTreeViewer.TemplatePicker.DrawingTemplates.Count > 0;
 
             if (settings.TemplateDirectories.Count == 0)
             {
@@ -777,9 +777,7 @@ namespace TreehouseUI
             }
             else if (pointOnVisualTree.Y > 0.0 && pointOnVisualTreeViewer.Y <= 100.0) // auto sroll when mouse is on the top of the control.
             {
-                // The step count is taken from horizontal distances, as on the right edge, while
-                // the pan itself is vertical.
-                for (double i = (visualTreeViewer.visualTree.ActualWidth - pointOnVisualTree.X) * 2 / visualTreeViewer.visualTree.Root.VisualNode.ActualWidth; count <= i; count++)
+                for (double i = pointOnVisualTree.Y * 2 / visualTreeViewer.visualTree.Root.VisualNode.ActualHeight; count <= i; count++)
                 {
                     visualTreeViewer.StartPan(pointOnVisualTreeViewer);
                     pointOnVisualTreeViewer.Y += visualTreeViewer.visualTree.Root.VisualNode.ActualHeight / 2;
@@ -1021,10 +1019,10 @@ namespace TreehouseUI
                 // below forms a full path.
                 if (!dn.SaveAsNewPath.EndsWith("\\") && !dn.SaveAsNewPath.EndsWith("/"))
                     dn.SaveAsNewPath += "\\";
-                // Only nodes still at Default are examined, and only their children are queued. A
+                // Only nodes still at Unknown are examined, and only their children are queued. A
                 // node already set to Leave or Overwrite is skipped together with its whole
                 // subtree.
-                if (dn.OverwriteAction == DocumentNode.OverwriteActionType.Default)
+                if (dn.OverwriteAction == DocumentNode.OverwriteActionType.Unknown)
                 {
                     ExportConflict thisConflict = new ExportConflict(dn);
 
