@@ -44,6 +44,10 @@ namespace SolidWorks.Interop.sldworks
     {
         int SetSuppression2(int State);
     }
+    public interface DrawingDoc
+    {
+        bool Create3rdAngleViews2(string ModelName);
+    }
     public interface ICustomPropertyManager
     {
         object GetNames();

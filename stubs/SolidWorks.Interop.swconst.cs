@@ -7,4 +7,7 @@ namespace SolidWorks.Interop.swconst
     public enum swCustomInfoType_e { swCustomInfoNumber = 3, swCustomInfoYesOrNo = 11, swCustomInfoText = 30, swCustomInfoDate = 64 }
     public enum swSummInfoField_e { swSumInfoTitle = 0, swSumInfoSubject = 1, swSumInfoAuthor = 2, swSumInfoKeywords = 3, swSumInfoComment = 4 }
     public enum swSearchFolderTypes_e { swDocumentType = 0 }
+    public enum swSaveAsVersion_e { swSaveAsCurrentVersion = 0 }
+    public enum swSaveAsOptions_e { swSaveAsOptions_Silent = 1 }
+    public enum swComponentSuppressionState_e { swComponentSuppressed = 0, swComponentResolved = 3 }
 }

@@ -22,6 +22,12 @@ namespace TreehouseFileInterface
 
         private bool startedProcess;
 
+        public SWApp(SldWorks app, bool startedProcess)
+        {
+            theApp = app;
+            this.startedProcess = startedProcess;
+        }
+
         public int AppDestroyNotify()
         {
             SWUtils.ReleaseSWAppObject();

@@ -1890,8 +1890,8 @@ namespace TreehouseModel
 		//====================================================================================================
 		#region managing children
 
-		public void AddChildToConfiguration(string configName, DocumentNode child, string childConfig, bool isSuppressed, int instanceCount,
-			bool isExistingComponent, bool addInOtherConfigs)
+		public void AddChildToConfiguration(string configName, DocumentNode child, string childConfig, bool isSuppressed = false, int instanceCount = 1,
+			bool isExistingComponent = false, bool addInOtherConfigs = true)
 		{
 			if (configurations.Count == 0)
 			{

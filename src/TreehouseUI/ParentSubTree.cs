@@ -5,6 +5,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Controls;
 using TreehouseModel;
+using TreehouseModel.events;
 using System.Windows.Input;
 using EventArgs = System.EventArgs;
 using DependencyProperty = System.Windows.DependencyProperty;

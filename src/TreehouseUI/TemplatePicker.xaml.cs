@@ -673,6 +673,22 @@ namespace TreehouseUI
                 FadeOutTemplate(mainTemplate);
         }
 
+        /// <summary>
+        /// Hooks Template_Toss to the InkControl that the main list puts around each main template.
+        /// It is unhooked first, because Loaded comes again whenever the list is shown again.
+        /// </summary>
+        public void MainTemplateLoaded(object sender, RoutedEventArgs e)
+        {
+            DependencyObject element = (DependencyObject)sender;
+            while (element != null && !(element is InkControl))
+                element = VisualTreeHelper.GetParent(element);
+            if (element != null)
+            {
+                ((InkControl)element).Toss -= Template_Toss;
+                ((InkControl)element).Toss += Template_Toss;
+            }
+        }
+
         public void Template_Toss(object sender, TossEventArgs e)
         {
             
@@ -810,6 +826,7 @@ namespace TreehouseUI
             {
                 this.MouseLeave += src.picker.NodeMouseExit;
                 this.MouseEnter += picker.MainTemplateEntered;
+                this.Loaded += picker.MainTemplateLoaded;
                 this.Template = (ControlTemplate)picker.FindResource("TemplateTemplate");
             }
             else

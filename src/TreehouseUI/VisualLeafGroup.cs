@@ -7,6 +7,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 
 using TreehouseModel;
+using TreehouseModel.events;
 
 namespace TreehouseUI
 {

@@ -1,0 +1,7 @@
+namespace TreehouseUI
+{
+    /// <summary>
+    /// Raised by InkControl when a pen stroke ends; the arguments hold its averaged start and end.
+    /// </summary>
+    public delegate void TossEventHandler(object sender, TossEventArgs e);
+}
