@@ -18,9 +18,9 @@ namespace TreehouseFileInterface
         /// <summary>
         /// Writes node and, before it, its part and assembly children; its drawings follow once
         /// the node is on disk. Each node is visited once per export (HasBeenWritten). New
-        /// documents are made from their template; existing and save-as-new documents are opened
-        /// and written only when they hold changes. An existing destination file is replaced only
-        /// when OverwriteAction is Overwrite.
+        /// documents are made from their template; save-as-new copies are opened and always
+        /// written; existing documents only when they hold changes. An existing destination file
+        /// is replaced only when OverwriteAction is Overwrite.
         /// </summary>
         /// <param name="node">Document to write.</param>
         /// <param name="isTopLevel">True for the root; its document is left open for the caller.</param>

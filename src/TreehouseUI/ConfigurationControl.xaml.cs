@@ -294,14 +294,7 @@ namespace TreehouseUI
                 {
                     Configuration parentConfig = vtn.CorrespondingChildComponent.Parent;
                     ParentSubTree parentTree = vtn.Tree.ParentTree;
-                    if (vtn.SelectedInstanceCount < vtn.InstanceCount)
-                    {
-                        parentConfig.SwitchConfigurationOfDocument(doc, vtn.Configuration.Name, to, vtn.SelectedInstanceCount);
-                    }
-                    else
-                    {
-                        parentConfig.SwitchConfigurationOfAllInstances(doc, vtn.Configuration.Name, to);
-                    }
+                    parentConfig.SwitchConfigurationOfAllInstances(doc, vtn.Configuration.Name, to);
                     parentTree.OpenConfigWindowForComponentASAP(doc.GetConfiguration(to));
                 }
             }

@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 
 namespace TreehouseUI
 {
@@ -44,6 +45,13 @@ namespace TreehouseUI
         /// </summary>
         public static void PrintPreviewTree(VisualTreeViewer viewer, Point pageSize)
         {
+            // The drawers take 0.3 s to close, so the image is rendered once they have.
+            DispatcherFrame frame = new DispatcherFrame();
+            DispatcherTimer timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(0.35) };
+            timer.Tick += delegate { timer.Stop(); frame.Continue = false; };
+            timer.Start();
+            Dispatcher.PushFrame(frame);
+
             // 96 pixels an inch, less the 10 hundredths that the preview leaves as a margin.
             double width = (pageSize.X - 10) * 0.96;
             double height = (pageSize.Y - 10) * 0.96;
@@ -52,7 +60,8 @@ namespace TreehouseUI
             bitmap.Render(page);
             PngBitmapEncoder encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(bitmap));
-            string file = Path.GetTempFileName();
+            // A new name each time, since the caller renames it to .png, which must not exist yet.
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".tmp");
             using (FileStream stream = File.Create(file))
             {
                 encoder.Save(stream);

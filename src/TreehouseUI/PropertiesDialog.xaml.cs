@@ -504,6 +504,11 @@ namespace TreehouseUI
             // Tile labels can show a custom property.
             ParentView.ChangeTileNames();
             ParentView.UpdateToolTips();
+            // Saving as new and changing an existing document's properties change the tile markers.
+            foreach (VisualTreeNode vtn in ParentView.SelectedVisualNodes)
+            {
+                vtn.NotifyUIComponents();
+            }
         }
 
         private void RaiseDialogClosed()

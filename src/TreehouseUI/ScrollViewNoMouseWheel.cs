@@ -1,5 +1,6 @@
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 
 namespace TreehouseUI
 {
@@ -9,6 +10,15 @@ namespace TreehouseUI
     /// </summary>
     public class ScrollViewNoMouseWheel : ScrollViewer
     {
+        /// <summary>
+        /// The transparent background makes the blank space around the tiles take the mouse, so
+        /// the viewer can pan, zoom and take drops there.
+        /// </summary>
+        public ScrollViewNoMouseWheel()
+        {
+            Background = Brushes.Transparent;
+        }
+
         protected override void OnMouseWheel(MouseWheelEventArgs e)
         {
         }

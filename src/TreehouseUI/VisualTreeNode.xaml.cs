@@ -170,14 +170,7 @@ namespace TreehouseUI
         public bool StartWithNameHighlighted
         {
             get { return startWithNameHighlighted; }
-            set
-            {
-                startWithNameHighlighted = value;
-                if (value && IsLoaded)
-                {
-                    Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(BeginNameEdit));
-                }
-            }
+            set { startWithNameHighlighted = value; }
         }
 
         private VisualTreeViewer ParentView
@@ -735,6 +728,19 @@ namespace TreehouseUI
         }
         #endregion
 
+        // Only an existing document can be saved as a new one.
+        private void MainCard_ContextMenuOpening(object sender, ContextMenuEventArgs e)
+        {
+            e.Handled = disconnected || ParentView.InteractionDisabled || !Node.IsExistingDocument;
+        }
+
+        private void SaveAsNew_Click(object sender, RoutedEventArgs e)
+        {
+            ParentView.SetSelectedNode(this);
+            Selected = true;
+            ParentView.ShowProperties(this, true);
+        }
+
         #region Mouse
         protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
         {
@@ -832,6 +838,7 @@ namespace TreehouseUI
 
             DataObject data = new DataObject(typeof(VisualTreeNode), this);
             FrameworkElement rep = this;
+            Point centerOn = e.GetPosition(this);
             bool orphaned = false;
             VisualSubTree copy = null;
             ParentSubTree ownTree = tree as ParentSubTree;
@@ -845,9 +852,11 @@ namespace TreehouseUI
                 nodesToFit.RemoveRange(fitCount, nodesToFit.Count - fitCount);
                 rep = copy;
                 orphaned = true;
+                // The copy lays out like this subtree, so the tile sits at its Location in it.
+                centerOn.Offset(Location.X, Location.Y);
             }
             Window1.Instance.StartDragInProcAdorner(this, e, ParentView, rep, orphaned, data,
-                DragDropEffects.Move | DragDropEffects.Copy, e.GetPosition(this), 0.5);
+                DragDropEffects.Move | DragDropEffects.Copy, centerOn, 0.5);
             // The copy was only a picture of the drag; it must stop following the model.
             if (copy != null)
             {

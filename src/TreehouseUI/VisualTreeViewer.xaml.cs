@@ -1703,6 +1703,7 @@ namespace TreehouseUI
             HideWaitDisplay();
             if (errors != "")
             {
+                parentWindow.toolbar.EnableExcelExportButton(true);
                 MessageBox.Show(errors);
                 return;
             }
