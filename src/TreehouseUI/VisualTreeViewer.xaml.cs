@@ -1689,6 +1689,9 @@ namespace TreehouseUI
 				parentWindow.StopDragAdorner();
                 visualTree.ClearTree(true, false);
                 FirstDrawerClicked = false;
+                // An import starts an untitled tree, as New does.
+                parentWindow.OpenFile = "";
+                parentWindow.SetTitleFromFilename(Application.Current.FindResource("Untitled").ToString());
 				string[] fileNames = { filename };
 
 				SWDocumentImporter importer = new SWDocumentImporter();

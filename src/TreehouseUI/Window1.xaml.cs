@@ -74,6 +74,9 @@ namespace TreehouseUI
                     RegistrationMainWindow tMainWindow = new RegistrationMainWindow();
                     tMainWindow.ShowDialog();
                 }
+
+                // A stand-alone instance needs its own licence.
+                InitLicensing();
             }
         }
 
@@ -266,7 +269,7 @@ namespace TreehouseUI
                 ResourceDictionary dict = new ResourceDictionary();
                 // A missing dictionary throws, and the method returns false; Resource_lang then
                 // keeps no value while _resource_lang is already set.
-                dict.Source = new Uri("pack://application:,,/lang/" + _resource_lang + "/TreehouseStringDictionary.xaml");
+                dict.Source = new Uri("pack://application:,,,/lang/" + _resource_lang + "/TreehouseStringDictionary.xaml");
                 Application.Current.Resources.MergedDictionaries.Add(dict);
             }
             catch (Exception)
@@ -812,6 +815,10 @@ namespace TreehouseUI
         {
             if (visualTreeViewer.visualTree.Root == null)
                 return false;
+
+            // A read-only file can't be overwritten, so its save turns into Save As, as on the toolbar.
+            if (openFile != "" && (File.GetAttributes(openFile) & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
+                forceFileDialog = true;
 
             // The non-short-circuit | is harmless here because both operands are plain values.
             if (openFile == "" | forceFileDialog)
@@ -1425,9 +1432,8 @@ namespace TreehouseUI
         {
             base.OnClosing(e);
 
-            visualTreeViewer.CloseAllWindows();
-            // Child windows are closed first. If the user then cancels the save prompt, closing is
-            // cancelled and the license stays checked out.
+            // If the user cancels the save prompt, closing is cancelled, the child windows stay
+            // usable and the license stays checked out.
             if (!visualTreeViewer.CheckIfOkayToCloseAndSaveChanges((string)Application.Current.FindResource("Save assembly hierarchy before closing?")))
             {
                 e.Cancel = true;
@@ -1435,6 +1441,7 @@ namespace TreehouseUI
             }
             else
             {
+                visualTreeViewer.CloseAllWindows();
                 CloseLicensing();
             }
 
@@ -1712,6 +1719,10 @@ namespace TreehouseUI
             get
             {
                 return openFile;
+            }
+            set
+            {
+                openFile = value;
             }
         }
 
