@@ -165,7 +165,6 @@ namespace TreehouseFileInterface
 			// child that points back to this file gets this same node from GetExistingDocument
 			// instead of recursing forever.
 			AddExistingDocument(myNode);
-			SWPreviewImageReader.GetDocumentPreviewAsync(myNode);
 
 			// Model references
 			GetModelReferencesUsingSWDocMgr(dmDoc, myNode);
@@ -175,6 +174,9 @@ namespace TreehouseFileInterface
 
 			// All right, let's walk the configs
 			ReadConfigurations(dmDoc, myNode);
+			// The preview is asked for only now, because each configuration's image is dropped
+			// unless that configuration already exists.
+			SWPreviewImageReader.GetDocumentPreviewAsync(myNode);
 
 			myNode.SetCustomProperties(SWPropertiesGetter.GetDocumentCustomPropertiesFromDocMan(dmDoc, false));
 			myNode.DefaultProperties = SWPropertiesGetter.GetDocumentDefaultPropertiesFromDocMan(dmDoc, false);
@@ -196,7 +198,6 @@ namespace TreehouseFileInterface
 			SwDmDocumentOpenError openError;
 			// A document that cannot be opened, or whose file is not found, becomes a node built
 			// with false and is still registered, so later lookups of the same path reuse it.
-			// Other open errors leave node null.
 			ISwDMDocument dmDoc = _solidworksDocumentManager.GetDocument(documentPath, docType, true, out openError);
 
 			if (dmDoc != null) //Document is not missing
@@ -205,7 +206,7 @@ namespace TreehouseFileInterface
 				{
 					node = WalkDocument(dmDoc);
 				}
-				else if (openError == SwDmDocumentOpenError.swDmDocumentOpenErrorFileNotFound)
+				else
 				{
 					node = new DocumentNode(documentPath, false);
 					AddExistingDocument(node);
@@ -554,6 +555,10 @@ namespace TreehouseFileInterface
 						return;
 					}
 					references = new List<string>(references1);
+					if (references2.Length != 0)
+					{
+						extRefFileName = new List<string>(references2);
+					}
 
 					if (extRefsStatus != null)
 					{
@@ -566,17 +571,15 @@ namespace TreehouseFileInterface
 								if (extRefStatusesInt[i] == (int)DocumentOpenExternalReferenceStatus.TotallyResolved)//Bug 46701 - Not adding the references to fasteners that can be loaded separately 
 								{//Bug 47522 - Not able to import Solidworks Assembly since it has reference/link to one of fasteners
 									references.RemoveAt(i);
+									if (i < extRefFileName.Count)
+										extRefFileName.RemoveAt(i);
 								}
 							}
 						}
 					}
 
-					if (references2.Length != 0)
-					{
-						extRefFileName = new List<string>(references2);
-					}
-					// Names are matched to references by position only, so a
-					// removed reference shifts which name goes with which node.
+					// Names are matched to references by position; each removed reference took
+					// its name with it above.
 					List<string>.Enumerator extRefFileNameEnumerator = extRefFileName.GetEnumerator();
 					foreach (string c in references)
 					{
@@ -676,8 +679,8 @@ namespace TreehouseFileInterface
 			{
 				foreach (var componentFolderLocation in documentFolders)
 				{
-					// This is a plain prefix test, so a folder named "C:\A" also matches "C:\AB".
-					if (componentFolderLocation.StartsWith(drawFolderItem))
+					// Whole folder names are compared, so "C:\A" matches "C:\A" and "C:\A\B" but not "C:\AB".
+					if (componentFolderLocation == drawFolderItem || componentFolderLocation.StartsWith(drawFolderItem.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
 						componentFolderLocationsInDrawingFoldersList.Add(componentFolderLocation);
 				}
 			}
@@ -760,7 +763,7 @@ namespace TreehouseFileInterface
 				foreach (string innerLocation in drawingFolderLocations)
 				{
 					//outerLocation.length != innerLocation.length condition check avoids checking the same entry 
-					if (outerLocation.Length != innerLocation.Length && (outerLocation.StartsWith(innerLocation)) && outerLocation.Length > innerLocation.Length)
+					if (outerLocation.Length != innerLocation.Length && (outerLocation.StartsWith(innerLocation.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar)) && outerLocation.Length > innerLocation.Length)
 					{
 						locationsToBeRemoved.Add(outerLocation);
 					}
@@ -810,6 +813,8 @@ namespace TreehouseFileInterface
 									DocumentNode drawingNode = null;
 									//Bug 41673
 									drawingNode = GetExistingDocument(drawingEntry.Key.ToLower());
+									// A drawing found here already has its properties; adding them again would list them twice.
+									bool drawingIsNew = drawingNode == null;
 									if (drawingNode == null)
 									{
 										drawingNode = new DocumentNode(drawingEntry.Key);
@@ -827,7 +832,8 @@ namespace TreehouseFileInterface
 									SwDMDocument18 drawingDmDocument = (SwDMDocument18)_solidworksDocumentManager.GetDocument(drawingEntry.Key, type, true, out oe);
 
 									AddExistingDocument(drawingNode);
-									drawingNode.SetCustomProperties(SWPropertiesGetter.GetDocumentCustomPropertiesFromDocMan(drawingDmDocument, false));
+									if (drawingIsNew)
+										drawingNode.SetCustomProperties(SWPropertiesGetter.GetDocumentCustomPropertiesFromDocMan(drawingDmDocument, false));
 									drawingNode.DefaultProperties = SWPropertiesGetter.GetDocumentDefaultPropertiesFromDocMan(drawingDmDocument, false);
 									#endregion //Setting up custom properties
 								}

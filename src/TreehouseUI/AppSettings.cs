@@ -29,6 +29,7 @@ namespace TreehouseUI
             Version0009,    //Added fields for DisplaySuppressedDocs
             Version0010,    //Added fields for IncludeFileImagesWhenSavingToExcel
             Version0011,    //Added fields for ShowDocumentName, DisplayFileExtensions & Sorting by a custom property.
+            Version0012,    //Added fields for ShowFileImages and the two Don't show again choices
             LastVersion,
         }
         private static string settingsFilename = "";
@@ -98,6 +99,12 @@ namespace TreehouseUI
                 // the new enum value.
                 lastSelectedCustomProp = (KeyValuePair<string, CustomProperty.PropertyTypes>)info.GetValue("lastSelectedCustomProp", typeof(KeyValuePair<string, CustomProperty.PropertyTypes>));
                 displayFileExtensions = info.GetBoolean("displayFileExtensions");
+            }
+            if (VersionReading >= (int)SettingsVersions.Version0012)
+            {
+                showFileImages = info.GetBoolean("showFileImages");
+                dontShowFileNameConflictingMessageAgain = info.GetBoolean("dontShowFileNameConflictingMessageAgain");
+                dontShowOpenReadOnlyFileMessageAgain = info.GetBoolean("dontShowOpenReadOnlyFileMessageAgain");
             }
 
             Instance = this;
@@ -192,15 +199,13 @@ namespace TreehouseUI
         public bool DontShowFileNameConflictingMessageAgain
         {
             get { return dontShowFileNameConflictingMessageAgain; }
-            // This setter neither saves nor serializes. The value lasts only for the current run
-            // unless another setter triggers a save.
-            set { dontShowFileNameConflictingMessageAgain = value; }
+            set { dontShowFileNameConflictingMessageAgain = value; WriteSettings(); }
         }
         bool dontShowOpenReadOnlyFileMessageAgain = false;
         public bool DontShowOpenReadOnlyFileMessageAgain
         {
             get { return dontShowOpenReadOnlyFileMessageAgain; }
-            set { dontShowOpenReadOnlyFileMessageAgain = value; }
+            set { dontShowOpenReadOnlyFileMessageAgain = value; WriteSettings(); }
         }
         bool importDrawingsWithModels = false;
         public bool ImportDrawingsWithModels
@@ -220,8 +225,6 @@ namespace TreehouseUI
         public bool ShowFileImages
         {
             get { return showFileImages; }
-            // This value triggers a save but is not written by GetObjectData or read back, so it
-            // returns to true on every load.
             set { showFileImages = value; WriteSettings(); }
         }
         bool showDocumentName = true;
@@ -354,6 +357,9 @@ namespace TreehouseUI
             info.AddValue("showDocumentName", showDocumentName);
             info.AddValue("displayFileExtensions", displayFileExtensions);
             info.AddValue("lastSelectedCustomProp", lastSelectedCustomProp);
+            info.AddValue("showFileImages", showFileImages);
+            info.AddValue("dontShowFileNameConflictingMessageAgain", dontShowFileNameConflictingMessageAgain);
+            info.AddValue("dontShowOpenReadOnlyFileMessageAgain", dontShowOpenReadOnlyFileMessageAgain);
         }
 
         public void WriteSettings()
