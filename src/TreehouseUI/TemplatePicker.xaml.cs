@@ -717,21 +717,29 @@ namespace TreehouseUI
         {
 		    //find corner closest to origin
 		    Vector vector1 = new Vector(Double.PositiveInfinity, Double.PositiveInfinity);
-		    Vector vector2 = new Vector();
+		    Vector vector2 = new Vector(Double.PositiveInfinity, Double.PositiveInfinity);
 		    Point[] points = {rectangle.BottomLeft, rectangle.BottomRight, rectangle.TopLeft, rectangle.TopRight};
 		    foreach(Point corner in points)
 		    {
-			    // The first corner always wins against the infinite start vector. vector2 keeps
-			    // whichever corner vector1 just replaced, so the pair depends on the order of the
-			    // points array.
+			    // vector1 ends as the nearest corner and vector2 as the next nearest, whatever the
+			    // order of the points array.
 			    if((corner - origin).LengthSquared <= vector1.LengthSquared)
 			    {
 				    vector2 = vector1;
 				    vector1 = corner - origin;
 			    }
+			    else if((corner - origin).LengthSquared <= vector2.LengthSquared)
+				    vector2 = corner - origin;
 		    }
             double angleBetweenCorners = Vector.AngleBetween(vector1, vector2);
 		    double angle = Vector.AngleBetween(vector1, point - origin);
+		    // The next nearest corner may lie either way round from the nearest; mirroring both
+		    // angles makes the wedge positive.
+		    if (angleBetweenCorners < 0)
+		    {
+			    angleBetweenCorners = -angleBetweenCorners;
+			    angle = -angle;
+		    }
 		    if (angle >= 0 && angle <= angleBetweenCorners)
 			    return 0;
 		

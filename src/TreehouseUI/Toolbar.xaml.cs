@@ -186,6 +186,15 @@ namespace TreehouseUI
             }
         }
 
+        private void legend_Click(object sender, RoutedEventArgs e)
+        {
+            if (ParentWindow == null)
+                return;
+            if (ParentWindow.visualTreeViewer.CapturingZoomArea == true)
+                ParentWindow.visualTreeViewer.EndZoomToArea();
+            ParentWindow.visualTreeViewer.ToggleLegendVisiblity();
+        }
+
         void print_Click(object sender, RoutedEventArgs e)
         {
             if (parentWindow == null)

@@ -728,10 +728,10 @@ namespace TreehouseUI
         }
         #endregion
 
-        // Only an existing document can be saved as a new one.
+        // Only an existing document that is not missing can be saved as a new one.
         private void MainCard_ContextMenuOpening(object sender, ContextMenuEventArgs e)
         {
-            e.Handled = disconnected || ParentView.InteractionDisabled || !Node.IsExistingDocument;
+            e.Handled = disconnected || ParentView.InteractionDisabled || !Node.IsExistingDocument || Node.IsMissingComponent;
         }
 
         private void SaveAsNew_Click(object sender, RoutedEventArgs e)
@@ -745,7 +745,8 @@ namespace TreehouseUI
         protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
         {
             base.OnMouseLeftButtonDown(e);
-            if (e.Handled || disconnected || ParentView.InteractionDisabled)
+            // While the viewer captures a zoom area, the press belongs to it: no selection or drag.
+            if (e.Handled || disconnected || ParentView.InteractionDisabled || ParentView.CapturingZoomArea)
             {
                 return;
             }

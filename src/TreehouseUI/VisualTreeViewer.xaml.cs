@@ -1780,6 +1780,7 @@ namespace TreehouseUI
 			VisualTreeNode vtn = (VisualTreeNode)e.Data.GetData(typeof(VisualTreeNode));
 			if (vtn == null) return;
 			VisualTreeNode.Remove(vtn);
+			ClearAllSelections(true);
 			(sender as Button).Template = (ControlTemplate)FindResource("trashCanTemplate");
 		}
 
