@@ -195,7 +195,8 @@ namespace TreehouseUI
                     }
                 }
             }
-            this.AddButton.IsEnabled = vtn != null;
+            // Drawings have no configurations to add or switch to.
+            this.AddButton.IsEnabled = vtn != null && !vtn.Node.IsDrawing;
             this.loading = false;
             this.UpdateButtons();
             this.RefreshCounts();
@@ -237,7 +238,7 @@ namespace TreehouseUI
         private void UpdateButtons()
         {
             Configuration selected = this.SelectedConfiguration;
-            this.SwitchButton.IsEnabled = selected != null && selected != this.associatedVisual.Configuration;
+            this.SwitchButton.IsEnabled = selected != null && selected != this.associatedVisual.Configuration && !this.associatedVisual.Node.IsDrawing;
             this.RemoveButton.IsEnabled = this.CanRemove(selected);
         }
 

@@ -27,8 +27,8 @@ namespace TreehouseUI
 
         public DateControl()
         {
-            // The first valid text change only clears this flag, so it keeps whatever colour and
-            // tooltip the control already has.
+            // The first valid text change clears this flag. Every valid change clears the red
+            // colour and the error tooltip.
             DateResetting = true;
         }
 
@@ -101,11 +101,8 @@ namespace TreehouseUI
             {
                 DateResetting = false;
             }
-            else
-            {
-                Foreground = Brushes.Black;
-                ToolTip = null;
-            }
+            Foreground = Brushes.Black;
+            ToolTip = null;
         }
 
         protected override void OnLostFocus(RoutedEventArgs e)

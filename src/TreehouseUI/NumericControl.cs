@@ -57,11 +57,11 @@ namespace TreehouseUI
 
         public NumericControl() { }
 
-        // Returns -1 if the change is invalid, and
+        // Returns NaN if the change is invalid, and
         // the value that would be set otherwise.
         private double IsValidChange()
         {
-            double result = -1;
+            double result = double.NaN;
 
             // Partial entries "", "." and "-" count as 0 so the user can start typing a number.
             if (Text.Length == 0 || (Text.Length == 1 && (Text[0] == '.' || Text[0] == '-')))
@@ -81,7 +81,7 @@ namespace TreehouseUI
             }
             catch
             {
-                result = -1;
+                result = double.NaN;
             }
 
             return result;
@@ -89,7 +89,7 @@ namespace TreehouseUI
 
         private void UpdateValue(double value)
         {
-            if (value != -1)
+            if (!double.IsNaN(value))
             {
                 // Setting the value can rewrite the text, so the caret position is restored
                 // afterwards.
@@ -107,7 +107,7 @@ namespace TreehouseUI
         {
             double value = IsValidChange();
 
-            if (value == -1)
+            if (double.IsNaN(value))
             {
                 // A rejected change reverts to the last good text. The caret moves back one place,
                 // since the rejected character was just typed.

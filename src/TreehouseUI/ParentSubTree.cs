@@ -854,11 +854,16 @@ namespace TreehouseUI
                     }
                 }
             }
-            // The button hides when nothing is left to draw, but rendering never shows it again.
+            // The button hides when nothing is left to draw and shows again when the children come
+            // back. An all-suppressed subtree keeps the button as its suppression handler left it.
             if (usedSubTrees.Count == 0)
             {
                 ShowExpandButton(false);
 
+            }
+            else if (!allSuppressed)
+            {
+                ShowExpandButton(true);
             }
             base.OnRender(drawingContext);
         }

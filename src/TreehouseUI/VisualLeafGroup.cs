@@ -776,19 +776,27 @@ namespace TreehouseUI
             LineCanvas.Children.Clear();
             if (Collapsed)
                 return;
+            // Counts and walks the leaves as ArrangePartGrid does, skipping hidden suppressed
+            // ones, so a line's row matches where the node was placed.
+            List<VisualTreeNode> vtnList = this.Leaves;
+            if (!AppSettings.Instance.DisplaySuppressedDocs)
+            {
+                vtnList = new List<VisualTreeNode>();
+                foreach (VisualTreeNode vtn in Leaves)
+                    if (vtn.CorrespondingChildComponent.SuppressedCount < vtn.CorrespondingChildComponent.TotalInstanceCount)
+                        vtnList.Add(vtn);
+            }
             int c = 1;
-            int count = leaves.Count;
-            // Repeats ArrangePartGrid's column count so a line's row matches where the node was
-            // placed.
+            int count = vtnList.Count;
             while (count/c > 4)
             {
                 c++;
-                count = (int)Math.Ceiling((double)leaves.Count/(double)c);
+                count = (int)Math.Ceiling((double)vtnList.Count/(double)c);
             }
             VisualTreeNode last = null;
             int i = 0;
             int lastRow = -1;
-            foreach (VisualTreeNode vtn in leaves)
+            foreach (VisualTreeNode vtn in vtnList)
             {
                 int row = i++/c;
                 // Lines only join neighbouring leaves of the same document, which

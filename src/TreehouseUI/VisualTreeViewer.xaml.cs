@@ -893,6 +893,8 @@ namespace TreehouseUI
 			{
 				this.ConfigurationControl.ShowControl();
 				configurationControl.ShowDialog();
+				// The dialog returns once the window hides. Its focus must not stay on ConfigBox, which blocks Delete.
+				FocusManager.SetFocusedElement(configurationControl, null);
 			}
 		}
 
@@ -2014,7 +2016,7 @@ namespace TreehouseUI
 						{
 							psTree.ParentTree.AddVisualChildToTree(psTree);
 						}
-						if (psTree.VisualNode.Visibility == Visibility.Hidden)
+						if (psTree.VisualNode.Visibility != Visibility.Visible)
 						{
 							psTree.VisualNode.Visibility = Visibility.Visible;
 						}
