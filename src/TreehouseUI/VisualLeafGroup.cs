@@ -611,15 +611,10 @@ namespace TreehouseUI
             return final;
         }
 
-        /// <summary>
-        /// Arrange the leaf nodes so that they stack down, left to right.
-        /// </summary>
-        /// <param name="arrange">Whether to actually arrange the nodes, or only compute the size.</param>
-        private Size ArrangePartGrid(bool arrange)
+        // When suppressed documents are hidden, only leaves with at least one unsuppressed
+        // instance take grid cells.
+        private List<VisualTreeNode> GridLeaves()
         {
-
-            // When suppressed documents are hidden, only leaves with at least one unsuppressed
-            // instance take grid cells.
             List<VisualTreeNode> vtnList = this.Leaves;
             if (!AppSettings.Instance.DisplaySuppressedDocs)
             {
@@ -628,6 +623,16 @@ namespace TreehouseUI
                     if (vtn.CorrespondingChildComponent.SuppressedCount < vtn.CorrespondingChildComponent.TotalInstanceCount)
                         vtnList.Add(vtn);
             }
+            return vtnList;
+        }
+
+        /// <summary>
+        /// Arrange the leaf nodes so that they stack down, left to right.
+        /// </summary>
+        /// <param name="arrange">Whether to actually arrange the nodes, or only compute the size.</param>
+        private Size ArrangePartGrid(bool arrange)
+        {
+            List<VisualTreeNode> vtnList = GridLeaves();
             // Adds columns until integer rows/columns is 4 or less. Example: 10 leaves gives 2
             // columns of 5 rows, since 5/2 = 2. Exactly 4 leaves stay in one column.
             int c = 1;
@@ -776,16 +781,9 @@ namespace TreehouseUI
             LineCanvas.Children.Clear();
             if (Collapsed)
                 return;
-            // Counts and walks the leaves as ArrangePartGrid does, skipping hidden suppressed
-            // ones, so a line's row matches where the node was placed.
-            List<VisualTreeNode> vtnList = this.Leaves;
-            if (!AppSettings.Instance.DisplaySuppressedDocs)
-            {
-                vtnList = new List<VisualTreeNode>();
-                foreach (VisualTreeNode vtn in Leaves)
-                    if (vtn.CorrespondingChildComponent.SuppressedCount < vtn.CorrespondingChildComponent.TotalInstanceCount)
-                        vtnList.Add(vtn);
-            }
+            // Counts and walks the leaves as ArrangePartGrid does, so a line's row matches where
+            // the node was placed.
+            List<VisualTreeNode> vtnList = GridLeaves();
             int c = 1;
             int count = vtnList.Count;
             while (count/c > 4)
