@@ -814,7 +814,7 @@ namespace TreehouseFileInterface
 									{
 										drawingNode = new DocumentNode(drawingEntry.Key);
 									}
-									foreach (Configuration childrenofAssembly in documentEntry.Value.Configurations())
+									foreach (TreehouseModel.Configuration childrenofAssembly in documentEntry.Value.Configurations())
 									{
 										documentEntry.Value.AddChildToConfiguration(childrenofAssembly.Name, drawingNode, drawingNode.ActiveConfiguration, false, 1, true, true);
 									}

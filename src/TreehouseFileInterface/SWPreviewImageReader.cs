@@ -153,7 +153,7 @@ namespace TreehouseFileInterface
                 {
                     foreach (string configName in configNames)
                     {
-                        ISwDMConfiguration7 config = doc.ConfigurationManager.GetConfigurationByName(configName) as ISwDMConfiguration7;
+                        ISwDMConfiguration9 config = doc.ConfigurationManager.GetConfigurationByName(configName) as ISwDMConfiguration9;
                         if (config == null)
                             continue;
                         byte[] bytes = config.GetPreviewBitmapBytes(out previewError) as byte[];
@@ -165,7 +165,7 @@ namespace TreehouseFileInterface
                     }
                 }
 
-                ISwDMDocument10 doc10 = doc as ISwDMDocument10;
+                ISwDMDocument11 doc10 = doc as ISwDMDocument11;
                 if (!previewFound && doc10 != null)
                 {
                     byte[] bytes = doc10.GetPreviewBitmapBytes(out previewError) as byte[];

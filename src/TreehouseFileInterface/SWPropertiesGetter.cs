@@ -50,11 +50,11 @@ namespace TreehouseFileInterface
         public static SWDefaultProperties GetDocumentDefaultPropertiesFromDocMan(ISwDMDocument doc, bool closeDocument)
         {
             SWDefaultProperties properties = new SWDefaultProperties();
-            properties.author = doc.get_SummaryInfo(SwDmSummInfoField.swDmSummInfoAuthor) ?? "";
-            properties.comments = doc.get_SummaryInfo(SwDmSummInfoField.swDmSummInfoComment) ?? "";
-            properties.keywords = doc.get_SummaryInfo(SwDmSummInfoField.swDmSummInfoKeywords) ?? "";
-            properties.subject = doc.get_SummaryInfo(SwDmSummInfoField.swDmSummInfoSubject) ?? "";
-            properties.title = doc.get_SummaryInfo(SwDmSummInfoField.swDmSummInfoTitle) ?? "";
+            properties.author = doc.Author ?? "";
+            properties.comments = doc.Comments ?? "";
+            properties.keywords = doc.Keywords ?? "";
+            properties.subject = doc.Subject ?? "";
+            properties.title = doc.Title ?? "";
             if (closeDocument)
             {
                 doc.CloseDoc();
