@@ -39,10 +39,14 @@ namespace SolidWorks.Interop.sldworks
     public interface AssemblyDoc
     {
         Component2 AddComponent4(string CompName, string ConfigName, double X, double Y, double Z);
+        object GetComponents(bool ToplevelOnly);
     }
     public interface Component2
     {
         int SetSuppression2(int State);
+        bool IsSuppressed();
+        string GetPathName();
+        string ReferencedConfiguration { get; set; }
     }
     public interface DrawingDoc
     {

@@ -87,7 +87,7 @@ namespace TreehouseFileInterface
                             configs[i].ParentConfiguration == null ? "" : configs[i].ParentConfiguration.Name, "", false);
                 }
 
-                if (childDocs.Count > 0)
+                if (childDocs.Count > 0 || (!isNew && node.IsAssembly))
                     AddNewComponents(node, doc, childDocs);
 
                 UpdateCustomAndDefaultProperties(node, doc);
@@ -159,15 +159,23 @@ namespace TreehouseFileInterface
         }
 
         /// <summary>
-        /// Inserts the new instances of each (child document, child configuration) pair, as many
-        /// as the configuration that needs most, then in each configuration resolves as many as it
-        /// has unsuppressed new instances and suppresses the rest. The suppression of existing
-        /// instances is left as it is.
+        /// First sets, in each configuration, how many existing components of each (child
+        /// document, child configuration) pair are suppressed to the model's existing suppressed
+        /// count, changing as few components as it can. Then inserts the new instances of each
+        /// pair, as many as the configuration that needs most, and in each configuration resolves
+        /// as many as it has unsuppressed new instances and suppresses the rest.
         /// </summary>
         private void AddNewComponents(DocumentNode node, ModelDoc2 doc, Dictionary<DocumentNode, ModelDoc2> childDocs)
         {
             AssemblyDoc assembly = (AssemblyDoc)doc;
             Dictionary<DocumentNode, Dictionary<string, List<Component2>>> inserted = new Dictionary<DocumentNode, Dictionary<string, List<Component2>>>();
+
+            // Nothing is inserted yet, so every component found is an existing one.
+            if (node.IsExistingDocument || node.IsSaveAsNewDoc)
+            {
+                foreach (Configuration config in node.Configurations())
+                    SetExistingSuppression(config, doc, assembly);
+            }
 
             foreach (Configuration config in node.Configurations())
             {
@@ -202,6 +210,57 @@ namespace TreehouseFileInterface
                                 ? (int)swComponentSuppressionState_e.swComponentResolved
                                 : (int)swComponentSuppressionState_e.swComponentSuppressed);
                     }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Shows config and makes as many of its components of each (child document, child
+        /// configuration) pair suppressed as the model's existing suppressed count, changing as
+        /// few components as it can. A component is matched as the importer read it: by file name
+        /// and by its referenced configuration, or the child's active one if the child lacks it.
+        /// </summary>
+        private void SetExistingSuppression(Configuration config, ModelDoc2 doc, AssemblyDoc assembly)
+        {
+            doc.ShowConfiguration2(config.Name);
+            object components = assembly.GetComponents(true);
+            if (components == null)
+                return;
+
+            List<KeyValuePair<Component2, ChildComponent>> matched = new List<KeyValuePair<Component2, ChildComponent>>();
+            Dictionary<ChildComponent, int> suppressed = new Dictionary<ChildComponent, int>();
+            foreach (Component2 component in (object[])components)
+            {
+                foreach (ChildComponent child in config.ChildComponents())
+                {
+                    string childConfig = child.Document.ContainsConfiguration(component.ReferencedConfiguration)
+                        ? component.ReferencedConfiguration : child.Document.ActiveConfiguration;
+                    if (childConfig == child.ConfigurationName && string.Equals(Path.GetFileName(component.GetPathName()),
+                        Path.GetFileName(child.Document.ExistingFullPath), System.StringComparison.OrdinalIgnoreCase))
+                    {
+                        matched.Add(new KeyValuePair<Component2, ChildComponent>(component, child));
+                        int count;
+                        suppressed.TryGetValue(child, out count);
+                        suppressed[child] = component.IsSuppressed() ? count + 1 : count;
+                        break;
+                    }
+                }
+            }
+
+            // Suppressed components beyond the count are resolved, and resolved ones up to it are
+            // suppressed.
+            foreach (KeyValuePair<Component2, ChildComponent> pair in matched)
+            {
+                bool isSuppressed = pair.Key.IsSuppressed();
+                if (isSuppressed && suppressed[pair.Value] > pair.Value.ExistingSuppressedCount)
+                {
+                    pair.Key.SetSuppression2((int)swComponentSuppressionState_e.swComponentResolved);
+                    suppressed[pair.Value]--;
+                }
+                else if (!isSuppressed && suppressed[pair.Value] < pair.Value.ExistingSuppressedCount)
+                {
+                    pair.Key.SetSuppression2((int)swComponentSuppressionState_e.swComponentSuppressed);
+                    suppressed[pair.Value]++;
                 }
             }
         }

@@ -60,7 +60,8 @@ namespace TreehouseFileInterface
             return File.Exists(node.SaveAsNewPath + node.Filename);
         }
 
-        public void ExportFileStructure(DocumentNode node)
+        /// <returns>False if a document could not be copied, so nothing was written.</returns>
+        public bool ExportFileStructure(DocumentNode node)
         {
             swApp = SWUtils.GetSolidworksApp();
             var Sw = swApp.TheApp;
@@ -78,14 +79,17 @@ namespace TreehouseFileInterface
 
             ModelDoc2 exportedDoc = null;
             bool closeWhenFinished = false;
+            bool copied = false;
 
-            // Saved before any change so the user's search folders can be put back after a
-            // successful export.
+            // Saved before any change so the user's search folders can be put back after the
+            // export, whether it succeeds or fails.
             string originalSearchFolders = Sw.GetSearchFolders((int)swSearchFolderTypes_e.swDocumentType);
             try
             {
-                // A false result means nothing is written and search folders are left untouched.
-                if (CopyDocuments(node))
+                // A false result means nothing is written, search folders are left untouched and
+                // the export fails.
+                copied = CopyDocuments(node);
+                if (copied)
                 {
                     string searchFolders = "";
                     foreach (string folder in SearchFolderPaths)
@@ -99,10 +103,11 @@ namespace TreehouseFileInterface
             }
             catch (System.Exception ex)
             {
-                // On failure SOLIDWORKS is exited without restoring the original search folders,
-                // and the exception is rethrown.
+                // On failure the original search folders are put back, SOLIDWORKS is exited and
+                // the exception is rethrown.
                 node.ResetWrittenStatus();
 
+                Sw.SetSearchFolders((int)swSearchFolderTypes_e.swDocumentType, originalSearchFolders);
                 Sw.SetUserPreferenceToggle(ExportPreferenceToggle, false);
                 swApp.Exit();
                 swApp = null;
@@ -122,6 +127,7 @@ namespace TreehouseFileInterface
                 swApp.Exit();
                 swApp = null;
             }
+            return copied;
         }
 
         /// <summary>
@@ -366,8 +372,7 @@ namespace TreehouseFileInterface
                     File.SetAttributes(newDocumentPath, File.GetAttributes(newDocumentPath) & ~FileAttributes.ReadOnly);
                 }
 
-                // Returning false stops only this level; recursive calls ignore the result, so a
-                // failure in a child does not stop the export.
+                // Returning false stops the export; the recursive calls below pass it up.
                 if (copyDocSuccess == CopyDocumentFilesOpenError)
                 {
                     MessageBox.Show(Application.Current.FindResource("Please close all of the SOLIDWORKS files before exporting.").ToString());
@@ -383,7 +388,10 @@ namespace TreehouseFileInterface
             if (node.IsAssembly)
             {
                 foreach (DocumentNode childNode in node.GetChildComponent())
-                    CopyDocuments(childNode);
+                {
+                    if (!CopyDocuments(childNode))
+                        return false;
+                }
             }
 
             return true;

@@ -4,8 +4,8 @@ namespace TreehouseModel
 {
 	/// <summary>
 	/// One child document in one of its configurations, placed in a parent configuration, with
-	/// the number of its existing and new instances and how many of each are suppressed. Only new
-	/// instances can be suppressed or unsuppressed; the suppression of existing ones is fixed.
+	/// the number of its existing and new instances and how many of each are suppressed. Every
+	/// instance, existing ones included, can be suppressed or unsuppressed.
 	/// </summary>
 	[Serializable]
 	public class ChildComponent
@@ -17,6 +17,12 @@ namespace TreehouseModel
 		private int newCount;
 		private int existingSuppressedCount;
 		private int newSuppressedCount;
+		/// <summary>
+		/// The existing suppressed count that the document's file holds. Existing instances come
+		/// from reading the file again, so it is not serialized.
+		/// </summary>
+		[NonSerialized]
+		private int fileExistingSuppressedCount;
 
 		/// <summary>
 		/// Raised when the suppressed count or the total instance count changes. The handlers are
@@ -55,6 +61,7 @@ namespace TreehouseModel
 			this.existingCount = existingCount;
 			this.newCount = totalCount - existingCount;
 			this.existingSuppressedCount = existingSuppressedCount;
+			this.fileExistingSuppressedCount = existingSuppressedCount;
 			this.newSuppressedCount = suppressedCount - existingSuppressedCount;
 		}
 		#endregion
@@ -124,19 +131,27 @@ namespace TreehouseModel
 		}
 
 		/// <summary>
-		/// The least suppressed count possible: the existing suppressed instances.
+		/// Has the suppressed count of the existing instances changed from what the file holds?
 		/// </summary>
-		public int MinimumSuppressedCount
+		public bool ExistingSuppressionChanged
 		{
-			get { return existingSuppressedCount; }
+			get { return existingSuppressedCount != fileExistingSuppressedCount; }
 		}
 
 		/// <summary>
-		/// The greatest suppressed count possible: the existing suppressed instances and all new ones.
+		/// The least suppressed count possible: every instance can be unsuppressed.
+		/// </summary>
+		public int MinimumSuppressedCount
+		{
+			get { return 0; }
+		}
+
+		/// <summary>
+		/// The greatest suppressed count possible: every instance can be suppressed.
 		/// </summary>
 		public int MaximumSuppressedCount
 		{
-			get { return existingSuppressedCount + newCount; }
+			get { return TotalInstanceCount; }
 		}
 		#endregion
 
@@ -159,6 +174,7 @@ namespace TreehouseModel
 				if (isSuppressed)
 				{
 					existingSuppressedCount += count;
+					fileExistingSuppressedCount += count;
 				}
 			}
 			else
@@ -194,8 +210,9 @@ namespace TreehouseModel
 		}
 
 		/// <summary>
-		/// Set the number of suppressed instances. Only new instances change their suppression,
-		/// so the count is kept within [MinimumSuppressedCount, MaximumSuppressedCount].
+		/// Set the number of suppressed instances, kept within [MinimumSuppressedCount,
+		/// MaximumSuppressedCount]. New instances change their suppression first, existing ones
+		/// only for what the new ones cannot take.
 		/// </summary>
 		/// <param name="count">The suppressed count wanted.</param>
 		public void SetSuppressedInstanceCount(int count)
@@ -205,16 +222,19 @@ namespace TreehouseModel
 			{
 				return;
 			}
-			newSuppressedCount = count - existingSuppressedCount;
+			var newSuppressed = Math.Max(0, Math.Min(newCount, newSuppressedCount + count - SuppressedCount));
+			existingSuppressedCount = count - newSuppressed;
+			newSuppressedCount = newSuppressed;
 			NotifySuppressedCountChanged();
 		}
 
 		/// <summary>
-		/// Make all new instances existing ones, keeping their suppression.
+		/// Make all new instances existing ones, keeping their suppression, which the file now holds.
 		/// </summary>
 		/// <returns>True if any instance was new.</returns>
 		public bool SolidifyComponent()
 		{
+			fileExistingSuppressedCount = existingSuppressedCount + newSuppressedCount;
 			if (newCount == 0)
 			{
 				return false;

@@ -18,9 +18,9 @@ namespace TreehouseModel
 	public class Configuration : ISerializable, INotifyPropertyChanged
 	{
 		/// <summary>
-		/// Tracks the children that have new instances, so Document knows whether this
-		/// configuration contains changes. It is only kept for existing or save-as-new documents
-		/// and may be null.
+		/// Tracks the children that have new instances or changed suppression of existing ones, so
+		/// Document knows whether this configuration contains changes. It is only kept for existing
+		/// or save-as-new documents and may be null.
 		/// </summary>
 		private HashSet<ChildComponent> ComponentsWithNewInstances;
 
@@ -652,7 +652,7 @@ namespace TreehouseModel
 
 			// Uses the captured child, which still works after RemoveChild has taken it out of the
 			// dictionaries.
-			if (childHadNewInstances && child.NewInstanceCount <= 0)
+			if (childHadNewInstances && child.NewInstanceCount <= 0 && !child.ExistingSuppressionChanged)
 			{
 				RemoveComponentWithNewInstances(child);
 			}
@@ -690,9 +690,17 @@ namespace TreehouseModel
 			if (child != null)
 			{
 				// The value is clamped to [MinimumSuppressedCount, MaximumSuppressedCount].
-				// Example: min 1, max 4 and a request of 6 give 4. Derived configurations receive
+				// Example: 4 instances and a request of 6 give 4. Derived configurations receive
 				// the requested value, not the clamped one, and clamp against their own limits.
 				child.SetSuppressedInstanceCount(Math.Max(child.MinimumSuppressedCount, Math.Min(child.MaximumSuppressedCount, suppressionCount)));
+				if (child.ExistingSuppressionChanged)
+				{
+					AddComponentWithNewInstances(child);
+				}
+				else if (child.NewInstanceCount == 0)
+				{
+					RemoveComponentWithNewInstances(child);
+				}
 			}
 			if (updateDerivedConfigs)
 			{
@@ -784,16 +792,12 @@ namespace TreehouseModel
 			{
 				// Only new instances of the source component move. Example: switchThisMany 3 with
 				// 2 new instances moves 2. Derived configurations get the unclamped switchThisMany
-				// and clamp against their own counts.
+				// and clamp against their own counts. Each configuration moves its own instances,
+				// and the source component loses as many as the target gains. The document has no
+				// configuration by the source name, so the source component is decremented by name.
 				var doSwitch = Math.Min(switchThisMany, childEvent.NewInstanceCount);
-				Document.AddChildToConfiguration(this.Name, document, switchToConfig, false, doSwitch, false, true);
-				var cfg = document.GetConfiguration(switchFromConfig);
-				// The decrement is skipped when the document returns no configuration by that
-				// name, but the add above still happens.
-				if (cfg != null)
-				{
-					Document.DecrementChildInstanceCountForConfiguration(this.Name, cfg, doSwitch, true);
-				}
+				Document.AddChildToConfiguration(this.Name, document, switchToConfig, false, doSwitch, false, false);
+				DecrementChild(document, switchFromConfig, doSwitch);
 			}
 			foreach (Configuration dc in ChildConfigurations)
 			{
@@ -814,12 +818,13 @@ namespace TreehouseModel
 			if (childEvent != null)
 			{
 				// Moves every instance, existing ones included, unlike
-				// SwitchConfigurationOfDocument.
-				Document.AddChildToConfiguration(this.Name, document, switchToConfig, false, childEvent.TotalInstanceCount, false, true);
+				// SwitchConfigurationOfDocument. Suppressed existing instances stand for removed
+				// ones and stay, so a configuration already switched moves nothing again.
+				Document.AddChildToConfiguration(this.Name, document, switchToConfig, false, childEvent.TotalInstanceCount - childEvent.ExistingSuppressedCount, false, true);
 				var cfg = document.GetConfiguration(switchFromConfig);
 				if (cfg != null)
 				{
-					Document.DecrementChildInstanceCountForConfiguration(this.Name, cfg, childEvent.TotalInstanceCount, true);
+					Document.DecrementChildInstanceCountForConfiguration(this.Name, cfg, childEvent.TotalInstanceCount - childEvent.ExistingSuppressedCount, true);
 				}
 			}
 			foreach (Configuration dc in ChildConfigurations)
@@ -961,7 +966,8 @@ namespace TreehouseModel
 			var numberRemoved = 0;
 			if (childDocuments.TryGetValue(document, out Dictionary<string, ChildComponent> docDict))
 			{
-				foreach (var component in docDict)
+				// Iterates a copy because DecrementChild can remove the component from docDict.
+				foreach (var component in new Dictionary<string, ChildComponent>(docDict))
 				{
 					// Takes from each configuration of the document up to its new suppressed count
 					// until the target is reached. Example: a target of 3 with configurations

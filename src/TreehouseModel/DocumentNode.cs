@@ -1164,6 +1164,7 @@ namespace TreehouseModel
             IsSaveAsNewDoc = stubNode.IsSaveAsNewDoc;
 			IsExistingDocument = stubNode.IsExistingDocument;
 			name = stubNode.name;
+			saveAsNewPath = stubNode.saveAsNewPath;
 			isRoot = stubNode.isRoot;
 
 			if (stubNode.existingPropertyChanged)
@@ -1492,7 +1493,7 @@ namespace TreehouseModel
 			if (cameFromExisting && !IsExistingDocument)
 			{
 				string filename = this.Filename;
-				string oldActiveConfig = this.template.ActiveConfiguration;
+				string oldActiveConfig = this.ActiveConfiguration;
 				InitializeExisting(exportedPath + filename, true, false);
 				ActiveConfiguration = oldActiveConfig;
 				if (ExistingStatusChanged != null)
@@ -1851,11 +1852,31 @@ namespace TreehouseModel
 
 		public void RemoveConfiguration(string configurationName)
 		{
+			Configuration config = this.configurations[configurationName];
 			foreach (KeyValuePair<string, Configuration> kvp in this.configurations)
 			{
 				kvp.Value.RemoveChildConfiguration(configurationName);
 			}
+			// Its children leave it, so no child document keeps it as a parent.
+			foreach (DocumentNode child in new List<DocumentNode>(config.ChildDocuments.Keys))
+			{
+				config.RemoveChildWithAllConfigurations(child);
+			}
 			this.configurations.Remove(configurationName);
+
+			bool thisNodeOrChangeAlreadyAnExistingChangeInSubTree = ThisExistingNodeOrChildContainsChanges;
+			if (AddedConfigurations != null)
+			{
+				AddedConfigurations.Remove(config);
+			}
+			if (ConfigurationsThatContainChanges != null)
+			{
+				ConfigurationsThatContainChanges.Remove(config);
+			}
+			if (thisNodeOrChangeAlreadyAnExistingChangeInSubTree && !ThisExistingNodeOrChildContainsChanges)
+			{
+				NotifiyParentsThatNoChangeExists();
+			}
 			this.ChangedSinceSave = true;
 		}
 

@@ -1362,8 +1362,7 @@ namespace TreehouseUI
                 // Cleared here so that a message left from an earlier run is not shown after a
                 // successful export.
                 ExportMessage = "";
-                exporter.ExportFileStructure(args.root);
-                e.Result = true;
+                e.Result = exporter.ExportFileStructure(args.root);
             }
             catch (DocumentFailedToOverwriteException ex)
             {
