@@ -44,11 +44,15 @@ namespace SolidWorks.Interop.sldworks
     public interface IAssemblyDoc
     {
         Component2 AddComponent4(string CompName, string ConfigName, double X, double Y, double Z);
+        object GetComponents(bool ToplevelOnly);
     }
     public interface AssemblyDoc : IAssemblyDoc { }
     public interface IComponent2
     {
         int SetSuppression2(int State);
+        bool IsSuppressed();
+        string GetPathName();
+        string ReferencedConfiguration { get; set; }
     }
     public interface Component2 : IComponent2 { }
     public interface IDrawingDoc
