@@ -1175,6 +1175,12 @@ namespace TreehouseModel
 					suppressedToAdd = swdoc.NewSuppressedCount;
 					newToAdd = swdoc.NewInstanceCount - swdoc.NewSuppressedCount;
 				}
+				// Existing instances take the suppression that the saved tree gave them, before
+				// new instances arrive.
+				if (existingChildConfig != null && existingChildConfig.ExistingSuppressedCount != swdoc.ExistingSuppressedCount)
+				{
+					SetSuppressionCountOfChild(swdoc.Document, swdoc.ConfigurationName, swdoc.ExistingSuppressedCount, false);
+				}
 				// Two calls are needed because AddChild takes one suppression flag for all the
 				// instances it adds.
 				if (newToAdd > 0)
