@@ -70,7 +70,12 @@ namespace TreehouseModel
 				AddChildToDicionaries(stug); // the document might have changed
 				// The parent link is made again on the loaded document that replaced the stub's.
 				stug.Document.AddParentChildRelationship(this, stug); // also have the document tell me that we are its parent
+			}
 
+			// Every stub is switched before any configuration is, so a switch that adds to a
+			// component of the loaded document finds it already in the dictionaries.
+			foreach (var stug in existingStubs)
+			{
 				// Check to see if the configuration exists in the document
 				// if it doesn't, we must make a switch to the active configuration.
 				if (!(stug.Document.ContainsConfiguration(stug.ConfigurationName)))
@@ -863,13 +868,9 @@ namespace TreehouseModel
 				}
 				return 1;
 			}
-			// Only new instances can be removed, unless the document is saved as new, in which
-			// case all can.
-			if (!(Document.IsSaveAsNewDoc))
-			{
-				return child.NewInstanceCount;
-			}
-			return child.TotalInstanceCount;
+			// Only new instances can be removed; existing ones, in a document saved as new too,
+			// are suppressed instead, since the export cannot take them out of the file.
+			return child.NewInstanceCount;
 		}
 		/// <summary>
 		/// Get the number of instances of a given formed configuration.
@@ -1177,7 +1178,7 @@ namespace TreehouseModel
 				}
 				// Existing instances take the suppression that the saved tree gave them, before
 				// new instances arrive.
-				if (existingChildConfig != null && existingChildConfig.ExistingSuppressedCount != swdoc.ExistingSuppressedCount)
+				if (existingChildConfig != null && stub.Name == Name && existingChildConfig.ExistingSuppressedCount != swdoc.ExistingSuppressedCount)
 				{
 					SetSuppressionCountOfChild(swdoc.Document, swdoc.ConfigurationName, swdoc.ExistingSuppressedCount, false);
 				}

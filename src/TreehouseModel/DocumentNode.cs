@@ -1164,7 +1164,11 @@ namespace TreehouseModel
             IsSaveAsNewDoc = stubNode.IsSaveAsNewDoc;
 			IsExistingDocument = stubNode.IsExistingDocument;
 			name = stubNode.name;
-			saveAsNewPath = stubNode.saveAsNewPath;
+			// Files written before version 6 hold no destination folder.
+			if (stubNode.saveAsNewPath != "")
+			{
+				saveAsNewPath = stubNode.saveAsNewPath;
+			}
 			isRoot = stubNode.isRoot;
 
 			if (stubNode.existingPropertyChanged)
@@ -1495,6 +1499,7 @@ namespace TreehouseModel
 				string filename = this.Filename;
 				string oldActiveConfig = this.ActiveConfiguration;
 				InitializeExisting(exportedPath + filename, true, false);
+				isSaveAsNewDoc = false;
 				ActiveConfiguration = oldActiveConfig;
 				if (ExistingStatusChanged != null)
 				{
@@ -1984,7 +1989,8 @@ namespace TreehouseModel
 			int numberOfSuppressedInstancesToAdd = decrementBy - numShouldRemove;
 			config.DecrementChild(childConfig.Document, childConfig.Name, numShouldRemove);
 
-			if (numberOfSuppressedInstancesToAdd > 0)
+			// A drawing cannot be suppressed.
+			if (numberOfSuppressedInstancesToAdd > 0 && !childConfig.Document.IsDrawing)
 			{
 				config.IncrementSuppressionCountOfChild(childConfig.Document, childConfig.Name, numberOfSuppressedInstancesToAdd, false);
 			}

@@ -268,7 +268,7 @@ namespace TreehouseUI
                 return 0;
             }
             int count = vtn.SelectedInstanceCount;
-            RemoveFromParent(component.Parent, vtn.Configuration, component, count);
+            RemoveFromParent(component.Parent, vtn.Configuration, count);
             return count;
         }
 
@@ -278,13 +278,13 @@ namespace TreehouseUI
         /// </summary>
         public static void Remove(TreehouseModel.HashSet<VisualTreeNode> nodes)
         {
-            var entries = new List<(Configuration parent, Configuration child, ChildComponent component, int count)>();
+            var entries = new List<(Configuration parent, Configuration child, int count)>();
             var removedDocuments = new System.Collections.Generic.HashSet<DocumentNode>();
             foreach (VisualTreeNode vtn in nodes)
             {
                 if (vtn.CorrespondingChildComponent != null)
                 {
-                    entries.Add((vtn.CorrespondingChildComponent.Parent, vtn.Configuration, vtn.CorrespondingChildComponent, vtn.SelectedInstanceCount));
+                    entries.Add((vtn.CorrespondingChildComponent.Parent, vtn.Configuration, vtn.SelectedInstanceCount));
                     removedDocuments.Add(vtn.Node);
                 }
             }
@@ -292,26 +292,18 @@ namespace TreehouseUI
             {
                 if (!removedDocuments.Contains(entry.parent.Document))
                 {
-                    RemoveFromParent(entry.parent, entry.child, entry.component, entry.count);
+                    RemoveFromParent(entry.parent, entry.child, entry.count);
                 }
             }
         }
 
         /// <summary>
-        /// Decrementing never removes existing instances, so a save-as-new parent that drops all
-        /// instances of a component with existing ones removes the child outright.
+        /// Decrementing removes new instances and suppresses existing ones, which the export
+        /// cannot take out of a file.
         /// </summary>
-        private static void RemoveFromParent(Configuration parentConfig, Configuration childConfig, ChildComponent component, int count)
+        private static void RemoveFromParent(Configuration parentConfig, Configuration childConfig, int count)
         {
-            DocumentNode parentDoc = parentConfig.Document;
-            if (parentDoc.IsSaveAsNewDoc && component.ExistingInstanceCount > 0 && count >= component.TotalInstanceCount)
-            {
-                parentDoc.RemoveChildFromAllConfigs(childConfig);
-            }
-            else
-            {
-                parentDoc.DecrementChildInstanceCountForConfiguration(parentConfig.Name, childConfig, count, true);
-            }
+            parentConfig.Document.DecrementChildInstanceCountForConfiguration(parentConfig.Name, childConfig, count, true);
         }
 
         /// <summary>
