@@ -817,7 +817,7 @@ namespace TreehouseUI
                 return false;
 
             // A read-only file can't be overwritten, so its save turns into Save As, as on the toolbar.
-            if (openFile != "" && (File.GetAttributes(openFile) & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
+            if (openFile != "" && File.Exists(openFile) && (File.GetAttributes(openFile) & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
                 forceFileDialog = true;
 
             // The non-short-circuit | is harmless here because both operands are plain values.
