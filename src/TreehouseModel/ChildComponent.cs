@@ -55,13 +55,14 @@ namespace TreehouseModel
 		/// <param name="existingCount">All existing instances, suppressed or not.</param>
 		/// <param name="suppressedCount">All suppressed instances (existing + new).</param>
 		/// <param name="existingSuppressedCount">The existing suppressed instances.</param>
-		public ChildComponent(DocumentNode document, Configuration parent, string configurationName, int totalCount, int existingCount, int suppressedCount, int existingSuppressedCount)
+		/// <param name="fileExistingSuppressedCount">The existing suppressed instances that the file holds.</param>
+		public ChildComponent(DocumentNode document, Configuration parent, string configurationName, int totalCount, int existingCount, int suppressedCount, int existingSuppressedCount, int fileExistingSuppressedCount)
 			: this(document, parent, configurationName)
 		{
 			this.existingCount = existingCount;
 			this.newCount = totalCount - existingCount;
 			this.existingSuppressedCount = existingSuppressedCount;
-			this.fileExistingSuppressedCount = existingSuppressedCount;
+			this.fileExistingSuppressedCount = fileExistingSuppressedCount;
 			this.newSuppressedCount = suppressedCount - existingSuppressedCount;
 		}
 		#endregion
@@ -136,6 +137,14 @@ namespace TreehouseModel
 		public bool ExistingSuppressionChanged
 		{
 			get { return existingSuppressedCount != fileExistingSuppressedCount; }
+		}
+
+		/// <summary>
+		/// The suppressed count of the existing instances that the file holds.
+		/// </summary>
+		public int FileExistingSuppressedCount
+		{
+			get { return fileExistingSuppressedCount; }
 		}
 
 		/// <summary>

@@ -315,11 +315,11 @@ namespace TreehouseModel
 		public void CopyContentsOfConfiguration(Configuration copyFrom)
 		{
 			// AddDefinedChild throws on any (document, configuration) pair already present here.
-			// Counts are copied as they are, existing ones included.
+			// Counts are copied as they are, existing ones included, with the file's count.
 			CopiedNewConfigurationFrom = copyFrom.Name;
 			foreach (ChildComponent child in copyFrom.ChildComponents())
 			{
-				AddDefinedChild(child.Document, child.ConfigurationName, child.TotalInstanceCount, child.ExistingInstanceCount, child.SuppressedCount, child.ExistingSuppressedCount);
+				AddDefinedChild(child.Document, child.ConfigurationName, child.TotalInstanceCount, child.ExistingInstanceCount, child.SuppressedCount, child.ExistingSuppressedCount, child.FileExistingSuppressedCount);
 			}
 		}
 		/// <summary>
@@ -597,7 +597,8 @@ namespace TreehouseModel
 		/// have (existing + new).</param>
 		/// <param name="existingSuppressedCount">The number of existing suppressed instances this component is supposed to
 		/// have.</param>
-		private void AddDefinedChild(DocumentNode childNode, string configuration, int totalCount, int existingCount, int suppressedCount, int existingSuppressedCount)
+		/// <param name="fileExistingSuppressedCount">The number of existing suppressed instances that the file holds.</param>
+		private void AddDefinedChild(DocumentNode childNode, string configuration, int totalCount, int existingCount, int suppressedCount, int existingSuppressedCount, int fileExistingSuppressedCount)
 		{
 			var child = GetChildComponent(childNode, configuration);
 			if (child != null)
@@ -609,11 +610,11 @@ namespace TreehouseModel
 			{
 				AddDrawing(childNode);
 			}
-			child = new ChildComponent(childNode, this, configuration, totalCount, existingCount, suppressedCount, existingSuppressedCount);
+			child = new ChildComponent(childNode, this, configuration, totalCount, existingCount, suppressedCount, existingSuppressedCount, fileExistingSuppressedCount);
 			AddChildToDicionaries(child);
 			childNode.AddParentChildRelationship(this, child);
 
-			if (child.NewInstanceCount > 0) // this did not exist before, but it does now.
+			if (child.NewInstanceCount > 0 || child.ExistingSuppressionChanged) // this did not exist before, but it does now.
 			{
 				AddComponentWithNewInstances(child);
 			}

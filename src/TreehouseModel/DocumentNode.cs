@@ -1179,7 +1179,7 @@ namespace TreehouseModel
 				{
 					this.customProperties.Add(p);
 				}
-				existingPropertyChanged = true;
+				ExistingPropertyChanged = true;
 			}
 
 			foreach (Configuration configToAdd in stubNode.AddedConfigurations)
@@ -1236,7 +1236,13 @@ namespace TreehouseModel
 				{
 					if (thisChild.existingFullPath == child.existingFullPath)
 					{
-						thisChild.IncorporateChangesFromStubNode(child, importer);
+						// A stub already loaded through a changed component holds no changes still to take.
+						if (!child.isExistingLoaded)
+						{
+							thisChild.IncorporateChangesFromStubNode(child, importer);
+							child.correspondingLoadedDocument = thisChild;
+							child.isExistingLoaded = true;
+						}
 						foundChild = true;
 						break;
 					}
@@ -1275,9 +1281,6 @@ namespace TreehouseModel
 			{
 				this.RemoveChildFromAllConfigs(d.GetConfiguration(d.activeConfiguration));
 			}
-			ExistingChildNodesThatContainChanges = stubNode.ExistingChildNodesThatContainChanges;
-			AddedConfigurations = stubNode.AddedConfigurations;
-			ConfigurationsThatContainChanges = stubNode.ConfigurationsThatContainChanges;
 			removedChildNodes = stubNode.removedChildNodes;
 		}
 
@@ -1838,7 +1841,7 @@ namespace TreehouseModel
 				ConfigurationAdded(this, EventArgs.Empty);
 			}
 
-			if (!isExisting && IsExistingDocument)
+			if (!isExisting && (IsExistingDocument || IsSaveAsNewDoc))
 			{
 				bool childContainedChanges = ThisExistingNodeOrChildContainsChanges;
 				if (AddedConfigurations != null)

@@ -112,15 +112,7 @@ namespace TreehouseUI
                 ParentWindow.visualTreeViewer.EndZoomToArea();
             // Ctrl+click turns Save into Save As.
             bool saveAs = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
-            string openedFile = parentWindow.OpenFile;
-            if (!String.IsNullOrEmpty(openedFile))
-            {
-                System.IO.FileAttributes attributes = System.IO.File.GetAttributes(openedFile);
-                // A read-only file already on disk can't be overwritten, so the save is forced to
-                // Save As.
-                if ((attributes & System.IO.FileAttributes.ReadOnly) == System.IO.FileAttributes.ReadOnly)
-                    saveAs = true;
-            }
+            // SaveStructure turns the save of a read-only file into Save As.
             parentWindow.SaveStructure(saveAs);
         }
 

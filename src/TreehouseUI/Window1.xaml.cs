@@ -816,7 +816,7 @@ namespace TreehouseUI
             if (visualTreeViewer.visualTree.Root == null)
                 return false;
 
-            // A read-only file can't be overwritten, so its save turns into Save As, as on the toolbar.
+            // A read-only file can't be overwritten, so its save turns into Save As.
             if (openFile != "" && File.Exists(openFile) && (File.GetAttributes(openFile) & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
                 forceFileDialog = true;
 
