@@ -1236,12 +1236,17 @@ namespace TreehouseModel
 				{
 					if (thisChild.existingFullPath == child.existingFullPath)
 					{
-						// A stub already loaded through a changed component holds no changes still to take.
+						// A stub already loaded, through a changed component or another parent, is not incorporated again.
 						if (!child.isExistingLoaded)
 						{
 							thisChild.IncorporateChangesFromStubNode(child, importer);
 							child.correspondingLoadedDocument = thisChild;
 							child.isExistingLoaded = true;
+						}
+						// One incorporated before this document was linked to it did not tell this document.
+						else if (thisChild.ThisExistingNodeOrChildContainsChanges)
+						{
+							AddExistingChildThatContainsChange(thisChild);
 						}
 						foundChild = true;
 						break;
