@@ -118,11 +118,10 @@ namespace TreehouseFileInterface
         }
 
         /// <summary>
-        /// Opens a template read-only. Template extensions are mapped to the type of document they
-        /// make; other files go by SWDocumentImporter.GetDocumentType. A refused licence key, a
+        /// Opens a template read-only, as the type of document it makes. A refused licence key, a
         /// missing file or an open error all throw.
         /// </summary>
-        private static ISwDMDocument OpenTemplate(string path)
+        internal static ISwDMDocument OpenTemplate(string path)
         {
             SwDmDocumentType type;
             switch (Path.GetExtension(path).ToLowerInvariant())
@@ -133,11 +132,8 @@ namespace TreehouseFileInterface
                 case ".asmdot":
                     type = SwDmDocumentType.swDmDocumentAssembly;
                     break;
-                case ".drwdot":
-                    type = SwDmDocumentType.swDmDocumentDrawing;
-                    break;
                 default:
-                    type = SWDocumentImporter.GetDocumentType(path);
+                    type = SwDmDocumentType.swDmDocumentDrawing;
                     break;
             }
 

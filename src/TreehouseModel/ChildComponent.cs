@@ -219,14 +219,13 @@ namespace TreehouseModel
 		}
 
 		/// <summary>
-		/// Set the number of suppressed instances, kept within [MinimumSuppressedCount,
-		/// MaximumSuppressedCount]. New instances change their suppression first, existing ones
-		/// only for what the new ones cannot take.
+		/// Set the number of suppressed instances. New instances change their suppression first,
+		/// existing ones only for what the new ones cannot take.
 		/// </summary>
-		/// <param name="count">The suppressed count wanted.</param>
+		/// <param name="count">The suppressed count wanted, which the caller keeps within
+		/// [MinimumSuppressedCount, MaximumSuppressedCount].</param>
 		public void SetSuppressedInstanceCount(int count)
 		{
-			count = Math.Max(MinimumSuppressedCount, Math.Min(MaximumSuppressedCount, count));
 			if (count == SuppressedCount)
 			{
 				return;

@@ -70,27 +70,18 @@ namespace TreehouseModel
 		/// </summary>
 		private void ReadConfigurations()
 		{
-			SwDMApplication docManager = new SwDMClassFactory().GetApplication(SwVersion.SwDocumentManagerLicenseKey());
-			if (docManager == null)
+			ISwDMDocument dmDoc;
+			try
 			{
-				return;
+				dmDoc = SWPropertiesGetter.OpenTemplate(templatePath);
 			}
-
-			SwDmDocumentType dmType = IsPart ? SwDmDocumentType.swDmDocumentPart : SwDmDocumentType.swDmDocumentAssembly;
-			SwDmDocumentOpenError openError;
-			ISwDMDocument dmDoc = docManager.GetDocument(templatePath, dmType, true, out openError);
-			if (dmDoc == null)
+			catch (Exception)
 			{
 				return;
 			}
 
 			try
 			{
-				if (openError != SwDmDocumentOpenError.swDmDocumentOpenErrorNone)
-				{
-					return;
-				}
-
 				string[] names = dmDoc.ConfigurationManager.GetConfigurationNames() as string[];
 				if (names == null || names.Length == 0)
 				{

@@ -88,7 +88,6 @@ namespace TreehouseUI
         public void ShowControl()
         {
             this.Owner = Window1.Instance;
-            this.RefreshContent();
         }
 
         public void RequestHideControl()
@@ -391,7 +390,6 @@ namespace TreehouseUI
                 {
                     MessageBox.Show(ex.Message);
                 }
-                vtn.NotifyUIComponents();
                 vtn.Tree.InvalidateBranch();
             }
             this.RefreshCounts();
@@ -413,7 +411,6 @@ namespace TreehouseUI
             if (count != component.SuppressedCount)
             {
                 component.Parent.SetSuppressionCountOfChild(vtn.Node, vtn.Configuration.Name, count, true);
-                vtn.NotifyUIComponents();
             }
             this.RefreshCounts();
         }

@@ -40,7 +40,7 @@ namespace TreehouseExcelExporter
 
             try
             {
-                Configuration rootConfig = VisualTreeViewer.Singleton.MyVisualTree.RootConfiguration ?? root.GetConfiguration(root.ActiveConfiguration);
+                Configuration rootConfig = VisualTreeViewer.Singleton.MyVisualTree.RootConfiguration;
                 rows.Add(new Row { Level = 0, Document = root, Configuration = rootConfig, Quantity = 1, Suppressed = 0 });
                 AddChildRows(rootConfig, 1);
                 WriteWorkbook(dialog.FileName);

@@ -26,7 +26,6 @@ namespace TreehouseUI
         private List<VisualTreeNode> nodesToFit = new List<VisualTreeNode>();
         private double zoom = 1;
         private double maxZoom = 10;
-        private bool branchInvalidated;
         private bool layoutDonePending;
         private Image emptyPlaceholder;
 
@@ -37,7 +36,6 @@ namespace TreehouseUI
             emptyPlaceholder.Width = 64;
             emptyPlaceholder.Height = 64;
             Content = emptyPlaceholder;
-            LayoutUpdated += VisualTree_LayoutUpdated;
         }
 
         public VisualTreeViewer ParentView
@@ -156,12 +154,11 @@ namespace TreehouseUI
         }
 
         /// <summary>
-        /// Called by the root subtree when a branch changed size; the view is updated after the
-        /// next layout.
+        /// Called by the root subtree when a branch changed size; the view is updated once the
+        /// root is arranged again.
         /// </summary>
         public void SetBranchInvalidated()
         {
-            branchInvalidated = true;
             InvalidateMeasure();
         }
 
@@ -225,20 +222,11 @@ namespace TreehouseUI
             ScheduleLayoutDone();
         }
 
-        private void VisualTree_LayoutUpdated(object sender, EventArgs e)
-        {
-            if (branchInvalidated)
-            {
-                ScheduleLayoutDone();
-            }
-        }
-
         /// <summary>
         /// Runs LayoutDone once after the current layout pass, however many arranges ask for it.
         /// </summary>
         private void ScheduleLayoutDone()
         {
-            branchInvalidated = false;
             if (layoutDonePending)
             {
                 return;

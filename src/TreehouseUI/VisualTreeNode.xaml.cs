@@ -67,7 +67,6 @@ namespace TreehouseUI
             }
             Loaded += VisualTreeNode_Loaded;
 
-            ChangeTileName();
             NotifyTileImagesComponents();
             NotifyUIComponents();
             UpdateToolTip();
@@ -841,7 +840,7 @@ namespace TreehouseUI
                 // part of the tree, so they are taken off that list again.
                 List<VisualTreeNode> nodesToFit = tree.TopTree.NodesToFit;
                 int fitCount = nodesToFit.Count;
-                copy = ownTree.CopySubTree(SelectedInstanceCount == InstanceCount, null);
+                copy = ownTree.CopySubTree(true, null);
                 nodesToFit.RemoveRange(fitCount, nodesToFit.Count - fitCount);
                 rep = copy;
                 orphaned = true;
