@@ -88,7 +88,10 @@ namespace TreehouseFileInterface
             MaximumReferenceDepth = maximumReferenceDepth;
             MaximumWhereUsedHeight = maximumWhereUsedHeight;
             MaximumPeerWidth = maximumPeerWidth;
-            WhereUsedOptions = whereUsedOptions;
+            // The starting-folder flag sets or clears WhereUsedSearchDocumentFolder in the options.
+            WhereUsedOptions = searchStartingDocumentFolderForWhereUsed
+                ? (byte)(whereUsedOptions | WhereUsedSearchDocumentFolder)
+                : (byte)(whereUsedOptions & ~WhereUsedSearchDocumentFolder);
 
             // A null list is replaced with an empty one so Add never fails. A list that is passed
             // in is kept rather than copied, so the caller still sees later changes to it.

@@ -81,9 +81,9 @@ namespace TreehouseFileInterface
             IntPtr sourceHandle = ((System.Runtime.InteropServices.SafeHandle)field.GetValue(classesRoot)).DangerousGetHandle();
             IntPtr ptr = System.IntPtr.Zero;
             int access = KEY_QUERY_VALUE;
-            // The return code is not checked; on failure ptr stays zero and a key wrapping a zero
-            // handle is returned rather than null.
-            RegOpenKeyEx(sourceHandle, keyName, 0, access | KEY_WOW64_64KEY, out ptr);
+            // A non-zero return code means the key was not opened, so null is returned.
+            if (RegOpenKeyEx(sourceHandle, keyName, 0, access | KEY_WOW64_64KEY, out ptr) != 0)
+                return null;
 
             var handle = CreateRegistrySafeHandle(ptr);
 
@@ -105,9 +105,10 @@ namespace TreehouseFileInterface
             // value holds the executable path.
             string keyName = "SldWorks.Application." + sw_major_version + "\\CLSID";
 
+            RegistryKey registryKey = null, solidWorksRegKey = null;
             try
             {
-                RegistryKey registryKey = Registry.ClassesRoot.OpenSubKey(keyName);
+                registryKey = Registry.ClassesRoot.OpenSubKey(keyName);
                 if (registryKey == null)
                 {
                     return "";
@@ -117,7 +118,7 @@ namespace TreehouseFileInterface
 
                 // The empty name reads the key's default value, which is the CLSID string.
                 string solidWorksKeyName = "CLSID\\" + (registryKey.GetValue("") as string) + "\\LocalServer32";
-                RegistryKey solidWorksRegKey = Registry.ClassesRoot.OpenSubKey(solidWorksKeyName);
+                solidWorksRegKey = Registry.ClassesRoot.OpenSubKey(solidWorksKeyName);
                 if (solidWorksRegKey == null)
                 {
                     // look for a 64bit key
@@ -129,15 +130,21 @@ namespace TreehouseFileInterface
                 }
 
                 // Also writes the shared cache, so a found path is kept even if later code fails.
-                solidWorksExePath = solidWorksRegKey.GetValue("") as string;
-
-                registryKey.Close();
-                solidWorksRegKey.Close();
+                // A missing or non-string default value is stored as empty, never as null.
+                solidWorksExePath = solidWorksRegKey.GetValue("") as string ?? "";
             }
             catch (Exception)
             {
                 // Any registry or reflection failure is treated as not installed.
                 return "";
+            }
+            finally
+            {
+                // Keys are closed on every path, including the early returns and failures.
+                if (registryKey != null)
+                    registryKey.Close();
+                if (solidWorksRegKey != null)
+                    solidWorksRegKey.Close();
             }
 
             return solidWorksExePath;
@@ -218,64 +225,78 @@ namespace TreehouseFileInterface
                     return retv;
                 }
 
-                foreach (string keyname in solidworksKey.GetSubKeyNames())
+                try
                 {
-                    // Picks the highest "SOLIDWORKS ..." key by ordinal comparison, for example
-                    // "SOLIDWORKS 2024" over "SOLIDWORKS 2023", taken as the newest installed
-                    // version.
-                    if (keyname.StartsWith("SOLIDWORKS ", StringComparison.CurrentCultureIgnoreCase))
+                    foreach (string keyname in solidworksKey.GetSubKeyNames())
                     {
-                        if (foundKey == "")
-                            foundKey = keyname;
-                        else if (keyname.CompareTo(foundKey) > 0)
-                            foundKey = keyname;
+                        // Picks the highest "SOLIDWORKS ..." key by ordinal comparison, for example
+                        // "SOLIDWORKS 2024" over "SOLIDWORKS 2023", taken as the newest installed
+                        // version.
+                        if (keyname.StartsWith("SOLIDWORKS ", StringComparison.CurrentCultureIgnoreCase))
+                        {
+                            if (foundKey == "")
+                                foundKey = keyname;
+                            else if (keyname.CompareTo(foundKey) > 0)
+                                foundKey = keyname;
+                        }
                     }
-                }
 
-                if (foundKey == "")
-                {
+                    if (foundKey == "")
+                    {
+                        return retv;
+                    }
+
+                    // Each key is closed once the next one is open, so no handle is dropped.
+                    RegistryKey versionKey = solidworksKey.OpenSubKey(foundKey);
+                    solidworksKey.Close();
+                    solidworksKey = versionKey;
+
+                    // The subkey is checked first because OpenSubKey returns null for a missing key,
+                    // and GetValue would then throw.
+                    bool hasExtReferencesKey = false;
+                    foreach (string keyname in solidworksKey.GetSubKeyNames())
+                    {
+                        if (keyname == "ExtReferences")
+                        {
+                            hasExtReferencesKey = true;
+                            break;
+                        }
+                    }
+
+                    if (!hasExtReferencesKey)
+                    {
+                        return retv;
+                    }
+
+                    RegistryKey extReferencesKey = solidworksKey.OpenSubKey(@"ExtReferences");
+                    solidworksKey.Close();
+                    solidworksKey = extReferencesKey;
+
+                    // Value is a semicolon-separated list; a missing value gives the empty default.
+                    string folders = (string)solidworksKey.GetValue("Document Template Folders", "");
+                    if (folders == "")
+                    {
+                        return retv;
+                    }
+
+                    string[] foldersArray = folders.Split(';');
+                    foreach (string str in foldersArray)
+                    {
+                        //exclude the ones not set by user.
+                        if (!str.StartsWith("<"))
+                        {
+                            retv.Add(str);
+                        }
+                    }
+
                     return retv;
                 }
-
-                solidworksKey = solidworksKey.OpenSubKey(foundKey);
-
-                // The subkey is checked first because OpenSubKey returns null for a missing key,
-                // and GetValue would then throw.
-                bool hasExtReferencesKey = false;
-                foreach (string keyname in solidworksKey.GetSubKeyNames())
+                finally
                 {
-                    if (keyname == "ExtReferences")
-                    {
-                        hasExtReferencesKey = true;
-                        break;
-                    }
+                    // The last key opened is closed on every return and on failure.
+                    if (solidworksKey != null)
+                        solidworksKey.Close();
                 }
-
-                if (!hasExtReferencesKey)
-                {
-                    return retv;
-                }
-
-                solidworksKey = solidworksKey.OpenSubKey(@"ExtReferences");
-
-                // Value is a semicolon-separated list; a missing value gives the empty default.
-                string folders = (string)solidworksKey.GetValue("Document Template Folders", "");
-                if (folders == "")
-                {
-                    return retv;
-                }
-
-                string[] foldersArray = folders.Split(';');
-                foreach (string str in foldersArray)
-                {
-                    //exclude the ones not set by user.
-                    if (!str.StartsWith("<"))
-                    {
-                        retv.Add(str);
-                    }
-                }
-
-                return retv;
             }
         }
 

@@ -86,14 +86,15 @@ namespace TreehouseFileInterface
             }
             catch { }
 
-            if (app != null)
+            // A stored wrapper of the same instance is kept, so a wrapper that launched it is not
+            // dropped and its finalizer does not exit the application still in use.
+            if (app != null && (swApp == null || swApp.TheApp != app))
             {
                 swApp = new SWApp(app, false);
             }
 
-            // If no instance is running, the previously stored swApp is returned, which may be
-            // stale or null.
-            return swApp;
+            // If no instance is running, null is returned rather than a stale stored wrapper.
+            return app == null ? null : swApp;
 
         }
 
@@ -127,11 +128,13 @@ namespace TreehouseFileInterface
                     // launch new SW process
                     if (!startedProcess)
                     {
-                        Process swProcess = new Process();
-                        swProcess.StartInfo.FileName = SolidWorksPath.SolidWorksExecutablePath;
-                        swProcess.StartInfo.WindowStyle = ProcessWindowStyle.Minimized;
-                        // Started only once; later passes just poll for the COM object to appear.
-                        swProcess.Start();
+                        using (Process swProcess = new Process())
+                        {
+                            swProcess.StartInfo.FileName = SolidWorksPath.SolidWorksExecutablePath;
+                            swProcess.StartInfo.WindowStyle = ProcessWindowStyle.Minimized;
+                            // Started only once; later passes just poll for the COM object to appear.
+                            swProcess.Start();
+                        }
 
                         startedProcess = true;
                     }
@@ -147,21 +150,27 @@ namespace TreehouseFileInterface
 
                 if (app != null)
                 {
-                    // wait for operation to complete
+                    // wait for operation to complete, within the same timeout
                     while (!app.StartupProcessCompleted)
                     {
                         Thread.Sleep(10);
+                        timeElapsed += TimeSpan.FromMilliseconds(10);
+                        if (timeElapsed > timeOut)
+                            break;
                     }
                 }
             }
 
-            if (app == null)
+            // timeElapsed passes timeOut only when either loop gave up.
+            if (app == null || timeElapsed > timeOut)
             {
                 // The message text is used as the resource key for the localized string.
                 throw new Exception((System.Windows.Application.Current.FindResource("Treehouse failed to find or launch an appropriate version of SOLIDWORKS.").ToString()));
             }
 
-            swApp = new SWApp(app, startedProcess);
+            // A stored wrapper of the same instance is kept, as in GetRunningSolidWorksApp.
+            if (swApp == null || swApp.TheApp != app)
+                swApp = new SWApp(app, startedProcess);
             return swApp;
         }
 
