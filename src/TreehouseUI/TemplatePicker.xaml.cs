@@ -113,6 +113,7 @@ namespace TreehouseUI
                 foreach (TemplateWrapper template in mainTemplates)
                     template.IsEnabled = !value;
                 interactionDisabled = value;
+                DisableEnablePartDrawingTemplates(RootEstablished);
             }
         }
 
@@ -252,7 +253,7 @@ namespace TreehouseUI
             {
                 if (!t.DocumentTemplate.IsAssembly)
                 {
-                    t.IsEnabled = enable;
+                    t.IsEnabled = enable && !InteractionDisabled;
                     t.UpdateTooltip();
                 }
             }
@@ -548,6 +549,10 @@ namespace TreehouseUI
                     //we don't animate here because theres another one sliding out
                     activeSublistBorder.Visibility = System.Windows.Visibility.Hidden;
                     activeSublistBorder = null;
+                    activeMainBorder.Visibility = System.Windows.Visibility.Hidden;
+                    activeMainBorder = null;
+                    foreach (TemplateWrapper t in mainTemplates)
+                        FadeOutTemplate(t);
                     return;
                 }
                 var sb = new Storyboard();

@@ -181,8 +181,9 @@ namespace TreehouseUI
             Storyboard.SetTargetProperty(opac, new PropertyPath(UserControl.OpacityProperty));
             opac.Completed += new EventHandler(opac_Completed);
             sb.Children.Add(opac);
-            // With no target set, Begin(this) animates this control's own Opacity.
-            sb.Begin(this);
+            // With no target set, Begin(this) animates this control's own Opacity. It is begun as
+            // controllable, so the Stop calls here and in OnMouseEnter can cancel the fade.
+            sb.Begin(this, true);
 
             hidingAnimation = sb;
         }

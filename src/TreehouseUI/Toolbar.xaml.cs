@@ -264,11 +264,24 @@ namespace TreehouseUI
             }
 
             System.Drawing.Bitmap ppdIcon = (System.Drawing.Bitmap)LoadDrawingImage("I_SW_Treehouse.ico");
+            IntPtr ppdIconHandle = IntPtr.Zero;
             if (ppdIcon != null)
-                ppd.Icon = System.Drawing.Icon.FromHandle(ppdIcon.GetHicon());
+            {
+                ppdIconHandle = ppdIcon.GetHicon();
+                ppd.Icon = System.Drawing.Icon.FromHandle(ppdIconHandle);
+            }
             ppd.Document = doc;
             ppd.ShowDialog();
+            // A shown dialog is not disposed on closing, and an icon made from a handle does not
+            // own it, so all three are released here.
+            ppd.Dispose();
+            doc.Dispose();
+            if (ppdIconHandle != IntPtr.Zero)
+                DestroyIcon(ppdIconHandle);
         }
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr handle);
 
         /// <summary>
         /// The relative path resolves against the application's resources. GDI+ needs the stream to
@@ -294,6 +307,7 @@ namespace TreehouseUI
 
             // At the default printer page unit, 10,10 is a tenth of an inch in from the corner.
             e.Graphics.DrawImage(image, point);
+            image.Dispose();
             // The whole tree is a single image, so it always fits on one page.
             e.HasMorePages = false;
         }
