@@ -305,12 +305,19 @@ namespace TreehouseUI
                 // then the settings object. VersionReading must be set before the second
                 // Deserialize because the deserialization constructor reads it to decide which
                 // fields exist in the file.
-                VersionReading = (int)deserializer.Deserialize(stream);
-                AppSettings result = (AppSettings)deserializer.Deserialize(stream);
-                // Reset to -1 so a later deserialization that did not come through this path reads
-                // only the three original fields.
-                VersionReading = -1;
-                stream.Close();
+                AppSettings result;
+                try
+                {
+                    VersionReading = (int)deserializer.Deserialize(stream);
+                    result = (AppSettings)deserializer.Deserialize(stream);
+                }
+                finally
+                {
+                    // Reset to -1, even when a read fails, so a later deserialization that did not
+                    // come through this path reads only the three original fields.
+                    VersionReading = -1;
+                    stream.Close();
+                }
                 // An empty template list after loading is refilled from the SolidWorks folders. It
                 // is saved back only when that lookup found something, so a file is not rewritten
                 // with the list still empty.
@@ -370,9 +377,15 @@ namespace TreehouseUI
             Stream stream = new FileStream(SettingsFilename, FileMode.Create, FileAccess.Write);
             // The version written is the entry just before LastVersion, so adding a new enum value
             // before LastVersion automatically raises the version stamped on every new file.
-            fr.Serialize(stream, SettingsVersions.LastVersion - 1);
-            fr.Serialize(stream, this);
-            stream.Close();
+            try
+            {
+                fr.Serialize(stream, SettingsVersions.LastVersion - 1);
+                fr.Serialize(stream, this);
+            }
+            finally
+            {
+                stream.Close();
+            }
         }
     }
 }

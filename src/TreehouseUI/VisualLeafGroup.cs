@@ -292,7 +292,8 @@ namespace TreehouseUI
                 InvalidateVisual();
             }
             // Crossing from one leaf to two is where the group becomes a grid. The extra visuals
-            // are attached, and when collapsed the first leaf is swapped out for the summary node.
+            // are attached, and when collapsed the leaf shown until now is swapped out for the
+            // summary node.
             if (leaves.Count == 2)
             {
                 this.AddVisualChild(expandButton);
@@ -303,7 +304,7 @@ namespace TreehouseUI
                 }
                 else
                 {
-                    RemoveVisualChild(leaves[0]);
+                    RemoveVisualChild(leaves[0] == vtn ? leaves[1] : leaves[0]);
                     AddVisualChild(multiNode);
                 }
                 // Keeps the button, which straddles the top edge, above the nodes and the border.
@@ -517,7 +518,7 @@ namespace TreehouseUI
                     if (VisualSubTree.SingleInstanceHeight < 0)
                         VisualSubTree.SingleInstanceHeight = vsb.DesiredSize.Height - vsb.NodeMargin.Top;
                     if (VisualSubTree.SingleInstanceWidth < 0)
-                        VisualSubTree.SingleInstanceWidth = vsb.DesiredSize.Width - vsb.NodeMargin.Top;
+                        VisualSubTree.SingleInstanceWidth = vsb.DesiredSize.Width - vsb.NodeMargin.Right;
                 }
                 // The grid size is computed without arranging, and the border is sized to it less
                 // one thickness, so its stroke stays inside the grid bounds.
@@ -743,7 +744,7 @@ namespace TreehouseUI
                     p = Offset(p, this.DesiredSize.Width / 2, 5);
                     break;
                 case LayoutLocation.TOP_LEFT:
-                    p = Offset(p, this.DesiredSize.Width / 2, 5);
+                    p = Offset(p, 0, 5);
                     break;
                 case LayoutLocation.BOTTOM_CENTER:
                     p = Offset(p, this.DesiredSize.Width / 2, this.DesiredSize.Height);

@@ -558,6 +558,10 @@ namespace TreehouseUI
         public void StartDragInProcAdorner(object sender, MouseEventArgs e, FrameworkElement dragScope, FrameworkElement theRep,
             bool orphanedRep, DataObject data, DragDropEffects effects, Point centerOn, double opacity)
         {
+            // Start the drag is nobody else is already doing it:
+            if (IsDragging)
+                throw new ApplicationException((string)Application.Current.FindResource("You can only drag one item!"));
+
             DragScope = dragScope;
 
             // AllowDrop is forced on for the scope so that DragOver events reach it while the
@@ -581,10 +585,6 @@ namespace TreehouseUI
             adorner = new DragAdorner(DragScope, theRep, orphanedRep, opacity, centerOn, 1 / visualTreeViewer.visualTree.Zoom);
             AdornerLayer layer = AdornerLayer.GetAdornerLayer(DragScope);
             layer.Add(adorner);
-
-            // Start the drag is nobody else is already doing it:
-            if (IsDragging)
-                throw new ApplicationException((string)Application.Current.FindResource("You can only drag one item!"));
 
             IsDragging = true;
             dragHasLeftScope = false;
