@@ -3,7 +3,7 @@
 namespace SolidWorks.Interop.swdocumentmgr
 {
     public enum SwDmDocumentType { swDmDocumentUnknown = 0, swDmDocumentPart = 1, swDmDocumentAssembly = 2, swDmDocumentDrawing = 3 }
-    public enum SwDmDocumentOpenError { swDmDocumentOpenErrorNone = 0 }
+    public enum SwDmDocumentOpenError { swDmDocumentOpenErrorNone = 0, swDmDocumentOpenErrorFileReadOnly = 4 }
     public enum SwDmSearchFilters { SwDmSearchSubfolders = 1, SwDmSearchForPart = 2, SwDmSearchForAssembly = 8, SwDmSearchExternalReference = 16, SwDmSearchRootAssemblyFolder = 64 }
     public enum SwDmCustomInfoType { swDmCustomInfoNumber = 3, swDmCustomInfoYesOrNo = 11, swDmCustomInfoDate = 64 }
     public enum SwDmPreviewError { swDmPreviewErrorNone = 0 }

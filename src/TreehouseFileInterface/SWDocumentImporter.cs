@@ -196,23 +196,29 @@ namespace TreehouseFileInterface
 
 			SwDmDocumentType docType = GetDocumentType(documentPath);
 			SwDmDocumentOpenError openError;
-			// A document that cannot be opened, or whose file is not found, becomes a node built
-			// with false and is still registered, so later lookups of the same path reuse it.
+			// A document opened read-only is walked like any other. A document that cannot be
+			// opened, or whose file is not found, becomes a node built with false and is still
+			// registered, so later lookups of the same path reuse it.
 			ISwDMDocument dmDoc = _solidworksDocumentManager.GetDocument(documentPath, docType, true, out openError);
 
 			if (dmDoc != null) //Document is not missing
 			{
-				if (openError == SwDmDocumentOpenError.swDmDocumentOpenErrorNone)
+				try
 				{
-					node = WalkDocument(dmDoc);
+					if (openError == SwDmDocumentOpenError.swDmDocumentOpenErrorNone || openError == SwDmDocumentOpenError.swDmDocumentOpenErrorFileReadOnly)
+					{
+						node = WalkDocument(dmDoc);
+					}
+					else
+					{
+						node = new DocumentNode(documentPath, false);
+						AddExistingDocument(node);
+					}
 				}
-				else
+				finally
 				{
-					node = new DocumentNode(documentPath, false);
-					AddExistingDocument(node);
+					dmDoc.CloseDoc();
 				}
-
-				dmDoc.CloseDoc();
 			}
 			else //Document is missing
 			{
@@ -239,135 +245,146 @@ namespace TreehouseFileInterface
 			searchOption.AddSearchPath(Path.GetDirectoryName(dmDoc.FullName));
 			searchOption.SearchFilters = (int)(SwDmSearchFilters.SwDmSearchExternalReference | SwDmSearchFilters.SwDmSearchSubfolders | SwDmSearchFilters.SwDmSearchForAssembly | SwDmSearchFilters.SwDmSearchForPart);
 
-			foreach (string configName in configNames)
+			try
 			{
-				ISwDMConfiguration curConfig = dmDoc.ConfigurationManager.GetConfigurationByName(configName);
-				bool isSpeedPak = false;
-				ISwDMConfiguration11 curConfigSp = curConfig as ISwDMConfiguration11;
-				if (curConfigSp != null)
+				foreach (string configName in configNames)
 				{
-					isSpeedPak = curConfigSp.IsSpeedPak();
-				}
-
-				docNode.AddConfiguration(curConfig.Name, curConfig.GetParentConfigurationName(), true, "", isSpeedPak).SetCustomProperties(
-					SWPropertiesGetter.GetConfigSpecificCustomProperties(curConfig));
-				ISwDMConfiguration2 childComponentConfig = curConfig as ISwDMConfiguration2;
-				if (childComponentConfig == null)
-				{
-					throw new DocumentImportException(String.Format(System.Windows.Application.Current.FindResource("Could not retrieve components for {0}").ToString(), docNode.Filename));
-				}
-				object components = childComponentConfig.GetComponents();
-
-				if (components != null)
-				{
-					object[] childComponents = (object[])components;
-					if (childComponents != null)
+					ISwDMConfiguration curConfig = dmDoc.ConfigurationManager.GetConfigurationByName(configName);
+					bool isSpeedPak = false;
+					ISwDMConfiguration11 curConfigSp = curConfig as ISwDMConfiguration11;
+					if (curConfigSp != null)
 					{
-						foreach (object child in childComponents)
+						isSpeedPak = curConfigSp.IsSpeedPak();
+					}
+
+					docNode.AddConfiguration(curConfig.Name, curConfig.GetParentConfigurationName(), true, "", isSpeedPak).SetCustomProperties(
+						SWPropertiesGetter.GetConfigSpecificCustomProperties(curConfig));
+					ISwDMConfiguration2 childComponentConfig = curConfig as ISwDMConfiguration2;
+					if (childComponentConfig == null)
+					{
+						throw new DocumentImportException(String.Format(System.Windows.Application.Current.FindResource("Could not retrieve components for {0}").ToString(), docNode.Filename));
+					}
+					object components = childComponentConfig.GetComponents();
+
+					if (components != null)
+					{
+						object[] childComponents = (object[])components;
+						if (childComponents != null)
 						{
-							ISwDMComponent4 component = child as ISwDMComponent4;
-							if (component == null)
+							foreach (object child in childComponents)
 							{
-								ISwDMComponent componentTwo = child as ISwDMComponent;
-								throw new DocumentImportException(String.Format(Application.Current.FindResource("Cannot find component {0} of assembly {1}").ToString(), componentTwo != null ? componentTwo.Name : "", docNode.Filename));
-							}
-							else if (component.DocumentType == SwDmDocumentType.swDmDocumentAssembly || component.DocumentType == SwDmDocumentType.swDmDocumentPart)
-							{
-								SwDmDocumentOpenError openError;
-
-								ISwDMDocument parsedDoc = component.GetDocument2(true, searchOption, out openError);
-
-								DocumentNode child2;
-								if (parsedDoc != null && openError == SwDmDocumentOpenError.swDmDocumentOpenErrorNone)
+								ISwDMComponent4 component = child as ISwDMComponent4;
+								if (component == null)
 								{
-									child2 = WalkDocument(parsedDoc);
-
-									if (component.IsVirtual)
-									{
-										child2.IsVirtual = true;
-									}
-
-									ISwDMComponent7 billOfMat = child as ISwDMComponent7;
-									if ((null != billOfMat) && (string.IsNullOrEmpty(child2.Name2)))
-									{
-										child2.Name2 = billOfMat.Name2;
-									}
-
+									ISwDMComponent componentTwo = child as ISwDMComponent;
+									throw new DocumentImportException(String.Format(Application.Current.FindResource("Cannot find component {0} of assembly {1}").ToString(), componentTwo != null ? componentTwo.Name : "", docNode.Filename));
 								}
-								else
+								else if (component.DocumentType == SwDmDocumentType.swDmDocumentAssembly || component.DocumentType == SwDmDocumentType.swDmDocumentPart)
 								{
-									DocumentTypeEnum type;
-									switch (component.DocumentType)
+									SwDmDocumentOpenError openError;
+
+									ISwDMDocument parsedDoc = component.GetDocument2(true, searchOption, out openError);
+
+									DocumentNode child2;
+									try
 									{
-										case SwDmDocumentType.swDmDocumentAssembly:
-											type = DocumentTypeEnum.Assembly;
-											break;
-										case SwDmDocumentType.swDmDocumentDrawing:
-											type = DocumentTypeEnum.Drawing;
-											break;
-										case SwDmDocumentType.swDmDocumentPart:
-											type = DocumentTypeEnum.Part;
-											break;
-										default:
-											type = DocumentTypeEnum.Unknown;
-											break;
+										if (parsedDoc != null && (openError == SwDmDocumentOpenError.swDmDocumentOpenErrorNone || openError == SwDmDocumentOpenError.swDmDocumentOpenErrorFileReadOnly))
+										{
+											child2 = WalkDocument(parsedDoc);
+
+											if (component.IsVirtual)
+											{
+												child2.IsVirtual = true;
+											}
+
+											ISwDMComponent7 billOfMat = child as ISwDMComponent7;
+											if ((null != billOfMat) && (string.IsNullOrEmpty(child2.Name2)))
+											{
+												child2.Name2 = billOfMat.Name2;
+											}
+
+										}
+										else
+										{
+											DocumentTypeEnum type;
+											switch (component.DocumentType)
+											{
+												case SwDmDocumentType.swDmDocumentAssembly:
+													type = DocumentTypeEnum.Assembly;
+													break;
+												case SwDmDocumentType.swDmDocumentDrawing:
+													type = DocumentTypeEnum.Drawing;
+													break;
+												case SwDmDocumentType.swDmDocumentPart:
+													type = DocumentTypeEnum.Part;
+													break;
+												default:
+													type = DocumentTypeEnum.Unknown;
+													break;
+											}
+											child2 = docNode.FindExternalReferenceWithNameAndType(component.Name, type);
+											if (child2 == null)
+											{
+												child2 = new DocumentNode(component.Name, type);
+											}
+										}
 									}
-									child2 = docNode.FindExternalReferenceWithNameAndType(component.Name, type);
-									if (child2 == null)
+									finally
 									{
-										child2 = new DocumentNode(component.Name, type);
+										if (parsedDoc != null)
+										{
+											parsedDoc.CloseDoc();
+										}
 									}
-								}
 
-								if (parsedDoc != null)
-								{
-									parsedDoc.CloseDoc();
-								}
-
-								try
-								{
-									string activeConfigName = "";
-									string childConfigName = (child as ISwDMComponent).ConfigurationName;
-									// The configuration the assembly asks for is used only if the
-									// child node actually has it; otherwise the child's own active
-									// configuration is used.
-									if (child2.ContainsConfiguration(childConfigName))
-										activeConfigName = childConfigName;
-									else
-										activeConfigName = child2.ActiveConfiguration;
-
-									bool isSuppressed = component.IsSuppressed();
-									component.IsHidden();
-
-									// A child assembly whose subtree already contains this
-									// document would make the tree cyclic, so that child is left
-									// out of this configuration and the loop moves on.
-									if (NodeWouldIntroduceCycle(child2, docNode))
+									try
 									{
-										continue;
+										string activeConfigName = "";
+										string childConfigName = (child as ISwDMComponent).ConfigurationName;
+										// The configuration the assembly asks for is used only if the
+										// child node actually has it; otherwise the child's own active
+										// configuration is used.
+										if (child2.ContainsConfiguration(childConfigName))
+											activeConfigName = childConfigName;
+										else
+											activeConfigName = child2.ActiveConfiguration;
+
+										bool isSuppressed = component.IsSuppressed();
+										component.IsHidden();
+
+										// A child assembly whose subtree already contains this
+										// document would make the tree cyclic, so that child is left
+										// out of this configuration and the loop moves on.
+										if (NodeWouldIntroduceCycle(child2, docNode))
+										{
+											continue;
+										}
+										else
+											docNode.AddChildToConfiguration(configName, child2, activeConfigName, isSuppressed, 1, true, false);
 									}
-									else
-										docNode.AddChildToConfiguration(configName, child2, activeConfigName, isSuppressed, 1, true, false);
-								}
-								catch (Exception ex)
-								{
-									System.Windows.MessageBox.Show(ex.Message);
+									catch (Exception ex)
+									{
+										System.Windows.MessageBox.Show(ex.Message);
+									}
 								}
 							}
 						}
 					}
 				}
 			}
-
-			// The original filters and search paths are put back. Only ClearAllSearchPaths can
-			// undo the folder added above, so every path captured before it is added again.
-			searchOption.SearchFilters = previousSearchOptions;
-			searchOption.ClearAllSearchPaths();
-			if (origSearchPaths != null)
+			finally
 			{
-				foreach (String path in origSearchPaths)
+				// The original filters and search paths are put back, also when walking a
+				// configuration throws. Only ClearAllSearchPaths can undo the folder added above,
+				// so every path captured before it is added again.
+				searchOption.SearchFilters = previousSearchOptions;
+				searchOption.ClearAllSearchPaths();
+				if (origSearchPaths != null)
 				{
-					searchOption.AddSearchPath(path);
+					foreach (String path in origSearchPaths)
+					{
+						searchOption.AddSearchPath(path);
+					}
 				}
 			}
 
@@ -510,8 +527,9 @@ namespace TreehouseFileInterface
 					}
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				System.Windows.MessageBox.Show(ex.Message);
 			}
 		}
 
@@ -555,7 +573,7 @@ namespace TreehouseFileInterface
 						return;
 					}
 					references = new List<string>(references1);
-					if (references2.Length != 0)
+					if (references2 != null && references2.Length != 0)
 					{
 						extRefFileName = new List<string>(references2);
 					}
@@ -608,8 +626,9 @@ namespace TreehouseFileInterface
 					}
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				System.Windows.MessageBox.Show(ex.Message);
 			}
 		}
 
@@ -834,7 +853,7 @@ namespace TreehouseFileInterface
 									AddExistingDocument(drawingNode);
 									if (drawingIsNew)
 										drawingNode.SetCustomProperties(SWPropertiesGetter.GetDocumentCustomPropertiesFromDocMan(drawingDmDocument, false));
-									drawingNode.DefaultProperties = SWPropertiesGetter.GetDocumentDefaultPropertiesFromDocMan(drawingDmDocument, false);
+									drawingNode.DefaultProperties = SWPropertiesGetter.GetDocumentDefaultPropertiesFromDocMan(drawingDmDocument, true);
 									#endregion //Setting up custom properties
 								}
 							}
@@ -928,6 +947,13 @@ namespace TreehouseFileInterface
 			catch (Exception)
 			{
 				//Just skip this file and continue
+			}
+			finally
+			{
+				if (doc != null)
+				{
+					doc.CloseDoc();
+				}
 			}
 			return externalRefrences;
 		}
