@@ -1023,7 +1023,8 @@ namespace TreehouseModel
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			// Equal configurations share their name, so they share this hash code.
+			return Name == null ? 0 : Name.GetHashCode();
 		}
 
 		#region Serialization
@@ -1040,6 +1041,14 @@ namespace TreehouseModel
 			ParentConfigurationName = info.GetString("ParentConfigurationName");
 			IsExisting = info.GetBoolean("IsExisting");
 			CopiedNewConfigurationFrom = info.GetString("CopiedNewConfigurationFrom");
+			// Files written before SpeedPak configurations were saved hold no IsSpeedPak, which then stays false.
+			foreach (SerializationEntry entry in info)
+			{
+				if (entry.Name == "IsSpeedPak")
+				{
+					IsSpeedPak = (bool) entry.Value;
+				}
+			}
 			// A stub record carries only ComponentsWithNewInstances. In that case childDocuments,
 			// drawings and childConfigurations keep their empty initial values, and
 			// ParentConfiguration stays null. Key names must match those written in GetObjectData.
@@ -1082,6 +1091,7 @@ namespace TreehouseModel
 			info.AddValue("Name", Name);
 			info.AddValue("ParentConfigurationName", ParentConfigurationName);
 			info.AddValue("IsExisting", IsExisting);
+			info.AddValue("IsSpeedPak", IsSpeedPak);
 			info.AddValue("CopiedNewConfigurationFrom", CopiedNewConfigurationFrom);
 			if (!documentWasStub)
 			{

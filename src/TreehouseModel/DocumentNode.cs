@@ -13,6 +13,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Interop;
 using System.Drawing;
 using System.Reflection;
+using System.Runtime.InteropServices;
 
 namespace TreehouseModel
 {
@@ -263,7 +264,7 @@ namespace TreehouseModel
 				}
 				else
 				{
-					return template.Extension;
+					return template != null ? template.Extension : "";
 				}
 			}
 		}
@@ -352,7 +353,7 @@ namespace TreehouseModel
 					}
 					else
 					{
-                        string suffix = template.Extension.ToUpper();
+                        string suffix = template != null ? template.Extension.ToUpper() : "";
                         return this.name + suffix;
 					}
 				}
@@ -463,7 +464,15 @@ namespace TreehouseModel
 					{
 						RemoveUniqueFilenameWithNode(this);
 					}
+					string oldName = name;
 					name = value;
+					// A file name that another node holds leaves this node with its old name, registered again.
+					if (((IsRoot || HasParents) || isSaveAsNewDoc) && !FilenameIsUnique(Filename))
+					{
+						name = oldName;
+						AddUniqueFilenameFromNode(this);
+						throw new ApplicationException(Application.Current.FindResource("Cannot repeat a filename.").ToString());
+					}
 
 					Notify("Name");
 					ChangedSinceSave = true;
@@ -540,10 +549,25 @@ namespace TreehouseModel
 		private static BitmapSource dwgImage = null;
 		private static BitmapSource attachmentImage = null;
 
+		[DllImport("gdi32.dll")]
+		private static extern bool DeleteObject(IntPtr hObject);
+
 		private static BitmapSource GetBitmapFormResource(string imageName)
 		{
-			Bitmap bitmap = new Bitmap(Assembly.GetEntryAssembly().GetManifestResourceStream(imageName));
-			return Imaging.CreateBitmapSourceFromHBitmap(bitmap.GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+			using (Stream stream = Assembly.GetEntryAssembly().GetManifestResourceStream(imageName))
+			using (Bitmap bitmap = new Bitmap(stream))
+			{
+				// The bitmap source copies the pixels, so the GDI bitmap is deleted once it is made.
+				IntPtr hBitmap = bitmap.GetHbitmap();
+				try
+				{
+					return Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+				}
+				finally
+				{
+					DeleteObject(hBitmap);
+				}
+			}
 		}
 
 		public BitmapSource PreviewImage
@@ -938,7 +962,8 @@ namespace TreehouseModel
 			Dispatcher dispatcher = (Dispatcher)argArray[1];
 			DocumentNodeReadCompleteDelegateType readComplete = (DocumentNodeReadCompleteDelegateType)argArray[2];
 
-			IFormatter formatter = new BinaryFormatter();
+			// The file may come from anyone, so even the first read binds only the types a saved tree holds.
+			IFormatter formatter = new BinaryFormatter { Binder = new AllowAllAssemblyVersionsDeserializationBinder() };
 			Stream stream = null;
 			string rootConfigName = "";
 			DocumentNode node = null;
@@ -954,19 +979,35 @@ namespace TreehouseModel
 
 			if (success)
 			{
-				if ((int)helper.Version >= 1)
+				try
 				{
-					rootConfigName = (string)formatter.Deserialize(stream);
-				}
-				node = (DocumentNode)formatter.Deserialize(stream);
-				stream.Close();
-				SerializationHelper.ResetSingleton();
-				node.RunPostDeserializationProcesses(new SWDocumentImporter());
-				if (node.IsExistingDocument || node.IsSaveAsNewDoc)
-				{
-					if (node.CorrespondingLoadedDocument != null)
+					if ((int)helper.Version >= 1)
 					{
-						node = node.CorrespondingLoadedDocument;
+						rootConfigName = (string)formatter.Deserialize(stream);
+					}
+					node = (DocumentNode)formatter.Deserialize(stream);
+				}
+				catch (Exception)
+				{
+					// A damaged tree, or one holding a type the binder refuses, opens nothing.
+					MessageBox.Show(Application.Current.FindResource("Invalid file.").ToString(),
+						Application.Current.FindResource("Open Assembly Hierarchy").ToString(),
+						MessageBoxButton.OK, MessageBoxImage.Hand);
+				}
+				finally
+				{
+					stream.Close();
+				}
+				SerializationHelper.ResetSingleton();
+				if (node != null)
+				{
+					node.RunPostDeserializationProcesses(new SWDocumentImporter());
+					if (node.IsExistingDocument || node.IsSaveAsNewDoc)
+					{
+						if (node.CorrespondingLoadedDocument != null)
+						{
+							node = node.CorrespondingLoadedDocument;
+						}
 					}
 				}
 			}
