@@ -613,8 +613,8 @@ namespace TreehouseUI
         }
 
         /// <summary>
-        /// The Name setter unregisters the old file name before it can fail on a duplicate, so the
-        /// new file name is checked first. A rejected name leaves the old one.
+        /// The new file name is checked first, so that a duplicate is shown as a warning rather than
+        /// the Name setter's exception. A rejected name leaves the old one.
         /// </summary>
         private void CommitNameEdit()
         {
