@@ -59,43 +59,43 @@ namespace TreehouseModel
 				}
 			}
 
-			foreach (var stug in existingStubs)
+			foreach (var stub in existingStubs)
 			{
 				// Remove the stub from the dictionaries and do the switch on the stub.
-				RemoveChildFromDicionaries(stug);
+				RemoveChildFromDicionaries(stub);
 				// The stub must leave the dictionaries before the switch. The outer dictionary is
 				// keyed by the child's Document, so after the switch RemoveChildFromDicionaries
 				// would look under the new document and throw.
-				stug.SwitchExistingDocumentStubForLoadedExistingDocument(stug.Document.CorrespondingLoadedDocument);
-				AddChildToDicionaries(stug); // the document might have changed
+				stub.SwitchExistingDocumentStubForLoadedExistingDocument(stub.Document.CorrespondingLoadedDocument);
+				AddChildToDicionaries(stub); // the document might have changed
 				// The parent link is made again on the loaded document that replaced the stub's.
-				stug.Document.AddParentChildRelationship(this, stug); // also have the document tell me that we are its parent
+				stub.Document.AddParentChildRelationship(this, stub); // also have the document tell me that we are its parent
 			}
 
 			// Every stub is switched before any configuration is, so a switch that adds to a
 			// component of the loaded document finds it already in the dictionaries.
-			foreach (var stug in existingStubs)
+			foreach (var stub in existingStubs)
 			{
 				// Check to see if the configuration exists in the document
 				// if it doesn't, we must make a switch to the active configuration.
-				if (!(stug.Document.ContainsConfiguration(stug.ConfigurationName)))
+				if (!(stub.Document.ContainsConfiguration(stub.ConfigurationName)))
 				{
 					// Missing components are switched without a loading message.
-					if (!(stug.Document.IsMissingComponent))
+					if (!(stub.Document.IsMissingComponent))
 					{
 						// The message text is also the resource key. FindResource throws if no
 						// resource has that key.
-						stug.Document.AddLoadingMessage(
+						stub.Document.AddLoadingMessage(
 							string.Format(
 								Application.Current.FindResource(
 									"Referenced configuration {0} no longer exists. Document switched to active configuration {1}.")
 								.ToString(),
-								stug.ConfigurationName,
-								stug.Document.ActiveConfiguration));
+								stub.ConfigurationName,
+								stub.Document.ActiveConfiguration));
 					}
 					// Moves up to NewInstanceCount instances to the document's active
 					// configuration, both in this configuration and in all derived ones.
-					SwitchConfigurationOfDocument(stug.Document, stug.ConfigurationName, stug.Document.ActiveConfiguration, stug.NewInstanceCount);
+					SwitchConfigurationOfDocument(stub.Document, stub.ConfigurationName, stub.Document.ActiveConfiguration, stub.NewInstanceCount);
 				}
 			}
 
