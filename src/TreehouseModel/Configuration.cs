@@ -462,9 +462,9 @@ namespace TreehouseModel
 			}
 			// The document is told only when the set goes from empty to non-empty. It therefore
 			// registers this configuration once, however many components gain new instances.
-			var dwcni = ComponentsWithNewInstances.Count;
+			var previousCount = ComponentsWithNewInstances.Count;
 			ComponentsWithNewInstances.Add(c);
-			if (dwcni == 0)
+			if (previousCount == 0)
 			{
 				Document.AddConfigurationThatContainsChange(this);
 			}
@@ -480,11 +480,11 @@ namespace TreehouseModel
 			{
 				return;
 			}
-			var dwcni = ComponentsWithNewInstances.Count;
+			var previousCount = ComponentsWithNewInstances.Count;
 			ComponentsWithNewInstances.Remove(c);
 			// Mirror of the add: the document is told only when the last tracked component leaves.
 			// Removing a component that is not in the set changes nothing.
-			if (dwcni > 0 && ComponentsWithNewInstances.Count == 0)
+			if (previousCount > 0 && ComponentsWithNewInstances.Count == 0)
 			{
 				Document.RemoveConfigurationThatContainsChange(this);
 			}
@@ -498,9 +498,9 @@ namespace TreehouseModel
 			{
 				return;
 			}
-			var dwcni = ComponentsWithNewInstances.Count;
+			var previousCount = ComponentsWithNewInstances.Count;
 			ComponentsWithNewInstances.Clear();
-			if (dwcni > 0)
+			if (previousCount > 0)
 			{
 				Document.RemoveConfigurationThatContainsChange(this);
 			}
