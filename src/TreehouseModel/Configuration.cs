@@ -1172,11 +1172,11 @@ namespace TreehouseModel
 						// Only the shortfall is topped up, bounded by the stub's new instances,
 						// and unsuppressed instances are preferred. Example: existing total 4,
 						// stub total 7, stub new 5 of which 4 are suppressed. Then numberToAdd =
-						// min(3, 5) = 3 and ncnsi = 1, so 1 unsuppressed and 2 suppressed are
+						// min(3, 5) = 3 and newUnsuppressedCount = 1, so 1 unsuppressed and 2 suppressed are
 						// added.
 						var numberToAdd = Math.Min(swdoc.TotalInstanceCount - existingChildConfig.TotalInstanceCount, swdoc.NewInstanceCount);
-						var ncnsi = swdoc.NewInstanceCount - swdoc.NewSuppressedCount;
-						newToAdd = Math.Min(numberToAdd, ncnsi);
+						var newUnsuppressedCount = swdoc.NewInstanceCount - swdoc.NewSuppressedCount;
+						newToAdd = Math.Min(numberToAdd, newUnsuppressedCount);
 						suppressedToAdd = numberToAdd - newToAdd;
 					}
 				}
