@@ -1409,7 +1409,7 @@ namespace TreehouseModel
 			name = "node" + id.ToString();
 		}
 
-		public DocumentNode(DocumentTemplate tmplate, bool isRoot)
+		public DocumentNode(DocumentTemplate template, bool isRoot)
 		{
 			this.isRoot = isRoot;
 			if (isRoot)
@@ -1417,15 +1417,15 @@ namespace TreehouseModel
 				root = this;
 			}
 			IsExistingDocument = false;
-			Template = tmplate;
+			Template = template;
 			name = Template.NextUniqueName;
 
-			foreach (CustomProperty p in tmplate.MyCustomProperties)
+			foreach (CustomProperty p in template.MyCustomProperties)
 			{
 				customProperties.Add(p.Copy());
 			}
 
-			defaultProperties = new SWDefaultProperties(tmplate.DefaultProperties);
+			defaultProperties = new SWDefaultProperties(template.DefaultProperties);
 
 			foreach (TemplateConfiguration c in Template.TemplateConfigurations)
 			{
@@ -1448,8 +1448,8 @@ namespace TreehouseModel
 			isMissingComponent = false;
 		}
 
-		public DocumentNode(DocumentTemplate tmplate)
-			: this(tmplate, false)
+		public DocumentNode(DocumentTemplate template)
+			: this(template, false)
 		{
 		}
 		
