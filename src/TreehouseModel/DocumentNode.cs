@@ -777,12 +777,12 @@ namespace TreehouseModel
 			name = info.GetString("name");
 			isRoot = info.GetBoolean("isRoot");
 
-            if ((int)SerializationHelper.Singleton.Version >= 3)
+            if (SerializationHelper.Singleton.Version >= SerializationHelper.VersionEnum._v3)
 			{
 				isSaveAsNewDoc = info.GetBoolean("isSaveAsNewDoc");
 			}
 
-			if ((int) SerializationHelper.Singleton.Version < 1)
+			if (SerializationHelper.Singleton.Version < SerializationHelper.VersionEnum._v1)
 			{
 				version0Children = (Dictionary<DocumentNode, int>)info.GetValue("children", typeof(Dictionary<DocumentNode, int>));
 				customProperties = (HashSet<CustomProperty>)info.GetValue("customProperties", typeof(HashSet<CustomProperty>));
@@ -805,7 +805,7 @@ namespace TreehouseModel
 			else
 			{
 				IsExistingDocument = info.GetBoolean("IsExistingDocument");
-                if ((int)SerializationHelper.Singleton.Version >= 6)
+                if (SerializationHelper.Singleton.Version >= SerializationHelper.VersionEnum._v6)
                 {
                     SaveAsNewPath = info.GetString("SaveAsNewPath");
                 }
@@ -818,7 +818,7 @@ namespace TreehouseModel
 					template = (DocumentTemplate)info.GetValue("template", typeof(DocumentTemplate));
 
 
-					if ((int)SerializationHelper.Singleton.Version >= 5)
+					if (SerializationHelper.Singleton.Version >= SerializationHelper.VersionEnum._v5)
 					{
 						activeConfiguration = info.GetString("activeConfiguration");
 					}
@@ -827,7 +827,7 @@ namespace TreehouseModel
 				}
 				else
 				{
-                    if ((int)SerializationHelper.Singleton.Version >= 2)
+                    if (SerializationHelper.Singleton.Version >= SerializationHelper.VersionEnum._v2)
                     {
                         Name2 = info.GetString("Name2");
                     }
@@ -847,7 +847,7 @@ namespace TreehouseModel
 						defaultProperties = (SWDefaultProperties)info.GetValue("defaultProperties", typeof(SWDefaultProperties));
 						customProperties = (HashSet<CustomProperty>)info.GetValue("customProperties", typeof(HashSet<CustomProperty>));
 					}
-					if ((int)SerializationHelper.Singleton.Version >= 3)
+					if (SerializationHelper.Singleton.Version >= SerializationHelper.VersionEnum._v3)
 					{
 						removedChildNodes = (Dictionary<string, List<string>>)info.GetValue("removedChildNodes", typeof(Dictionary<string, List<string>>));
 					}
@@ -981,7 +981,7 @@ namespace TreehouseModel
 			{
 				try
 				{
-					if ((int)helper.Version >= 1)
+					if (helper.Version >= SerializationHelper.VersionEnum._v1)
 					{
 						rootConfigName = (string)formatter.Deserialize(stream);
 					}
