@@ -195,7 +195,7 @@ namespace TreehouseModel
 					}
 					else
 					{
-						throw new Exception("There is no active configuration.".ToString());
+						throw new Exception("There is no active configuration.");
 					}
 				}
 			}
