@@ -766,12 +766,12 @@ namespace TreehouseModel
 			}
 			// Iterates a copy because RemoveChildFromDicionaries deletes from childDocDict and
 			// drops it from childDocuments once it is empty.
-			foreach (var childEvent in new Dictionary<string, ChildComponent>(childDocDict))
+			foreach (var childConfig in new Dictionary<string, ChildComponent>(childDocDict))
 			{
-				var decr = childEvent.Value.TotalInstanceCount;
-				childEvent.Value.DecrementInstanceCount(decr);
-				childNode.RemoveParentChildRelationship(this, childEvent.Value);
-				RemoveChildFromDicionaries(childEvent.Value);
+				var decr = childConfig.Value.TotalInstanceCount;
+				childConfig.Value.DecrementInstanceCount(decr);
+				childNode.RemoveParentChildRelationship(this, childConfig.Value);
+				RemoveChildFromDicionaries(childConfig.Value);
 				if (childNode.IsDrawing)
 				{
 					RemoveDrawing(childNode);
@@ -779,7 +779,7 @@ namespace TreehouseModel
 
 				if (ChildRemoved != null)
 				{
-					ChildRemoved(this, new ChildComponentRemovedEventArgs(childEvent.Value));
+					ChildRemoved(this, new ChildComponentRemovedEventArgs(childConfig.Value));
 				}
 			}
 		}
@@ -793,15 +793,15 @@ namespace TreehouseModel
 		/// <param name="switchThisMany">Number of existing instances of this document found in this configuration to switch</param>
 		public void SwitchConfigurationOfDocument(DocumentNode document, string switchFromConfig, string switchToConfig, int switchThisMany)
 		{
-			var childEvent = GetChildComponent(document, switchFromConfig);
-			if (childEvent != null)
+			var child = GetChildComponent(document, switchFromConfig);
+			if (child != null)
 			{
 				// Only new instances of the source component move. Example: switchThisMany 3 with
 				// 2 new instances moves 2. Derived configurations get the unclamped switchThisMany
 				// and clamp against their own counts. Each configuration moves its own instances,
 				// and the source component loses as many as the target gains. The document has no
 				// configuration by the source name, so the source component is decremented by name.
-				var doSwitch = Math.Min(switchThisMany, childEvent.NewInstanceCount);
+				var doSwitch = Math.Min(switchThisMany, child.NewInstanceCount);
 				Document.AddChildToConfiguration(this.Name, document, switchToConfig, false, doSwitch, false, false);
 				DecrementChild(document, switchFromConfig, doSwitch);
 			}
@@ -820,17 +820,17 @@ namespace TreehouseModel
 		/// <param name="switchToConfig">The configuration this configuration should switch to</param>
 		public void SwitchConfigurationOfAllInstances(DocumentNode document, string switchFromConfig, string switchToConfig)
 		{
-			var childEvent = GetChildComponent(document, switchFromConfig);
-			if (childEvent != null)
+			var child = GetChildComponent(document, switchFromConfig);
+			if (child != null)
 			{
 				// Moves every instance, existing ones included, unlike
 				// SwitchConfigurationOfDocument. Suppressed existing instances stand for removed
 				// ones and stay, so a configuration already switched moves nothing again.
-				Document.AddChildToConfiguration(this.Name, document, switchToConfig, false, childEvent.TotalInstanceCount - childEvent.ExistingSuppressedCount, false, true);
+				Document.AddChildToConfiguration(this.Name, document, switchToConfig, false, child.TotalInstanceCount - child.ExistingSuppressedCount, false, true);
 				var cfg = document.GetConfiguration(switchFromConfig);
 				if (cfg != null)
 				{
-					Document.DecrementChildInstanceCountForConfiguration(this.Name, cfg, childEvent.TotalInstanceCount - childEvent.ExistingSuppressedCount, true);
+					Document.DecrementChildInstanceCountForConfiguration(this.Name, cfg, child.TotalInstanceCount - child.ExistingSuppressedCount, true);
 				}
 			}
 			foreach (Configuration dc in ChildConfigurations)
@@ -896,9 +896,9 @@ namespace TreehouseModel
 			if (childDocuments.TryGetValue(doc, out Dictionary<string, ChildComponent> docdict))
 			{
 				var total = 0;
-				foreach (var childevent in docdict)
+				foreach (var childConfig in docdict)
 				{
-					total += childevent.Value.TotalInstanceCount;
+					total += childConfig.Value.TotalInstanceCount;
 				}
 				return total;
 			}
@@ -907,15 +907,15 @@ namespace TreehouseModel
 
 		public int GetMinimumNewInstanceCountOfChildInThisAndDerivedConfigurations(DocumentNode child, string childConfig)
 		{
-			var child_event = GetChildComponent(child, childConfig);
-			if (child_event == null)
+			var component = GetChildComponent(child, childConfig);
+			if (component == null)
 			{
 				return 0;
 			}
 			// Returns the smallest new count over this configuration and all derived ones.
 			// Example: 3 here and 1 in a derived configuration give 1. A derived configuration
 			// without this child returns 0, which makes the result 0.
-			var moves = child_event.NewInstanceCount;
+			var moves = component.NewInstanceCount;
 			foreach (var dci in ChildConfigurations)
 			{
 				moves = Math.Min(moves, dci.GetMinimumNewInstanceCountOfChildInThisAndDerivedConfigurations(child, childConfig));
@@ -931,9 +931,9 @@ namespace TreehouseModel
 			var ntr = 0;
 			if (childDocuments.TryGetValue(child, out Dictionary<string, ChildComponent> docdict))
 			{
-				foreach (var childev in docdict)
+				foreach (var childConfig in docdict)
 				{
-					ntr += childev.Value.NewSuppressedCount;
+					ntr += childConfig.Value.NewSuppressedCount;
 				}
 			}
 			return ntr;
