@@ -1145,37 +1145,37 @@ namespace TreehouseModel
 		{
 			// stub.ComponentsWithNewInstances must not be null. A Configuration only holds it when
 			// its document is existing or save-as-new, or when it was read from a stub record.
-			foreach (var swdoc in stub.ComponentsWithNewInstances)
+			foreach (var stubComponent in stub.ComponentsWithNewInstances)
 			{
-				swdoc.Document.RunPostDeserializationProcesses(importer);
-				if (swdoc.Document.IsExistingDocument && swdoc.Document.IsStub)
+				stubComponent.Document.RunPostDeserializationProcesses(importer);
+				if (stubComponent.Document.IsExistingDocument && stubComponent.Document.IsStub)
 				{
-					swdoc.SwitchExistingDocumentStubForLoadedExistingDocument(swdoc.Document.CorrespondingLoadedDocument);
+					stubComponent.SwitchExistingDocumentStubForLoadedExistingDocument(stubComponent.Document.CorrespondingLoadedDocument);
 				}
 				DocumentNode conflictingDocument = null;
 				// Another child document with the same file name, compared case-insensitively, blocks
 				// the merge of this component. The message goes to the document already in the
 				// tree, and the component is skipped.
-				if ((conflictingDocument = ChildWithFilenameOfNodeAlreadyExists(swdoc.Document)) != null)
+				if ((conflictingDocument = ChildWithFilenameOfNodeAlreadyExists(stubComponent.Document)) != null)
 				{
 					conflictingDocument.AddLoadingMessage(Application.Current.FindResource("Naming conflict.").ToString());
 					continue;
 				}
 
-				var existingChildConfig = GetChildComponent(swdoc.Document, swdoc.ConfigurationName);
+				var existingChildConfig = GetChildComponent(stubComponent.Document, stubComponent.ConfigurationName);
 				var newToAdd = 0;
 				var suppressedToAdd = 0;
 				if (existingChildConfig != null)
 				{
-					if (existingChildConfig.TotalInstanceCount < swdoc.TotalInstanceCount)
+					if (existingChildConfig.TotalInstanceCount < stubComponent.TotalInstanceCount)
 					{
 						// Only the shortfall is topped up, bounded by the stub's new instances,
 						// and unsuppressed instances are preferred. Example: existing total 4,
 						// stub total 7, stub new 5 of which 4 are suppressed. Then numberToAdd =
 						// min(3, 5) = 3 and newUnsuppressedCount = 1, so 1 unsuppressed and 2 suppressed are
 						// added.
-						var numberToAdd = Math.Min(swdoc.TotalInstanceCount - existingChildConfig.TotalInstanceCount, swdoc.NewInstanceCount);
-						var newUnsuppressedCount = swdoc.NewInstanceCount - swdoc.NewSuppressedCount;
+						var numberToAdd = Math.Min(stubComponent.TotalInstanceCount - existingChildConfig.TotalInstanceCount, stubComponent.NewInstanceCount);
+						var newUnsuppressedCount = stubComponent.NewInstanceCount - stubComponent.NewSuppressedCount;
 						newToAdd = Math.Min(numberToAdd, newUnsuppressedCount);
 						suppressedToAdd = numberToAdd - newToAdd;
 					}
@@ -1184,24 +1184,24 @@ namespace TreehouseModel
 				{
 					// The component is not present here, so all of the stub's new instances are
 					// added, split into unsuppressed and suppressed.
-					suppressedToAdd = swdoc.NewSuppressedCount;
-					newToAdd = swdoc.NewInstanceCount - swdoc.NewSuppressedCount;
+					suppressedToAdd = stubComponent.NewSuppressedCount;
+					newToAdd = stubComponent.NewInstanceCount - stubComponent.NewSuppressedCount;
 				}
 				// Existing instances take the suppression that the saved tree gave them, before
 				// new instances arrive.
-				if (existingChildConfig != null && stub.Name == Name && existingChildConfig.ExistingSuppressedCount != swdoc.ExistingSuppressedCount)
+				if (existingChildConfig != null && stub.Name == Name && existingChildConfig.ExistingSuppressedCount != stubComponent.ExistingSuppressedCount)
 				{
-					SetSuppressionCountOfChild(swdoc.Document, swdoc.ConfigurationName, swdoc.ExistingSuppressedCount, false);
+					SetSuppressionCountOfChild(stubComponent.Document, stubComponent.ConfigurationName, stubComponent.ExistingSuppressedCount, false);
 				}
 				// Two calls are needed because AddChild takes one suppression flag for all the
 				// instances it adds.
 				if (newToAdd > 0)
 				{
-					AddChild(swdoc.Document, swdoc.ConfigurationName, false, newToAdd, false);
+					AddChild(stubComponent.Document, stubComponent.ConfigurationName, false, newToAdd, false);
 				}
 				if (suppressedToAdd > 0)
 				{
-					AddChild(swdoc.Document, swdoc.ConfigurationName, true, suppressedToAdd, false);
+					AddChild(stubComponent.Document, stubComponent.ConfigurationName, true, suppressedToAdd, false);
 				}
 			}
 			// Custom properties are replaced wholesale by the stub's, not merged.
