@@ -246,7 +246,7 @@ namespace TreehouseFileInterface
         {
             Dictionary<string, bool> nonExistingDocumentPaths = new Dictionary<string, bool>();
 
-            foreach (DocumentNode childNode in node.GetChildComponent())
+            foreach (DocumentNode childNode in node.FirstConfigurationChildren())
             {
                 bool isSaveAsNewDoc = childNode.IsSaveAsNewDoc;
                 if (isSaveAsNewDoc)
@@ -387,7 +387,7 @@ namespace TreehouseFileInterface
 
             if (node.IsAssembly)
             {
-                foreach (DocumentNode childNode in node.GetChildComponent())
+                foreach (DocumentNode childNode in node.FirstConfigurationChildren())
                 {
                     if (!CopyDocuments(childNode))
                         return false;

@@ -807,7 +807,7 @@ namespace TreehouseFileInterface
 					{
 						bool alreadyExists = false;
 						//Bug 38036 - Merge,drw file superceding the existing association, This check quickly identifies if association already exists in the current doc node
-						foreach (DocumentNode child in documentEntry.Value.GetChildComponent())
+						foreach (DocumentNode child in documentEntry.Value.FirstConfigurationChildren())
 						{
 							if (child.IsDrawing)
 							{

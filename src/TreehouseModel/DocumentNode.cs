@@ -131,7 +131,7 @@ namespace TreehouseModel
 		}
 		
 		
-		public IEnumerable GetChildComponent()
+		public IEnumerable FirstConfigurationChildren()
 		{
 			foreach (KeyValuePair<string, Configuration> kvpConfig in configurations)
 			{
