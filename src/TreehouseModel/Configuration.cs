@@ -801,9 +801,9 @@ namespace TreehouseModel
 				// and clamp against their own counts. Each configuration moves its own instances,
 				// and the source component loses as many as the target gains. The document has no
 				// configuration by the source name, so the source component is decremented by name.
-				var doSwitch = Math.Min(switchThisMany, child.NewInstanceCount);
-				Document.AddChildToConfiguration(this.Name, document, switchToConfig, false, doSwitch, false, false);
-				DecrementChild(document, switchFromConfig, doSwitch);
+				var switchCount = Math.Min(switchThisMany, child.NewInstanceCount);
+				Document.AddChildToConfiguration(this.Name, document, switchToConfig, false, switchCount, false, false);
+				DecrementChild(document, switchFromConfig, switchCount);
 			}
 			foreach (Configuration dc in ChildConfigurations)
 			{
