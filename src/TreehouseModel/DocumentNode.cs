@@ -2034,7 +2034,6 @@ namespace TreehouseModel
 			
 			int numShouldRemove = Math.Min(this.GetNumberOfChildInstancesThatCanBeRemovedForConfiguration(configName, childConfig), decrementBy);
 
-            config.GetChildComponent(childConfig.Document, childConfig.Name);
 			int numberOfSuppressedInstancesToAdd = decrementBy - numShouldRemove;
 			config.DecrementChild(childConfig.Document, childConfig.Name, numShouldRemove);
 
