@@ -59,43 +59,43 @@ namespace TreehouseModel
 				}
 			}
 
-			foreach (var stug in existingStubs)
+			foreach (var stub in existingStubs)
 			{
 				// Remove the stub from the dictionaries and do the switch on the stub.
-				RemoveChildFromDicionaries(stug);
+				RemoveChildFromDicionaries(stub);
 				// The stub must leave the dictionaries before the switch. The outer dictionary is
 				// keyed by the child's Document, so after the switch RemoveChildFromDicionaries
 				// would look under the new document and throw.
-				stug.SwitchExistingDocumentStubForLoadedExistingDocument(stug.Document.CorrespondingLoadedDocument);
-				AddChildToDicionaries(stug); // the document might have changed
+				stub.SwitchExistingDocumentStubForLoadedExistingDocument(stub.Document.CorrespondingLoadedDocument);
+				AddChildToDicionaries(stub); // the document might have changed
 				// The parent link is made again on the loaded document that replaced the stub's.
-				stug.Document.AddParentChildRelationship(this, stug); // also have the document tell me that we are its parent
+				stub.Document.AddParentChildRelationship(this, stub); // also have the document tell me that we are its parent
 			}
 
 			// Every stub is switched before any configuration is, so a switch that adds to a
 			// component of the loaded document finds it already in the dictionaries.
-			foreach (var stug in existingStubs)
+			foreach (var stub in existingStubs)
 			{
 				// Check to see if the configuration exists in the document
 				// if it doesn't, we must make a switch to the active configuration.
-				if (!(stug.Document.ContainsConfiguration(stug.ConfigurationName)))
+				if (!(stub.Document.ContainsConfiguration(stub.ConfigurationName)))
 				{
 					// Missing components are switched without a loading message.
-					if (!(stug.Document.IsMissingComponent))
+					if (!(stub.Document.IsMissingComponent))
 					{
 						// The message text is also the resource key. FindResource throws if no
 						// resource has that key.
-						stug.Document.AddLoadingMessage(
+						stub.Document.AddLoadingMessage(
 							string.Format(
 								Application.Current.FindResource(
 									"Referenced configuration {0} no longer exists. Document switched to active configuration {1}.")
 								.ToString(),
-								stug.ConfigurationName,
-								stug.Document.ActiveConfiguration));
+								stub.ConfigurationName,
+								stub.Document.ActiveConfiguration));
 					}
 					// Moves up to NewInstanceCount instances to the document's active
 					// configuration, both in this configuration and in all derived ones.
-					SwitchConfigurationOfDocument(stug.Document, stug.ConfigurationName, stug.Document.ActiveConfiguration, stug.NewInstanceCount);
+					SwitchConfigurationOfDocument(stub.Document, stub.ConfigurationName, stub.Document.ActiveConfiguration, stub.NewInstanceCount);
 				}
 			}
 
@@ -462,9 +462,9 @@ namespace TreehouseModel
 			}
 			// The document is told only when the set goes from empty to non-empty. It therefore
 			// registers this configuration once, however many components gain new instances.
-			var dwcni = ComponentsWithNewInstances.Count;
+			var previousCount = ComponentsWithNewInstances.Count;
 			ComponentsWithNewInstances.Add(c);
-			if (dwcni == 0)
+			if (previousCount == 0)
 			{
 				Document.AddConfigurationThatContainsChange(this);
 			}
@@ -480,11 +480,11 @@ namespace TreehouseModel
 			{
 				return;
 			}
-			var dwcni = ComponentsWithNewInstances.Count;
+			var previousCount = ComponentsWithNewInstances.Count;
 			ComponentsWithNewInstances.Remove(c);
 			// Mirror of the add: the document is told only when the last tracked component leaves.
 			// Removing a component that is not in the set changes nothing.
-			if (dwcni > 0 && ComponentsWithNewInstances.Count == 0)
+			if (previousCount > 0 && ComponentsWithNewInstances.Count == 0)
 			{
 				Document.RemoveConfigurationThatContainsChange(this);
 			}
@@ -498,9 +498,9 @@ namespace TreehouseModel
 			{
 				return;
 			}
-			var dwcni = ComponentsWithNewInstances.Count;
+			var previousCount = ComponentsWithNewInstances.Count;
 			ComponentsWithNewInstances.Clear();
-			if (dwcni > 0)
+			if (previousCount > 0)
 			{
 				Document.RemoveConfigurationThatContainsChange(this);
 			}
@@ -766,12 +766,12 @@ namespace TreehouseModel
 			}
 			// Iterates a copy because RemoveChildFromDicionaries deletes from childDocDict and
 			// drops it from childDocuments once it is empty.
-			foreach (var childEvent in new Dictionary<string, ChildComponent>(childDocDict))
+			foreach (var childConfig in new Dictionary<string, ChildComponent>(childDocDict))
 			{
-				var decr = childEvent.Value.TotalInstanceCount;
-				childEvent.Value.DecrementInstanceCount(decr);
-				childNode.RemoveParentChildRelationship(this, childEvent.Value);
-				RemoveChildFromDicionaries(childEvent.Value);
+				var decr = childConfig.Value.TotalInstanceCount;
+				childConfig.Value.DecrementInstanceCount(decr);
+				childNode.RemoveParentChildRelationship(this, childConfig.Value);
+				RemoveChildFromDicionaries(childConfig.Value);
 				if (childNode.IsDrawing)
 				{
 					RemoveDrawing(childNode);
@@ -779,7 +779,7 @@ namespace TreehouseModel
 
 				if (ChildRemoved != null)
 				{
-					ChildRemoved(this, new ChildComponentRemovedEventArgs(childEvent.Value));
+					ChildRemoved(this, new ChildComponentRemovedEventArgs(childConfig.Value));
 				}
 			}
 		}
@@ -793,17 +793,17 @@ namespace TreehouseModel
 		/// <param name="switchThisMany">Number of existing instances of this document found in this configuration to switch</param>
 		public void SwitchConfigurationOfDocument(DocumentNode document, string switchFromConfig, string switchToConfig, int switchThisMany)
 		{
-			var childEvent = GetChildComponent(document, switchFromConfig);
-			if (childEvent != null)
+			var child = GetChildComponent(document, switchFromConfig);
+			if (child != null)
 			{
 				// Only new instances of the source component move. Example: switchThisMany 3 with
 				// 2 new instances moves 2. Derived configurations get the unclamped switchThisMany
 				// and clamp against their own counts. Each configuration moves its own instances,
 				// and the source component loses as many as the target gains. The document has no
 				// configuration by the source name, so the source component is decremented by name.
-				var doSwitch = Math.Min(switchThisMany, childEvent.NewInstanceCount);
-				Document.AddChildToConfiguration(this.Name, document, switchToConfig, false, doSwitch, false, false);
-				DecrementChild(document, switchFromConfig, doSwitch);
+				var switchCount = Math.Min(switchThisMany, child.NewInstanceCount);
+				Document.AddChildToConfiguration(this.Name, document, switchToConfig, false, switchCount, false, false);
+				DecrementChild(document, switchFromConfig, switchCount);
 			}
 			foreach (Configuration dc in ChildConfigurations)
 			{
@@ -820,17 +820,17 @@ namespace TreehouseModel
 		/// <param name="switchToConfig">The configuration this configuration should switch to</param>
 		public void SwitchConfigurationOfAllInstances(DocumentNode document, string switchFromConfig, string switchToConfig)
 		{
-			var childEvent = GetChildComponent(document, switchFromConfig);
-			if (childEvent != null)
+			var child = GetChildComponent(document, switchFromConfig);
+			if (child != null)
 			{
 				// Moves every instance, existing ones included, unlike
 				// SwitchConfigurationOfDocument. Suppressed existing instances stand for removed
 				// ones and stay, so a configuration already switched moves nothing again.
-				Document.AddChildToConfiguration(this.Name, document, switchToConfig, false, childEvent.TotalInstanceCount - childEvent.ExistingSuppressedCount, false, true);
+				Document.AddChildToConfiguration(this.Name, document, switchToConfig, false, child.TotalInstanceCount - child.ExistingSuppressedCount, false, true);
 				var cfg = document.GetConfiguration(switchFromConfig);
 				if (cfg != null)
 				{
-					Document.DecrementChildInstanceCountForConfiguration(this.Name, cfg, childEvent.TotalInstanceCount - childEvent.ExistingSuppressedCount, true);
+					Document.DecrementChildInstanceCountForConfiguration(this.Name, cfg, child.TotalInstanceCount - child.ExistingSuppressedCount, true);
 				}
 			}
 			foreach (Configuration dc in ChildConfigurations)
@@ -896,9 +896,9 @@ namespace TreehouseModel
 			if (childDocuments.TryGetValue(doc, out Dictionary<string, ChildComponent> docdict))
 			{
 				var total = 0;
-				foreach (var childevent in docdict)
+				foreach (var childConfig in docdict)
 				{
-					total += childevent.Value.TotalInstanceCount;
+					total += childConfig.Value.TotalInstanceCount;
 				}
 				return total;
 			}
@@ -907,15 +907,15 @@ namespace TreehouseModel
 
 		public int GetMinimumNewInstanceCountOfChildInThisAndDerivedConfigurations(DocumentNode child, string childConfig)
 		{
-			var child_event = GetChildComponent(child, childConfig);
-			if (child_event == null)
+			var component = GetChildComponent(child, childConfig);
+			if (component == null)
 			{
 				return 0;
 			}
 			// Returns the smallest new count over this configuration and all derived ones.
 			// Example: 3 here and 1 in a derived configuration give 1. A derived configuration
 			// without this child returns 0, which makes the result 0.
-			var moves = child_event.NewInstanceCount;
+			var moves = component.NewInstanceCount;
 			foreach (var dci in ChildConfigurations)
 			{
 				moves = Math.Min(moves, dci.GetMinimumNewInstanceCountOfChildInThisAndDerivedConfigurations(child, childConfig));
@@ -931,9 +931,9 @@ namespace TreehouseModel
 			var ntr = 0;
 			if (childDocuments.TryGetValue(child, out Dictionary<string, ChildComponent> docdict))
 			{
-				foreach (var childev in docdict)
+				foreach (var childConfig in docdict)
 				{
-					ntr += childev.Value.NewSuppressedCount;
+					ntr += childConfig.Value.NewSuppressedCount;
 				}
 			}
 			return ntr;
@@ -1145,38 +1145,38 @@ namespace TreehouseModel
 		{
 			// stub.ComponentsWithNewInstances must not be null. A Configuration only holds it when
 			// its document is existing or save-as-new, or when it was read from a stub record.
-			foreach (var swdoc in stub.ComponentsWithNewInstances)
+			foreach (var stubComponent in stub.ComponentsWithNewInstances)
 			{
-				swdoc.Document.RunPostDeserializationProcesses(importer);
-				if (swdoc.Document.IsExistingDocument && swdoc.Document.IsStub)
+				stubComponent.Document.RunPostDeserializationProcesses(importer);
+				if (stubComponent.Document.IsExistingDocument && stubComponent.Document.IsStub)
 				{
-					swdoc.SwitchExistingDocumentStubForLoadedExistingDocument(swdoc.Document.CorrespondingLoadedDocument);
+					stubComponent.SwitchExistingDocumentStubForLoadedExistingDocument(stubComponent.Document.CorrespondingLoadedDocument);
 				}
 				DocumentNode conflictingDocument = null;
 				// Another child document with the same file name, compared case-insensitively, blocks
 				// the merge of this component. The message goes to the document already in the
 				// tree, and the component is skipped.
-				if ((conflictingDocument = ChildWithFilenameOfNodeAlreadyExists(swdoc.Document)) != null)
+				if ((conflictingDocument = ChildWithFilenameOfNodeAlreadyExists(stubComponent.Document)) != null)
 				{
 					conflictingDocument.AddLoadingMessage(Application.Current.FindResource("Naming conflict.").ToString());
 					continue;
 				}
 
-				var existingChildConfig = GetChildComponent(swdoc.Document, swdoc.ConfigurationName);
+				var existingChildConfig = GetChildComponent(stubComponent.Document, stubComponent.ConfigurationName);
 				var newToAdd = 0;
 				var suppressedToAdd = 0;
 				if (existingChildConfig != null)
 				{
-					if (existingChildConfig.TotalInstanceCount < swdoc.TotalInstanceCount)
+					if (existingChildConfig.TotalInstanceCount < stubComponent.TotalInstanceCount)
 					{
 						// Only the shortfall is topped up, bounded by the stub's new instances,
 						// and unsuppressed instances are preferred. Example: existing total 4,
 						// stub total 7, stub new 5 of which 4 are suppressed. Then numberToAdd =
-						// min(3, 5) = 3 and ncnsi = 1, so 1 unsuppressed and 2 suppressed are
+						// min(3, 5) = 3 and newUnsuppressedCount = 1, so 1 unsuppressed and 2 suppressed are
 						// added.
-						var numberToAdd = Math.Min(swdoc.TotalInstanceCount - existingChildConfig.TotalInstanceCount, swdoc.NewInstanceCount);
-						var ncnsi = swdoc.NewInstanceCount - swdoc.NewSuppressedCount;
-						newToAdd = Math.Min(numberToAdd, ncnsi);
+						var numberToAdd = Math.Min(stubComponent.TotalInstanceCount - existingChildConfig.TotalInstanceCount, stubComponent.NewInstanceCount);
+						var newUnsuppressedCount = stubComponent.NewInstanceCount - stubComponent.NewSuppressedCount;
+						newToAdd = Math.Min(numberToAdd, newUnsuppressedCount);
 						suppressedToAdd = numberToAdd - newToAdd;
 					}
 				}
@@ -1184,24 +1184,24 @@ namespace TreehouseModel
 				{
 					// The component is not present here, so all of the stub's new instances are
 					// added, split into unsuppressed and suppressed.
-					suppressedToAdd = swdoc.NewSuppressedCount;
-					newToAdd = swdoc.NewInstanceCount - swdoc.NewSuppressedCount;
+					suppressedToAdd = stubComponent.NewSuppressedCount;
+					newToAdd = stubComponent.NewInstanceCount - stubComponent.NewSuppressedCount;
 				}
 				// Existing instances take the suppression that the saved tree gave them, before
 				// new instances arrive.
-				if (existingChildConfig != null && stub.Name == Name && existingChildConfig.ExistingSuppressedCount != swdoc.ExistingSuppressedCount)
+				if (existingChildConfig != null && stub.Name == Name && existingChildConfig.ExistingSuppressedCount != stubComponent.ExistingSuppressedCount)
 				{
-					SetSuppressionCountOfChild(swdoc.Document, swdoc.ConfigurationName, swdoc.ExistingSuppressedCount, false);
+					SetSuppressionCountOfChild(stubComponent.Document, stubComponent.ConfigurationName, stubComponent.ExistingSuppressedCount, false);
 				}
 				// Two calls are needed because AddChild takes one suppression flag for all the
 				// instances it adds.
 				if (newToAdd > 0)
 				{
-					AddChild(swdoc.Document, swdoc.ConfigurationName, false, newToAdd, false);
+					AddChild(stubComponent.Document, stubComponent.ConfigurationName, false, newToAdd, false);
 				}
 				if (suppressedToAdd > 0)
 				{
-					AddChild(swdoc.Document, swdoc.ConfigurationName, true, suppressedToAdd, false);
+					AddChild(stubComponent.Document, stubComponent.ConfigurationName, true, suppressedToAdd, false);
 				}
 			}
 			// Custom properties are replaced wholesale by the stub's, not merged.

@@ -131,7 +131,7 @@ namespace TreehouseModel
 		}
 		
 		
-		public IEnumerable GetChildComponent()
+		public IEnumerable FirstConfigurationChildren()
 		{
 			foreach (KeyValuePair<string, Configuration> kvpConfig in configurations)
 			{
@@ -195,7 +195,7 @@ namespace TreehouseModel
 					}
 					else
 					{
-						throw new Exception("There is no active configuration.".ToString());
+						throw new Exception("There is no active configuration.");
 					}
 				}
 			}
@@ -777,12 +777,12 @@ namespace TreehouseModel
 			name = info.GetString("name");
 			isRoot = info.GetBoolean("isRoot");
 
-            if ((int)SerializationHelper.Singleton.Version >= 3)
+            if (SerializationHelper.Singleton.Version >= SerializationHelper.VersionEnum._v3)
 			{
 				isSaveAsNewDoc = info.GetBoolean("isSaveAsNewDoc");
 			}
 
-			if ((int) SerializationHelper.Singleton.Version < 1)
+			if (SerializationHelper.Singleton.Version < SerializationHelper.VersionEnum._v1)
 			{
 				version0Children = (Dictionary<DocumentNode, int>)info.GetValue("children", typeof(Dictionary<DocumentNode, int>));
 				customProperties = (HashSet<CustomProperty>)info.GetValue("customProperties", typeof(HashSet<CustomProperty>));
@@ -805,7 +805,7 @@ namespace TreehouseModel
 			else
 			{
 				IsExistingDocument = info.GetBoolean("IsExistingDocument");
-                if ((int)SerializationHelper.Singleton.Version >= 6)
+                if (SerializationHelper.Singleton.Version >= SerializationHelper.VersionEnum._v6)
                 {
                     SaveAsNewPath = info.GetString("SaveAsNewPath");
                 }
@@ -818,7 +818,7 @@ namespace TreehouseModel
 					template = (DocumentTemplate)info.GetValue("template", typeof(DocumentTemplate));
 
 
-					if ((int)SerializationHelper.Singleton.Version >= 5)
+					if (SerializationHelper.Singleton.Version >= SerializationHelper.VersionEnum._v5)
 					{
 						activeConfiguration = info.GetString("activeConfiguration");
 					}
@@ -827,7 +827,7 @@ namespace TreehouseModel
 				}
 				else
 				{
-                    if ((int)SerializationHelper.Singleton.Version >= 2)
+                    if (SerializationHelper.Singleton.Version >= SerializationHelper.VersionEnum._v2)
                     {
                         Name2 = info.GetString("Name2");
                     }
@@ -847,7 +847,7 @@ namespace TreehouseModel
 						defaultProperties = (SWDefaultProperties)info.GetValue("defaultProperties", typeof(SWDefaultProperties));
 						customProperties = (HashSet<CustomProperty>)info.GetValue("customProperties", typeof(HashSet<CustomProperty>));
 					}
-					if ((int)SerializationHelper.Singleton.Version >= 3)
+					if (SerializationHelper.Singleton.Version >= SerializationHelper.VersionEnum._v3)
 					{
 						removedChildNodes = (Dictionary<string, List<string>>)info.GetValue("removedChildNodes", typeof(Dictionary<string, List<string>>));
 					}
@@ -981,7 +981,7 @@ namespace TreehouseModel
 			{
 				try
 				{
-					if ((int)helper.Version >= 1)
+					if (helper.Version >= SerializationHelper.VersionEnum._v1)
 					{
 						rootConfigName = (string)formatter.Deserialize(stream);
 					}
@@ -1409,7 +1409,7 @@ namespace TreehouseModel
 			name = "node" + id.ToString();
 		}
 
-		public DocumentNode(DocumentTemplate tmplate, bool isRoot)
+		public DocumentNode(DocumentTemplate template, bool isRoot)
 		{
 			this.isRoot = isRoot;
 			if (isRoot)
@@ -1417,15 +1417,15 @@ namespace TreehouseModel
 				root = this;
 			}
 			IsExistingDocument = false;
-			Template = tmplate;
+			Template = template;
 			name = Template.NextUniqueName;
 
-			foreach (CustomProperty p in tmplate.MyCustomProperties)
+			foreach (CustomProperty p in template.MyCustomProperties)
 			{
 				customProperties.Add(p.Copy());
 			}
 
-			defaultProperties = new SWDefaultProperties(tmplate.DefaultProperties);
+			defaultProperties = new SWDefaultProperties(template.DefaultProperties);
 
 			foreach (TemplateConfiguration c in Template.TemplateConfigurations)
 			{
@@ -1448,8 +1448,8 @@ namespace TreehouseModel
 			isMissingComponent = false;
 		}
 
-		public DocumentNode(DocumentTemplate tmplate)
-			: this(tmplate, false)
+		public DocumentNode(DocumentTemplate template)
+			: this(template, false)
 		{
 		}
 		
@@ -2034,7 +2034,6 @@ namespace TreehouseModel
 			
 			int numShouldRemove = Math.Min(this.GetNumberOfChildInstancesThatCanBeRemovedForConfiguration(configName, childConfig), decrementBy);
 
-            config.GetChildComponent(childConfig.Document, childConfig.Name);
 			int numberOfSuppressedInstancesToAdd = decrementBy - numShouldRemove;
 			config.DecrementChild(childConfig.Document, childConfig.Name, numShouldRemove);
 
