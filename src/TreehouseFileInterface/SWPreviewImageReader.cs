@@ -165,10 +165,10 @@ namespace TreehouseFileInterface
                     }
                 }
 
-                ISwDMDocument11 doc10 = doc as ISwDMDocument11;
-                if (!previewFound && doc10 != null)
+                ISwDMDocument11 doc11 = doc as ISwDMDocument11;
+                if (!previewFound && doc11 != null)
                 {
-                    byte[] bytes = doc10.GetPreviewBitmapBytes(out previewError) as byte[];
+                    byte[] bytes = doc11.GetPreviewBitmapBytes(out previewError) as byte[];
                     if (previewError == SwDmPreviewError.swDmPreviewErrorNone && bytes != null)
                     {
                         HandOnPreview(node, bytes, doc.ConfigurationManager.GetActiveConfigurationName() ?? "");
