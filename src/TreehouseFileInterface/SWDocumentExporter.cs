@@ -225,7 +225,7 @@ namespace TreehouseFileInterface
             // Reuses a document that is already open and marks it so the caller will not close it.
             doc = swApp.TheApp.GetOpenDocument(existingDocFullName);
             if (doc == null)
-                doc = swApp.TheApp.OpenDoc6(existingDocFullName, (int)NodeType(node), openDocOptions, "", ref openError, ref openDocWarning);
+                doc = swApp.TheApp.OpenDoc6(existingDocFullName, NodeType(node), openDocOptions, "", ref openError, ref openDocWarning);
             else
                 closeWhenFinished = false;
 
