@@ -20,7 +20,7 @@ namespace TreehouseFileInterface
         /// again on both the success and the failure path.
         /// </summary>
         private const int ExportPreferenceToggle = 888888;
-        private const int ReferenceSearchFilters = 16;
+        private const int ReferenceSearchFilters = (int)SwDmSearchFilters.SwDmSearchExternalReference;
         /// <summary>
         /// Last argument to ICopyDocument, so a file already at the destination is replaced.
         /// </summary>
