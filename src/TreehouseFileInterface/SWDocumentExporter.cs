@@ -258,8 +258,8 @@ namespace TreehouseFileInterface
                         // rule is used at every place a folder is added.
                         if (nodeFolder.EndsWith(":\\"))
                         {
-                            int removeSemiColon = nodeFolder.IndexOf(':');
-                            nodeFolder = nodeFolder.Remove(removeSemiColon + 1);
+                            int colonIndex = nodeFolder.IndexOf(':');
+                            nodeFolder = nodeFolder.Remove(colonIndex + 1);
                         }
                             
                         SearchFolderPaths.Add(nodeFolder);
@@ -312,8 +312,8 @@ namespace TreehouseFileInterface
                                         
                                         if (newSearchFolder.EndsWith(":\\"))
                                         {
-                                            int removeSemiColon = newSearchFolder.IndexOf(':');
-                                            newSearchFolder = newSearchFolder.Remove(removeSemiColon + 1);
+                                            int colonIndex = newSearchFolder.IndexOf(':');
+                                            newSearchFolder = newSearchFolder.Remove(colonIndex + 1);
                                         }
                                             
                                         SearchFolderPaths.Add(newSearchFolder);
@@ -333,8 +333,8 @@ namespace TreehouseFileInterface
                             {
                                 if (nodeFolder.EndsWith(":\\"))
                                 {
-                                    int removeSemiColon = nodeFolder.IndexOf(':');
-                                    nodeFolder = nodeFolder.Remove(removeSemiColon + 1);
+                                    int colonIndex = nodeFolder.IndexOf(':');
+                                    nodeFolder = nodeFolder.Remove(colonIndex + 1);
                                 }
 
                                 SearchFolderPaths.Add(nodeFolder);
