@@ -359,11 +359,11 @@ namespace TreehouseFileInterface
                     node.SaveAsNewPath += "\\";
                 string newDocumentPath = node.SaveAsNewPath + node.Filename;
 
-                string destinationConfig = "", destinationFullModelName = "";
+                string fromChildren = "", toChildren = "";
                 // The copy result is checked only against CopyDocumentFilesOpenError; other
                 // failures go unnoticed here.
                 int copyDocSuccess = swApp.TheApp.ICopyDocument(node.ExistingFullPath, newDocumentPath,
-                    0, ref destinationConfig, ref destinationFullModelName, 
+                    0, ref fromChildren, ref toChildren, 
                     CopyOverwriteExisting);
 
                 if (File.Exists(newDocumentPath))
