@@ -427,8 +427,8 @@ namespace TreehouseFileInterface
 			if (type != SwDmDocumentType.swDmDocumentUnknown)
 			{
 				LocalDocumentWalkArguments walkArguments =
-					new LocalDocumentWalkArguments(2, 0, false, false, 0, 0, 0,
-					0,
+					new LocalDocumentWalkArguments(LocalDocumentWalkArguments.PropertyType_Custom, LocalDocumentWalkArguments.ReferenceType_None, false, false, 0, 0, 0,
+					LocalDocumentWalkArguments.WhereUsedDocumentType_None,
 					false,
 					null);
 
