@@ -931,11 +931,10 @@ namespace TreehouseFileInterface
 		{
 			String[] externalRefrences = null;
 			object statuses = null; object pathNames = null; object resolveStatus = null;
-			var solidWorksDocumentMgr = _solidworksDocumentManager;
-			var searchOpt = solidWorksDocumentMgr.GetSearchOptionObject();
+			var searchOpt = _solidworksDocumentManager.GetSearchOptionObject();
 			SwDmDocumentOpenError docOpenError = SwDmDocumentOpenError.swDmDocumentOpenErrorNone;
 			var documentType = GetDocumentType(drawingFilePath);
-			var doc = (SwDMDocument18)solidWorksDocumentMgr.GetDocument(drawingFilePath, documentType, true, out docOpenError);
+			var doc = (SwDMDocument18)_solidworksDocumentManager.GetDocument(drawingFilePath, documentType, true, out docOpenError);
 			try
 			{
 				if (docOpenError == SwDmDocumentOpenError.swDmDocumentOpenErrorNone)
