@@ -930,7 +930,7 @@ namespace TreehouseFileInterface
 		private String[] getAllExternalReferences4(String drawingFilePath)
 		{
 			String[] externalRefrences = null;
-			object statuses = null; object pathNames = null; object resolveStatus = null;
+			object statuses = null; object isVirtual = null; object timeStamps = null;
 			var searchOpt = _solidworksDocumentManager.GetSearchOptionObject();
 			SwDmDocumentOpenError docOpenError = SwDmDocumentOpenError.swDmDocumentOpenErrorNone;
 			var documentType = GetDocumentType(drawingFilePath);
@@ -940,7 +940,7 @@ namespace TreehouseFileInterface
 				if (docOpenError == SwDmDocumentOpenError.swDmDocumentOpenErrorNone)
 				{
 					//Bug 38036 Listing the external references stored in a drw file that are of SLDPRT and SLDASM types 
-					externalRefrences = (string[])doc.GetAllExternalReferences4(searchOpt, out statuses, out pathNames, out resolveStatus);
+					externalRefrences = (string[])doc.GetAllExternalReferences4(searchOpt, out statuses, out isVirtual, out timeStamps);
 				}
 			}
 			catch (Exception)
