@@ -797,7 +797,7 @@ namespace TreehouseFileInterface
 
 		private void associateDrawings(Dictionary<String, String[]> drawingVsExtReferences, Dictionary<String, DocumentNode> documentNameVsNode)
 		{
-			List<string> assocatiedDrawings = new List<String>();
+			List<string> modelsWithDrawings = new List<String>();
 
 			foreach (KeyValuePair<String, DocumentNode> documentEntry in documentNameVsNode)
 			{
@@ -819,14 +819,14 @@ namespace TreehouseFileInterface
 							}
 						}
 
-						foreach (String parentNode in drawingEntry.Value)
+						foreach (String referencedPath in drawingEntry.Value)
 						{
 							if (!alreadyExists)
 							{
 								// A drawing is attached to a model when any of its external
 								// references names the model's path, ignoring case. It is added as
 								// a child to every configuration of that model.
-								if (string.Equals(parentNode, documentEntry.Key, StringComparison.CurrentCultureIgnoreCase))
+								if (string.Equals(referencedPath, documentEntry.Key, StringComparison.CurrentCultureIgnoreCase))
 								{
 									//Insert the drawing as child of the component 
 									DocumentNode drawingNode = null;
@@ -838,12 +838,12 @@ namespace TreehouseFileInterface
 									{
 										drawingNode = new DocumentNode(drawingEntry.Key);
 									}
-									foreach (TreehouseModel.Configuration childrenofAssembly in documentEntry.Value.Configurations())
+									foreach (TreehouseModel.Configuration config in documentEntry.Value.Configurations())
 									{
-										documentEntry.Value.AddChildToConfiguration(childrenofAssembly.Name, drawingNode, drawingNode.ActiveConfiguration, false, 1, true, true);
+										documentEntry.Value.AddChildToConfiguration(config.Name, drawingNode, drawingNode.ActiveConfiguration, false, 1, true, true);
 									}
 
-									assocatiedDrawings.Add(documentEntry.Key);
+									modelsWithDrawings.Add(documentEntry.Key);
 
 									#region Setting up custom properties
 									SwDmDocumentOpenError oe = SwDmDocumentOpenError.swDmDocumentOpenErrorNone;
@@ -862,7 +862,7 @@ namespace TreehouseFileInterface
 				}
 			}
 
-			foreach (String documentEntry in assocatiedDrawings)
+			foreach (String documentEntry in modelsWithDrawings)
 			{
 				// Models that received a drawing are removed only after the loop, because the
 				// dictionary cannot change while it is being enumerated.
