@@ -567,15 +567,15 @@ namespace TreehouseFileInterface
 					List<string> references;
 					List<string> extRefFileName = new List<string>();
 					string[] references1 = (string[])extRefsArg;
-					string[] references2 = (string[])extRefFileNameArray;
+					string[] importedPaths = (string[])extRefFileNameArray;
 					if (references1.Length == 0)
 					{
 						return;
 					}
 					references = new List<string>(references1);
-					if (references2 != null && references2.Length != 0)
+					if (importedPaths != null && importedPaths.Length != 0)
 					{
-						extRefFileName = new List<string>(references2);
+						extRefFileName = new List<string>(importedPaths);
 					}
 
 					if (extRefsStatus != null)
