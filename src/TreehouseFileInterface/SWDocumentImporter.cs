@@ -276,8 +276,8 @@ namespace TreehouseFileInterface
 								ISwDMComponent4 component = child as ISwDMComponent4;
 								if (component == null)
 								{
-									ISwDMComponent componentTwo = child as ISwDMComponent;
-									throw new DocumentImportException(String.Format(Application.Current.FindResource("Cannot find component {0} of assembly {1}").ToString(), componentTwo != null ? componentTwo.Name : "", docNode.Filename));
+									ISwDMComponent baseComponent = child as ISwDMComponent;
+									throw new DocumentImportException(String.Format(Application.Current.FindResource("Cannot find component {0} of assembly {1}").ToString(), baseComponent != null ? baseComponent.Name : "", docNode.Filename));
 								}
 								else if (component.DocumentType == SwDmDocumentType.swDmDocumentAssembly || component.DocumentType == SwDmDocumentType.swDmDocumentPart)
 								{
