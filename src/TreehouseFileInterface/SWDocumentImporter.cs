@@ -340,7 +340,7 @@ namespace TreehouseFileInterface
 									try
 									{
 										string activeConfigName = "";
-										string childConfigName = (child as ISwDMComponent).ConfigurationName;
+										string childConfigName = component.ConfigurationName;
 										// The configuration the assembly asks for is used only if the
 										// child node actually has it; otherwise the child's own active
 										// configuration is used.
