@@ -64,8 +64,7 @@ namespace TreehouseFileInterface
 
         private static System.Reflection.FieldInfo GetHkeyField()
         {
-            var field = typeof(Microsoft.Win32.RegistryKey).GetField("hkey", BindingFlags.NonPublic | BindingFlags.Instance);
-            return field;
+            return typeof(Microsoft.Win32.RegistryKey).GetField("hkey", BindingFlags.NonPublic | BindingFlags.Instance);
         }
 
         /// <summary>
