@@ -58,8 +58,7 @@ namespace TreehouseFileInterface
         private static System.Runtime.InteropServices.SafeHandle CreateRegistrySafeHandle(IntPtr handle)
         {
             var type = typeof(System.Runtime.InteropServices.SafeHandle).Assembly.GetType("Microsoft.Win32.SafeHandles.SafeRegistryHandle");
-            var instance = System.Activator.CreateInstance(type, BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { handle, true }, null);
-            return (System.Runtime.InteropServices.SafeHandle)instance;
+            return (System.Runtime.InteropServices.SafeHandle)System.Activator.CreateInstance(type, BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { handle, true }, null);
         }
 
         private static System.Reflection.FieldInfo GetHkeyField()
