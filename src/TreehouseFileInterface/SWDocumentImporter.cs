@@ -466,8 +466,8 @@ namespace TreehouseFileInterface
 				object extRefsStatus;
 				if (swDMDocumentToWalk is ISwDMDocument5)
 				{
-					ISwDMDocument5 nextDocument = swDMDocumentToWalk as ISwDMDocument5;
-					extRefsArg = nextDocument.GetAllExternalReferences2(swDMSearchOpt, out extRefsStatus);
+					ISwDMDocument5 doc5 = swDMDocumentToWalk as ISwDMDocument5;
+					extRefsArg = doc5.GetAllExternalReferences2(swDMSearchOpt, out extRefsStatus);
 				}
 				else
 				{
@@ -548,11 +548,11 @@ namespace TreehouseFileInterface
 
 				if (swDMDocumentToWalk is ISwDMDocument21)
 				{
-					ISwDMDocument21 nextDocument = swDMDocumentToWalk as ISwDMDocument21;
+					ISwDMDocument21 doc21 = swDMDocumentToWalk as ISwDMDocument21;
 					object isVirtualArray;
 					object timeStampArray;
 
-					extRefsArg = (string[])nextDocument.GetAllExternalReferences5(swDMSearchOpt, out extRefsStatus, out isVirtualArray, out timeStampArray, out extRefFileNameArray);
+					extRefsArg = (string[])doc21.GetAllExternalReferences5(swDMSearchOpt, out extRefsStatus, out isVirtualArray, out timeStampArray, out extRefFileNameArray);
 				}
 				else
 				{
