@@ -20,7 +20,7 @@ namespace TreehouseFileInterface
         /// again on both the success and the failure path.
         /// </summary>
         private const int ExportPreferenceToggle = 888888;
-        private const int ReferenceSearchFilters = 16;
+        private const int ReferenceSearchFilters = (int)SwDmSearchFilters.SwDmSearchExternalReference;
         /// <summary>
         /// Last argument to ICopyDocument, so a file already at the destination is replaced.
         /// </summary>
@@ -225,7 +225,7 @@ namespace TreehouseFileInterface
             // Reuses a document that is already open and marks it so the caller will not close it.
             doc = swApp.TheApp.GetOpenDocument(existingDocFullName);
             if (doc == null)
-                doc = swApp.TheApp.OpenDoc6(existingDocFullName, (int)NodeType(node), openDocOptions, "", ref openError, ref openDocWarning);
+                doc = swApp.TheApp.OpenDoc6(existingDocFullName, NodeType(node), openDocOptions, "", ref openError, ref openDocWarning);
             else
                 closeWhenFinished = false;
 
@@ -258,8 +258,8 @@ namespace TreehouseFileInterface
                         // rule is used at every place a folder is added.
                         if (nodeFolder.EndsWith(":\\"))
                         {
-                            int removeSemiColon = nodeFolder.IndexOf(':');
-                            nodeFolder = nodeFolder.Remove(removeSemiColon + 1);
+                            int colonIndex = nodeFolder.IndexOf(':');
+                            nodeFolder = nodeFolder.Remove(colonIndex + 1);
                         }
                             
                         SearchFolderPaths.Add(nodeFolder);
@@ -312,8 +312,8 @@ namespace TreehouseFileInterface
                                         
                                         if (newSearchFolder.EndsWith(":\\"))
                                         {
-                                            int removeSemiColon = newSearchFolder.IndexOf(':');
-                                            newSearchFolder = newSearchFolder.Remove(removeSemiColon + 1);
+                                            int colonIndex = newSearchFolder.IndexOf(':');
+                                            newSearchFolder = newSearchFolder.Remove(colonIndex + 1);
                                         }
                                             
                                         SearchFolderPaths.Add(newSearchFolder);
@@ -333,8 +333,8 @@ namespace TreehouseFileInterface
                             {
                                 if (nodeFolder.EndsWith(":\\"))
                                 {
-                                    int removeSemiColon = nodeFolder.IndexOf(':');
-                                    nodeFolder = nodeFolder.Remove(removeSemiColon + 1);
+                                    int colonIndex = nodeFolder.IndexOf(':');
+                                    nodeFolder = nodeFolder.Remove(colonIndex + 1);
                                 }
 
                                 SearchFolderPaths.Add(nodeFolder);
@@ -359,11 +359,11 @@ namespace TreehouseFileInterface
                     node.SaveAsNewPath += "\\";
                 string newDocumentPath = node.SaveAsNewPath + node.Filename;
 
-                string destinationConfig = "", destinationFullModelName = "";
+                string fromChildren = "", toChildren = "";
                 // The copy result is checked only against CopyDocumentFilesOpenError; other
                 // failures go unnoticed here.
                 int copyDocSuccess = swApp.TheApp.ICopyDocument(node.ExistingFullPath, newDocumentPath,
-                    0, ref destinationConfig, ref destinationFullModelName, 
+                    0, ref fromChildren, ref toChildren, 
                     CopyOverwriteExisting);
 
                 if (File.Exists(newDocumentPath))

@@ -276,8 +276,8 @@ namespace TreehouseFileInterface
 								ISwDMComponent4 component = child as ISwDMComponent4;
 								if (component == null)
 								{
-									ISwDMComponent componentTwo = child as ISwDMComponent;
-									throw new DocumentImportException(String.Format(Application.Current.FindResource("Cannot find component {0} of assembly {1}").ToString(), componentTwo != null ? componentTwo.Name : "", docNode.Filename));
+									ISwDMComponent baseComponent = child as ISwDMComponent;
+									throw new DocumentImportException(String.Format(Application.Current.FindResource("Cannot find component {0} of assembly {1}").ToString(), baseComponent != null ? baseComponent.Name : "", docNode.Filename));
 								}
 								else if (component.DocumentType == SwDmDocumentType.swDmDocumentAssembly || component.DocumentType == SwDmDocumentType.swDmDocumentPart)
 								{
@@ -340,7 +340,7 @@ namespace TreehouseFileInterface
 									try
 									{
 										string activeConfigName = "";
-										string childConfigName = (child as ISwDMComponent).ConfigurationName;
+										string childConfigName = component.ConfigurationName;
 										// The configuration the assembly asks for is used only if the
 										// child node actually has it; otherwise the child's own active
 										// configuration is used.
@@ -427,8 +427,8 @@ namespace TreehouseFileInterface
 			if (type != SwDmDocumentType.swDmDocumentUnknown)
 			{
 				LocalDocumentWalkArguments walkArguments =
-					new LocalDocumentWalkArguments(2, 0, false, false, 0, 0, 0,
-					0,
+					new LocalDocumentWalkArguments(LocalDocumentWalkArguments.PropertyType_Custom, LocalDocumentWalkArguments.ReferenceType_None, false, false, 0, 0, 0,
+					LocalDocumentWalkArguments.WhereUsedDocumentType_None,
 					false,
 					null);
 
@@ -466,8 +466,8 @@ namespace TreehouseFileInterface
 				object extRefsStatus;
 				if (swDMDocumentToWalk is ISwDMDocument5)
 				{
-					ISwDMDocument5 nextDocument = swDMDocumentToWalk as ISwDMDocument5;
-					extRefsArg = nextDocument.GetAllExternalReferences2(swDMSearchOpt, out extRefsStatus);
+					ISwDMDocument5 doc5 = swDMDocumentToWalk as ISwDMDocument5;
+					extRefsArg = doc5.GetAllExternalReferences2(swDMSearchOpt, out extRefsStatus);
 				}
 				else
 				{
@@ -548,11 +548,11 @@ namespace TreehouseFileInterface
 
 				if (swDMDocumentToWalk is ISwDMDocument21)
 				{
-					ISwDMDocument21 nextDocument = swDMDocumentToWalk as ISwDMDocument21;
+					ISwDMDocument21 doc21 = swDMDocumentToWalk as ISwDMDocument21;
 					object isVirtualArray;
 					object timeStampArray;
 
-					extRefsArg = (string[])nextDocument.GetAllExternalReferences5(swDMSearchOpt, out extRefsStatus, out isVirtualArray, out timeStampArray, out extRefFileNameArray);
+					extRefsArg = (string[])doc21.GetAllExternalReferences5(swDMSearchOpt, out extRefsStatus, out isVirtualArray, out timeStampArray, out extRefFileNameArray);
 				}
 				else
 				{
@@ -567,15 +567,15 @@ namespace TreehouseFileInterface
 					List<string> references;
 					List<string> extRefFileName = new List<string>();
 					string[] references1 = (string[])extRefsArg;
-					string[] references2 = (string[])extRefFileNameArray;
+					string[] importedPaths = (string[])extRefFileNameArray;
 					if (references1.Length == 0)
 					{
 						return;
 					}
 					references = new List<string>(references1);
-					if (references2 != null && references2.Length != 0)
+					if (importedPaths != null && importedPaths.Length != 0)
 					{
-						extRefFileName = new List<string>(references2);
+						extRefFileName = new List<string>(importedPaths);
 					}
 
 					if (extRefsStatus != null)
@@ -797,7 +797,7 @@ namespace TreehouseFileInterface
 
 		private void associateDrawings(Dictionary<String, String[]> drawingVsExtReferences, Dictionary<String, DocumentNode> documentNameVsNode)
 		{
-			List<string> assocatiedDrawings = new List<String>();
+			List<string> modelsWithDrawings = new List<String>();
 
 			foreach (KeyValuePair<String, DocumentNode> documentEntry in documentNameVsNode)
 			{
@@ -819,14 +819,14 @@ namespace TreehouseFileInterface
 							}
 						}
 
-						foreach (String parentNode in drawingEntry.Value)
+						foreach (String referencedPath in drawingEntry.Value)
 						{
 							if (!alreadyExists)
 							{
 								// A drawing is attached to a model when any of its external
 								// references names the model's path, ignoring case. It is added as
 								// a child to every configuration of that model.
-								if (string.Equals(parentNode, documentEntry.Key, StringComparison.CurrentCultureIgnoreCase))
+								if (string.Equals(referencedPath, documentEntry.Key, StringComparison.CurrentCultureIgnoreCase))
 								{
 									//Insert the drawing as child of the component 
 									DocumentNode drawingNode = null;
@@ -838,12 +838,12 @@ namespace TreehouseFileInterface
 									{
 										drawingNode = new DocumentNode(drawingEntry.Key);
 									}
-									foreach (TreehouseModel.Configuration childrenofAssembly in documentEntry.Value.Configurations())
+									foreach (TreehouseModel.Configuration config in documentEntry.Value.Configurations())
 									{
-										documentEntry.Value.AddChildToConfiguration(childrenofAssembly.Name, drawingNode, drawingNode.ActiveConfiguration, false, 1, true, true);
+										documentEntry.Value.AddChildToConfiguration(config.Name, drawingNode, drawingNode.ActiveConfiguration, false, 1, true, true);
 									}
 
-									assocatiedDrawings.Add(documentEntry.Key);
+									modelsWithDrawings.Add(documentEntry.Key);
 
 									#region Setting up custom properties
 									SwDmDocumentOpenError oe = SwDmDocumentOpenError.swDmDocumentOpenErrorNone;
@@ -862,7 +862,7 @@ namespace TreehouseFileInterface
 				}
 			}
 
-			foreach (String documentEntry in assocatiedDrawings)
+			foreach (String documentEntry in modelsWithDrawings)
 			{
 				// Models that received a drawing are removed only after the loop, because the
 				// dictionary cannot change while it is being enumerated.
@@ -930,18 +930,17 @@ namespace TreehouseFileInterface
 		private String[] getAllExternalReferences4(String drawingFilePath)
 		{
 			String[] externalRefrences = null;
-			object statuses = null; object pathNames = null; object resolveStatus = null;
-			var solidWorksDocumentMgr = _solidworksDocumentManager;
-			var searchOpt = solidWorksDocumentMgr.GetSearchOptionObject();
+			object statuses = null; object isVirtual = null; object timeStamps = null;
+			var searchOpt = _solidworksDocumentManager.GetSearchOptionObject();
 			SwDmDocumentOpenError docOpenError = SwDmDocumentOpenError.swDmDocumentOpenErrorNone;
 			var documentType = GetDocumentType(drawingFilePath);
-			var doc = (SwDMDocument18)solidWorksDocumentMgr.GetDocument(drawingFilePath, documentType, true, out docOpenError);
+			var doc = (SwDMDocument18)_solidworksDocumentManager.GetDocument(drawingFilePath, documentType, true, out docOpenError);
 			try
 			{
 				if (docOpenError == SwDmDocumentOpenError.swDmDocumentOpenErrorNone)
 				{
 					//Bug 38036 Listing the external references stored in a drw file that are of SLDPRT and SLDASM types 
-					externalRefrences = (string[])doc.GetAllExternalReferences4(searchOpt, out statuses, out pathNames, out resolveStatus);
+					externalRefrences = (string[])doc.GetAllExternalReferences4(searchOpt, out statuses, out isVirtual, out timeStamps);
 				}
 			}
 			catch (Exception)
