@@ -2072,26 +2072,26 @@ namespace TreehouseUI
 			bool showExpand = false;
 			if (tree != null)
 			{
-				foreach (ComponentTree ct23 in tree.SubTrees)
+				foreach (ComponentTree child in tree.SubTrees)
 				{
-					if (ct23 != null)
+					if (child != null)
 					{
-						ParentSubTree parts = ct23.tree as ParentSubTree;
-						VisualLeafGroup parsts = ct23.tree as VisualLeafGroup;
-						if (parts != null)
+						ParentSubTree psTree = child.tree as ParentSubTree;
+						VisualLeafGroup lsTree = child.tree as VisualLeafGroup;
+						if (psTree != null)
 						{
-							if (parts.VisualNode.CorrespondingChildComponent == null ||
-								parts.VisualNode.CorrespondingChildComponent.SuppressedCount >=
-								parts.VisualNode.CorrespondingChildComponent.TotalInstanceCount)
+							if (psTree.VisualNode.CorrespondingChildComponent == null ||
+								psTree.VisualNode.CorrespondingChildComponent.SuppressedCount >=
+								psTree.VisualNode.CorrespondingChildComponent.TotalInstanceCount)
 							{
 								continue;
 							}
 							showExpand = true;
 							break;
 						}
-						else if (parsts != null)
+						else if (lsTree != null)
 						{
-							foreach (VisualTreeNode node in parsts.Leaves)
+							foreach (VisualTreeNode node in lsTree.Leaves)
 							{
 								if (node.CorrespondingChildComponent != null
 									&& node.CorrespondingChildComponent.SuppressedCount < node.CorrespondingChildComponent.TotalInstanceCount)
