@@ -1583,8 +1583,8 @@ namespace TreehouseUI
                 return;
 
             // Do we have a DocumentTemplate (the type of the listbox items)?
-            DocumentTemplate node = (DocumentTemplate)e.Data.GetData(typeof(DocumentTemplate));
-            if (node == null || !node.IsAssembly)
+            DocumentTemplate template = (DocumentTemplate)e.Data.GetData(typeof(DocumentTemplate));
+            if (template == null || !template.IsAssembly)
                 return;
 
             if (visualTree.Root != null)
@@ -1644,13 +1644,13 @@ namespace TreehouseUI
                 }
 
                 // Do we have a DocumentTemplate (the type of the listbox items)?
-                DocumentTemplate node = (DocumentTemplate)e.Data.GetData(typeof(DocumentTemplate));
-                if (node == null || !node.IsAssembly)
+                DocumentTemplate template = (DocumentTemplate)e.Data.GetData(typeof(DocumentTemplate));
+                if (template == null || !template.IsAssembly)
                     return;
 
                 // Now we know that we have a DocumentTemplate and this is for
                 // a drop onto a viewport where there is no root.
-                DocumentNode tempRoot = new DocumentNode(node, true);
+                DocumentNode tempRoot = new DocumentNode(template, true);
                 visualTree.SetTree(tempRoot);
                 visualTree.Root.VisualNode.StartWithNameHighlighted = true;
 
