@@ -629,16 +629,16 @@ namespace TreehouseUI
                 return;
 
             var wrapper = sender as TemplateWrapper;
-            bool doItLater = false;
+            bool fadeNow = false;
             // When this kind's sublist is open, the main template stays lit while the pointer
             // moves into the sublist; ListMouseExit fades it later.
             if (wrapper.DocumentTemplate.IsAssembly && assemblyBorder != activeSublistBorder)
-                doItLater = true;
+                fadeNow = true;
             else if (wrapper.DocumentTemplate.IsPart && partBorder != activeSublistBorder)
-                doItLater = true;
+                fadeNow = true;
             else if (wrapper.DocumentTemplate.IsDrawing && drawingBorder != activeSublistBorder)
-                doItLater = true;
-            if (doItLater)
+                fadeNow = true;
+            if (fadeNow)
                 FadeOutTemplate(wrapper);
         }
 
