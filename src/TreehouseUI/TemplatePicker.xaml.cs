@@ -300,12 +300,12 @@ namespace TreehouseUI
                     margin.Top = Math.Max(top, heightSoFar + t.ActualHeight / 2.0 - listBorder.ActualHeight / 2.0);
                     listBorder.Margin = margin;
 
-                    Thickness listBorderMargin = new Thickness(0);
-                    listBorderMargin.Top = heightSoFar;
-                    listBorderMargin.Left = t.Margin.Left;
+                    Thickness mainBorderMargin = new Thickness(0);
+                    mainBorderMargin.Top = heightSoFar;
+                    mainBorderMargin.Left = t.Margin.Left;
                     // The highlight border sits over the main item and is 40 wider, so it spans
                     // the gap toward the sublist column.
-                    mainBorder.Margin = listBorderMargin;
+                    mainBorder.Margin = mainBorderMargin;
                     mainBorder.Height = t.ActualHeight + mainBorder.Padding.Bottom;
                     mainBorder.Width = t.ActualWidth + 40.0;
                 }
