@@ -572,8 +572,8 @@ namespace TreehouseUI
             GiveFeedbackEventHandler feedbackHandler = new GiveFeedbackEventHandler(DragSource_GiveFeedback);
             (sender as FrameworkElement).GiveFeedback += feedbackHandler;
 
-            DragEventHandler queryContinueHandler = new DragEventHandler(Window1_DragOver);
-            DragScope.PreviewDragOver += queryContinueHandler;
+            DragEventHandler dragOverHandler = new DragEventHandler(Window1_DragOver);
+            DragScope.PreviewDragOver += dragOverHandler;
 
             DragEventHandler dragLeaveHandler = new DragEventHandler(DragScope_DragLeave);
             DragScope.DragLeave += dragLeaveHandler;
@@ -603,7 +603,7 @@ namespace TreehouseUI
             (sender as FrameworkElement).GiveFeedback -= feedbackHandler;
             DragScope.DragLeave -= dragLeaveHandler;
             DragScope.QueryContinueDrag -= quitHandler;
-            DragScope.PreviewDragOver -= queryContinueHandler;
+            DragScope.PreviewDragOver -= dragOverHandler;
 
             IsDragging = false;
         }
@@ -623,8 +623,8 @@ namespace TreehouseUI
             _previousDrop = DragScope.AllowDrop;
             DragScope.AllowDrop = true;
 
-            DragEventHandler queryContinueHandler = new DragEventHandler(Window1_DragOver);
-            DragScope.PreviewDragOver += queryContinueHandler;
+            DragEventHandler dragOverHandler = new DragEventHandler(Window1_DragOver);
+            DragScope.PreviewDragOver += dragOverHandler;
 
             DragEventHandler dragLeaveHandler = new DragEventHandler(DragScope_DragLeave);
             DragScope.DragLeave += dragLeaveHandler;
