@@ -1603,7 +1603,7 @@ namespace TreehouseUI
                 if (originalBackgroundBrush == null)
                 {
                     originalBackgroundBrush = Background;
-                    originalOutsideBorderBrush = outsideDockPanel.Background;
+                    originalOutsideDockPanelBrush = outsideDockPanel.Background;
                     originalBackgroundColor = HwndSource.FromHwnd(hwnd).CompositionTarget.BackgroundColor;
                 }
                 outsideBorder.Margin = new Thickness(5);
@@ -1617,7 +1617,7 @@ namespace TreehouseUI
                 if (originalBackgroundBrush != null)
                 {
                     Background = originalBackgroundBrush;
-                    outsideDockPanel.Background = originalOutsideBorderBrush;
+                    outsideDockPanel.Background = originalOutsideDockPanelBrush;
                     HwndSource.FromHwnd(hwnd).CompositionTarget.BackgroundColor = originalBackgroundColor;
                 }
             }
@@ -1868,7 +1868,7 @@ namespace TreehouseUI
         private static Window1 instance = null;
 
         private System.Windows.Media.Brush originalBackgroundBrush = null;
-        private System.Windows.Media.Brush originalOutsideBorderBrush = null;
+        private System.Windows.Media.Brush originalOutsideDockPanelBrush = null;
         private System.Windows.Media.Color originalBackgroundColor;
 
         private string _resource_lang;
