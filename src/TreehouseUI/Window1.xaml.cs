@@ -986,7 +986,7 @@ namespace TreehouseUI
             if (errorFound && !string.IsNullOrEmpty(errorMessage))
             {
                 ExistingFileList existingFileList = new ExistingFileList();
-                existingFileList.Owner = this as Window;
+                existingFileList.Owner = this;
                 existingFileList.YesNoButtonPanel.Visibility = Visibility.Collapsed;
                 existingFileList.OkButtonPanel.Visibility = Visibility.Visible;
                 existingFileList.FileMessageText = StringUtils.FindResource("The following files do not have the Destination folder path set. Please set the Destination folder path(s) for these file(s).").ToString();
@@ -1082,7 +1082,7 @@ namespace TreehouseUI
                 if (!string.IsNullOrEmpty(errorMessage))
                 {
                     ExistingFileList existingFileList = new ExistingFileList();
-                    existingFileList.Owner = this as Window;
+                    existingFileList.Owner = this;
                     existingFileList.YesNoButtonPanel.Visibility = Visibility.Collapsed;
                     existingFileList.OkButtonPanel.Visibility = Visibility.Visible;
                     existingFileList.FileMessageText = StringUtils.FindResource("The following files are in the selected export folder:").ToString();
@@ -1108,7 +1108,7 @@ namespace TreehouseUI
                 eFileList.FileListText = str;
                 eFileList.FileQuestionText = (string)Application.Current.FindResource("To continue Treehouse will overwrite these files. Do you want to continue?");
 
-                eFileList.Owner = this as Window;
+                eFileList.Owner = this;
 
                 eFileList.Left = (this.ActualWidth - eFileList.Width) / 2;
                 eFileList.Top = 200;
@@ -1136,7 +1136,7 @@ namespace TreehouseUI
                     if (templatesSelectedManually.ContainsKey(node.Template.TemplatePath))
                         node.Template.TemplatePath = templatesSelectedManually[node.Template.TemplatePath];
                     else if (MessageBoxResult.OK == MessageBox.Show(
-                            this as Window,
+                            this,
                             String.Format((string)Application.Current.FindResource("Template {0} was not found on disk. Do you want to try to locate it?"),
                                 System.IO.Path.GetFileName(node.Template.TemplatePath)),
                             (string)Application.Current.FindResource("Template not found."),
@@ -1200,7 +1200,7 @@ namespace TreehouseUI
                     fileListString += node.Filename + "\n";
                 }
 
-                existingFileList.Owner = this as Window;
+                existingFileList.Owner = this;
 
                 existingFileList.FileMessageText = (string)Application.Current.FindResource("The following existing files will be altered by Treehouse and saved in the latest version of SOLIDWORKS available on this computer:");
                 existingFileList.FileListText = fileListString;
@@ -1410,7 +1410,7 @@ namespace TreehouseUI
             visualTreeViewer.HideWaitDisplay();
 
             if (ExportMessage != "")
-                MessageBox.Show((Window)this, ExportMessage, (string)Application.Current.FindResource("Treehouse"), MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show(this, ExportMessage, (string)Application.Current.FindResource("Treehouse"), MessageBoxButton.OK, MessageBoxImage.Hand);
         }
 
         private void saveAsItem_Click(object sender, RoutedEventArgs e)
