@@ -131,8 +131,7 @@ namespace TreehouseUI
 
         public string TreehouseHelpFile()
         {
-            string helpfile = TreehouseFileInterface.SolidWorksPath.SolidWorksHome + "\\lang\\" + _resource_lang + "\\treehouse.chm";
-            return helpfile;
+            return TreehouseFileInterface.SolidWorksPath.SolidWorksHome + "\\lang\\" + _resource_lang + "\\treehouse.chm";
         }
 
         private void InitializeTreehouseWindowPost()
@@ -539,13 +538,11 @@ namespace TreehouseUI
         /// </summary>
         private DependencyObject GetAncestorOfTypeWithName(DependencyObject elt, Type type, string name)
         {
-            DependencyObject ret = null;
             if (elt == null)
                 return null;
             if (elt.GetType() == type && ((FrameworkElement)elt).Name.Equals(name))
                 return elt;
-            ret = GetAncestorOfTypeWithName(VisualTreeHelper.GetParent(elt), type, name);
-            return ret;
+            return GetAncestorOfTypeWithName(VisualTreeHelper.GetParent(elt), type, name);
         }
         #endregion
 
