@@ -942,7 +942,7 @@ namespace TreehouseUI
             if (visualTreeViewer.visualTree.Root == null)
                 return;
 
-            TreehouseExcelExporter.ExcelExporter ee = new TreehouseExcelExporter.ExcelExporter(visualTreeViewer.visualTree.Root.VisualNode.Node);
+            new TreehouseExcelExporter.ExcelExporter(visualTreeViewer.visualTree.Root.VisualNode.Node);
         }
 
         /// <summary>
