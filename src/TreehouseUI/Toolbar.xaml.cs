@@ -164,17 +164,17 @@ namespace TreehouseUI
             if (ParentWindow.visualTreeViewer.CapturingZoomArea == true)
                 ParentWindow.visualTreeViewer.EndZoomToArea();
 
-            string fileContaining = ParentWindow.TreehouseHelpFile();
+            string helpFile = ParentWindow.TreehouseHelpFile();
 
             try
             {
                 // Starting a document path opens it with its associated program. Any failure
                 // reports the path instead.
-                System.Diagnostics.Process.Start(fileContaining);
+                System.Diagnostics.Process.Start(helpFile);
             }
             catch
             {
-                MessageBox.Show(Application.Current.FindResource("Error opening file.").ToString() + "\n" + fileContaining);
+                MessageBox.Show(Application.Current.FindResource("Error opening file.").ToString() + "\n" + helpFile);
             }
         }
 
