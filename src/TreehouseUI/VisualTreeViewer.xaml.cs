@@ -1583,8 +1583,8 @@ namespace TreehouseUI
                 return;
 
             // Do we have a DocumentTemplate (the type of the listbox items)?
-            DocumentTemplate node = (DocumentTemplate)e.Data.GetData(typeof(DocumentTemplate));
-            if (node == null || !node.IsAssembly)
+            DocumentTemplate template = (DocumentTemplate)e.Data.GetData(typeof(DocumentTemplate));
+            if (template == null || !template.IsAssembly)
                 return;
 
             if (visualTree.Root != null)
@@ -1644,13 +1644,13 @@ namespace TreehouseUI
                 }
 
                 // Do we have a DocumentTemplate (the type of the listbox items)?
-                DocumentTemplate node = (DocumentTemplate)e.Data.GetData(typeof(DocumentTemplate));
-                if (node == null || !node.IsAssembly)
+                DocumentTemplate template = (DocumentTemplate)e.Data.GetData(typeof(DocumentTemplate));
+                if (template == null || !template.IsAssembly)
                     return;
 
                 // Now we know that we have a DocumentTemplate and this is for
                 // a drop onto a viewport where there is no root.
-                DocumentNode tempRoot = new DocumentNode(node, true);
+                DocumentNode tempRoot = new DocumentNode(template, true);
                 visualTree.SetTree(tempRoot);
                 visualTree.Root.VisualNode.StartWithNameHighlighted = true;
 
@@ -2072,26 +2072,26 @@ namespace TreehouseUI
 			bool showExpand = false;
 			if (tree != null)
 			{
-				foreach (ComponentTree ct23 in tree.SubTrees)
+				foreach (ComponentTree child in tree.SubTrees)
 				{
-					if (ct23 != null)
+					if (child != null)
 					{
-						ParentSubTree parts = ct23.tree as ParentSubTree;
-						VisualLeafGroup parsts = ct23.tree as VisualLeafGroup;
-						if (parts != null)
+						ParentSubTree psTree = child.tree as ParentSubTree;
+						VisualLeafGroup lsTree = child.tree as VisualLeafGroup;
+						if (psTree != null)
 						{
-							if (parts.VisualNode.CorrespondingChildComponent == null ||
-								parts.VisualNode.CorrespondingChildComponent.SuppressedCount >=
-								parts.VisualNode.CorrespondingChildComponent.TotalInstanceCount)
+							if (psTree.VisualNode.CorrespondingChildComponent == null ||
+								psTree.VisualNode.CorrespondingChildComponent.SuppressedCount >=
+								psTree.VisualNode.CorrespondingChildComponent.TotalInstanceCount)
 							{
 								continue;
 							}
 							showExpand = true;
 							break;
 						}
-						else if (parsts != null)
+						else if (lsTree != null)
 						{
-							foreach (VisualTreeNode node in parsts.Leaves)
+							foreach (VisualTreeNode node in lsTree.Leaves)
 							{
 								if (node.CorrespondingChildComponent != null
 									&& node.CorrespondingChildComponent.SuppressedCount < node.CorrespondingChildComponent.TotalInstanceCount)

@@ -131,8 +131,7 @@ namespace TreehouseUI
 
         public string TreehouseHelpFile()
         {
-            string helpfile = TreehouseFileInterface.SolidWorksPath.SolidWorksHome + "\\lang\\" + _resource_lang + "\\treehouse.chm";
-            return helpfile;
+            return TreehouseFileInterface.SolidWorksPath.SolidWorksHome + "\\lang\\" + _resource_lang + "\\treehouse.chm";
         }
 
         private void InitializeTreehouseWindowPost()
@@ -539,13 +538,11 @@ namespace TreehouseUI
         /// </summary>
         private DependencyObject GetAncestorOfTypeWithName(DependencyObject elt, Type type, string name)
         {
-            DependencyObject ret = null;
             if (elt == null)
                 return null;
             if (elt.GetType() == type && ((FrameworkElement)elt).Name.Equals(name))
                 return elt;
-            ret = GetAncestorOfTypeWithName(VisualTreeHelper.GetParent(elt), type, name);
-            return ret;
+            return GetAncestorOfTypeWithName(VisualTreeHelper.GetParent(elt), type, name);
         }
         #endregion
 
@@ -572,8 +569,8 @@ namespace TreehouseUI
             GiveFeedbackEventHandler feedbackHandler = new GiveFeedbackEventHandler(DragSource_GiveFeedback);
             (sender as FrameworkElement).GiveFeedback += feedbackHandler;
 
-            DragEventHandler queryContinueHandler = new DragEventHandler(Window1_DragOver);
-            DragScope.PreviewDragOver += queryContinueHandler;
+            DragEventHandler dragOverHandler = new DragEventHandler(Window1_DragOver);
+            DragScope.PreviewDragOver += dragOverHandler;
 
             DragEventHandler dragLeaveHandler = new DragEventHandler(DragScope_DragLeave);
             DragScope.DragLeave += dragLeaveHandler;
@@ -603,7 +600,7 @@ namespace TreehouseUI
             (sender as FrameworkElement).GiveFeedback -= feedbackHandler;
             DragScope.DragLeave -= dragLeaveHandler;
             DragScope.QueryContinueDrag -= quitHandler;
-            DragScope.PreviewDragOver -= queryContinueHandler;
+            DragScope.PreviewDragOver -= dragOverHandler;
 
             IsDragging = false;
         }
@@ -623,8 +620,8 @@ namespace TreehouseUI
             _previousDrop = DragScope.AllowDrop;
             DragScope.AllowDrop = true;
 
-            DragEventHandler queryContinueHandler = new DragEventHandler(Window1_DragOver);
-            DragScope.PreviewDragOver += queryContinueHandler;
+            DragEventHandler dragOverHandler = new DragEventHandler(Window1_DragOver);
+            DragScope.PreviewDragOver += dragOverHandler;
 
             DragEventHandler dragLeaveHandler = new DragEventHandler(DragScope_DragLeave);
             DragScope.DragLeave += dragLeaveHandler;
@@ -945,7 +942,7 @@ namespace TreehouseUI
             if (visualTreeViewer.visualTree.Root == null)
                 return;
 
-            TreehouseExcelExporter.ExcelExporter ee = new TreehouseExcelExporter.ExcelExporter(visualTreeViewer.visualTree.Root.VisualNode.Node);
+            new TreehouseExcelExporter.ExcelExporter(visualTreeViewer.visualTree.Root.VisualNode.Node);
         }
 
         /// <summary>
@@ -986,7 +983,7 @@ namespace TreehouseUI
             if (errorFound && !string.IsNullOrEmpty(errorMessage))
             {
                 ExistingFileList existingFileList = new ExistingFileList();
-                existingFileList.Owner = this as Window;
+                existingFileList.Owner = this;
                 existingFileList.YesNoButtonPanel.Visibility = Visibility.Collapsed;
                 existingFileList.OkButtonPanel.Visibility = Visibility.Visible;
                 existingFileList.FileMessageText = StringUtils.FindResource("The following files do not have the Destination folder path set. Please set the Destination folder path(s) for these file(s).").ToString();
@@ -1082,7 +1079,7 @@ namespace TreehouseUI
                 if (!string.IsNullOrEmpty(errorMessage))
                 {
                     ExistingFileList existingFileList = new ExistingFileList();
-                    existingFileList.Owner = this as Window;
+                    existingFileList.Owner = this;
                     existingFileList.YesNoButtonPanel.Visibility = Visibility.Collapsed;
                     existingFileList.OkButtonPanel.Visibility = Visibility.Visible;
                     existingFileList.FileMessageText = StringUtils.FindResource("The following files are in the selected export folder:").ToString();
@@ -1108,7 +1105,7 @@ namespace TreehouseUI
                 eFileList.FileListText = str;
                 eFileList.FileQuestionText = (string)Application.Current.FindResource("To continue Treehouse will overwrite these files. Do you want to continue?");
 
-                eFileList.Owner = this as Window;
+                eFileList.Owner = this;
 
                 eFileList.Left = (this.ActualWidth - eFileList.Width) / 2;
                 eFileList.Top = 200;
@@ -1136,7 +1133,7 @@ namespace TreehouseUI
                     if (templatesSelectedManually.ContainsKey(node.Template.TemplatePath))
                         node.Template.TemplatePath = templatesSelectedManually[node.Template.TemplatePath];
                     else if (MessageBoxResult.OK == MessageBox.Show(
-                            this as Window,
+                            this,
                             String.Format((string)Application.Current.FindResource("Template {0} was not found on disk. Do you want to try to locate it?"),
                                 System.IO.Path.GetFileName(node.Template.TemplatePath)),
                             (string)Application.Current.FindResource("Template not found."),
@@ -1200,7 +1197,7 @@ namespace TreehouseUI
                     fileListString += node.Filename + "\n";
                 }
 
-                existingFileList.Owner = this as Window;
+                existingFileList.Owner = this;
 
                 existingFileList.FileMessageText = (string)Application.Current.FindResource("The following existing files will be altered by Treehouse and saved in the latest version of SOLIDWORKS available on this computer:");
                 existingFileList.FileListText = fileListString;
@@ -1410,7 +1407,7 @@ namespace TreehouseUI
             visualTreeViewer.HideWaitDisplay();
 
             if (ExportMessage != "")
-                MessageBox.Show((Window)this, ExportMessage, (string)Application.Current.FindResource("Treehouse"), MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show(this, ExportMessage, (string)Application.Current.FindResource("Treehouse"), MessageBoxButton.OK, MessageBoxImage.Hand);
         }
 
         private void saveAsItem_Click(object sender, RoutedEventArgs e)
@@ -1603,7 +1600,7 @@ namespace TreehouseUI
                 if (originalBackgroundBrush == null)
                 {
                     originalBackgroundBrush = Background;
-                    originalOutsideBorderBrush = outsideDockPanel.Background;
+                    originalOutsideDockPanelBrush = outsideDockPanel.Background;
                     originalBackgroundColor = HwndSource.FromHwnd(hwnd).CompositionTarget.BackgroundColor;
                 }
                 outsideBorder.Margin = new Thickness(5);
@@ -1617,7 +1614,7 @@ namespace TreehouseUI
                 if (originalBackgroundBrush != null)
                 {
                     Background = originalBackgroundBrush;
-                    outsideDockPanel.Background = originalOutsideBorderBrush;
+                    outsideDockPanel.Background = originalOutsideDockPanelBrush;
                     HwndSource.FromHwnd(hwnd).CompositionTarget.BackgroundColor = originalBackgroundColor;
                 }
             }
@@ -1868,7 +1865,7 @@ namespace TreehouseUI
         private static Window1 instance = null;
 
         private System.Windows.Media.Brush originalBackgroundBrush = null;
-        private System.Windows.Media.Brush originalOutsideBorderBrush = null;
+        private System.Windows.Media.Brush originalOutsideDockPanelBrush = null;
         private System.Windows.Media.Color originalBackgroundColor;
 
         private string _resource_lang;
