@@ -841,12 +841,12 @@ namespace TreehouseUI
                             VisualTreeNode laterNode = ((nextTree.tree as ParentSubTree).VisualNode);
                             if (firstNode.Configuration.Document == laterNode.Configuration.Document)
                             {
-                                Point test = firstNode.GetLayoutPoint(VisualTreeNode.LayoutLocation.TOP_RIGHT, 1, false);
-                                Point test1 = laterNode.GetLayoutPoint(VisualTreeNode.LayoutLocation.TOP_LEFT, 1, false);
-                                test.Y = test.Y - firstNode.NodeMargin.Top;
+                                Point firstTopRight = firstNode.GetLayoutPoint(VisualTreeNode.LayoutLocation.TOP_RIGHT, 1, false);
+                                Point laterTopLeft = laterNode.GetLayoutPoint(VisualTreeNode.LayoutLocation.TOP_LEFT, 1, false);
+                                firstTopRight.Y = firstTopRight.Y - firstNode.NodeMargin.Top;
 
                                 drawingContext.DrawLine(VisualSubTree.ConfigConnectorPen,
-                                    new Point(test.X, test.Y + 50), new Point(test1.X, test.Y + 50));
+                                    new Point(firstTopRight.X, firstTopRight.Y + 50), new Point(laterTopLeft.X, firstTopRight.Y + 50));
                             }
                         }
 
