@@ -830,15 +830,13 @@ namespace TreehouseUI
                         Point curTopPoint = curTree.tree.TopConnectorPoint;
                         drawingContext.DrawLine(VisualSubTree.ConnectorPen, curTopPoint, new Point(curTopPoint.X, midpoint));
 
-                        var nextTree = curTree;
-
                         // Adjacent non-group subtrees that share a document are different
                         // configurations of it. A second pen links them 50 units below the top of
                         // the first node.
-                        if (lastDrawnSubtree != null && lastDrawnSubtree.isGroup == false && nextTree.isGroup == false)
+                        if (lastDrawnSubtree != null && lastDrawnSubtree.isGroup == false && curTree.isGroup == false)
                         {
                             VisualTreeNode firstNode = ((lastDrawnSubtree.tree as ParentSubTree).VisualNode);
-                            VisualTreeNode laterNode = ((nextTree.tree as ParentSubTree).VisualNode);
+                            VisualTreeNode laterNode = ((curTree.tree as ParentSubTree).VisualNode);
                             if (firstNode.Configuration.Document == laterNode.Configuration.Document)
                             {
                                 Point firstTopRight = firstNode.GetLayoutPoint(VisualTreeNode.LayoutLocation.TOP_RIGHT, 1, false);
@@ -850,7 +848,7 @@ namespace TreehouseUI
                             }
                         }
 
-                        lastDrawnSubtree = nextTree;
+                        lastDrawnSubtree = curTree;
                     }
                 }
             }
