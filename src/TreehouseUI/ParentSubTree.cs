@@ -702,12 +702,11 @@ namespace TreehouseUI
 
         void ExpandClick(object sender, RoutedEventArgs e)
         {
-            // Despite its name, the flag is true when Shift is held. Shift+Click expands or
-            // collapses all descendants.
-            bool ctrlDown = ((Keyboard.Modifiers & ModifierKeys.Shift) > 0);
+            // Shift+Click expands or collapses all descendants.
+            bool shiftDown = ((Keyboard.Modifiers & ModifierKeys.Shift) > 0);
 
             TopTree.ParentView.SetFocusNode(VisualNode);
-            if (ctrlDown)
+            if (shiftDown)
             {
                 if (collapsed)
                 {
