@@ -1065,7 +1065,6 @@ namespace TreehouseUI
             Size reqSize = new Size(0, 0);
 
 
-            const double vertSpacing = 40;
             double widestPoint = 0;
             levelOffsetWidths = new List<OffsetWidth>();
             double widestNodeCenter = 0;
@@ -1096,7 +1095,7 @@ namespace TreehouseUI
                         levelOffsetWidths.Add(new OffsetWidth(children[level].Offset, children[level].Width + levelHorSpacing));
                     }
                     curRect.X = 0;
-                    curRect.Y = root.DesiredSize.Height + vertSpacing;
+                    curRect.Y = root.DesiredSize.Height + LevelSpacing;
 
                     if (arrange)
                     {
@@ -1129,7 +1128,7 @@ namespace TreehouseUI
                         }
                     }
                     curRect.X = offset;
-                    curRect.Y = root.DesiredSize.Height + vertSpacing;
+                    curRect.Y = root.DesiredSize.Height + LevelSpacing;
 
                     if (arrange)
                     {

@@ -700,7 +700,7 @@ namespace TreehouseUI
 
             // The number of tree levels the grid covers. Example: one row of 96-high nodes gives a
             // height of 18 + 96 + 18 = 132, and ceil(92 / 136) = 1.
-            int maxRows = (int)(Math.Ceiling((final.Height - 40) / (largest.Height + 40)));
+            int maxRows = (int)(Math.Ceiling((final.Height - LevelSpacing) / (largest.Height + LevelSpacing)));
 
             // The list is trimmed or extended in place to exactly maxRows entries, each spanning
             // the full grid width.
