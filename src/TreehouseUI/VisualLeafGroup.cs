@@ -726,11 +726,11 @@ namespace TreehouseUI
             Point p = new Point(this.Location.X, this.Location.Y + .5);
 
             ParentSubTree vt = parentTree.ParentTree;
-            int convert = 1;
+            int step = 1;
             // level counts how many steps to walk up the tree, starting from the parent's parent;
             // -1 walks to the root, giving top-level coordinates. The parent's own location is not
             // added.
-            for ( ; vt != null && (convert < level || level < 0) ; vt = vt.ParentTree, convert++)
+            for ( ; vt != null && (step < level || level < 0) ; vt = vt.ParentTree, step++)
             {
                 p.X += vt.Location.X;
                 p.Y += vt.Location.Y;
