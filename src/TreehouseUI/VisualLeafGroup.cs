@@ -508,17 +508,17 @@ namespace TreehouseUI
             if (!Collapsed || leaves.Count == 1)
             {
                 int i = 0;
-                foreach (VisualTreeNode vsb in leaves)
+                foreach (VisualTreeNode vtn in leaves)
                 {
                     if (i++ == 0)
-                        singleNode = vsb;
-                    vsb.Measure(infinity);
+                        singleNode = vtn;
+                    vtn.Measure(infinity);
                     // The first measured node sets the shared single-node size once, for all
                     // groups; ArrangePartGrid uses this height for every grid cell.
                     if (VisualSubTree.SingleInstanceHeight < 0)
-                        VisualSubTree.SingleInstanceHeight = vsb.DesiredSize.Height - vsb.NodeMargin.Top;
+                        VisualSubTree.SingleInstanceHeight = vtn.DesiredSize.Height - vtn.NodeMargin.Top;
                     if (VisualSubTree.SingleInstanceWidth < 0)
-                        VisualSubTree.SingleInstanceWidth = vsb.DesiredSize.Width - vsb.NodeMargin.Right;
+                        VisualSubTree.SingleInstanceWidth = vtn.DesiredSize.Width - vtn.NodeMargin.Right;
                 }
                 // The grid size is computed without arranging, and the border is sized to it less
                 // one thickness, so its stroke stays inside the grid bounds.
