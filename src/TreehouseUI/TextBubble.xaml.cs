@@ -84,7 +84,7 @@ namespace TreehouseUI
         /// </summary>
         private void UpdateArrowLocation()
         {
-            Visibility arrowVisibility = ShowCloseButton ? Visibility.Visible : Visibility.Hidden;
+            Visibility closeButtonVisibility = ShowCloseButton ? Visibility.Visible : Visibility.Hidden;
             switch (ArrowLocation)
             {
                 case ArrowLocations.TopLeft:
@@ -94,7 +94,7 @@ namespace TreehouseUI
                     BottomRightArrow.Opacity = 0;
 
                     LeftCloseButton.Visibility = Visibility.Hidden;
-                    RightCloseButton.Visibility = arrowVisibility;
+                    RightCloseButton.Visibility = closeButtonVisibility;
                     break;
                 case ArrowLocations.TopRight:
                     TopLeftArrow.Opacity = 0;
@@ -102,7 +102,7 @@ namespace TreehouseUI
                     BottomLeftArrow.Opacity = 0;
                     BottomRightArrow.Opacity = 0;
 
-                    LeftCloseButton.Visibility = arrowVisibility;
+                    LeftCloseButton.Visibility = closeButtonVisibility;
                     RightCloseButton.Visibility = Visibility.Hidden;
                     break;
                 case ArrowLocations.BottomLeft:
@@ -112,7 +112,7 @@ namespace TreehouseUI
                     BottomRightArrow.Opacity = 0;
 
                     LeftCloseButton.Visibility = Visibility.Hidden;
-                    RightCloseButton.Visibility = arrowVisibility;
+                    RightCloseButton.Visibility = closeButtonVisibility;
                     break;
                 case ArrowLocations.BottomRight:
                     TopLeftArrow.Opacity = 0;
@@ -120,7 +120,7 @@ namespace TreehouseUI
                     BottomLeftArrow.Opacity = 0;
                     BottomRightArrow.Opacity = 1;
 
-                    LeftCloseButton.Visibility = arrowVisibility;
+                    LeftCloseButton.Visibility = closeButtonVisibility;
                     RightCloseButton.Visibility = Visibility.Hidden;
                     break;
             }
