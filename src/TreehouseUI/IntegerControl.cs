@@ -42,9 +42,9 @@ namespace TreehouseUI
             {
                 // Keeps the caret the same distance from the end. Example: "1234" with the caret
                 // at 2 is 2 from the end, so "12345" puts it at 3.
-                int initialTextLength = control.Text.Length - control.CaretIndex;
+                int charsAfterCaret = control.Text.Length - control.CaretIndex;
                 control.Text = newValue.Value.ToString();
-                control.CaretIndex = Math.Max(0, control.Text.Length - initialTextLength);
+                control.CaretIndex = Math.Max(0, control.Text.Length - charsAfterCaret);
             }
             control.FireChanged(newValue, (int?)e.OldValue);
         }
@@ -61,9 +61,9 @@ namespace TreehouseUI
                 disableUpdatesThroughTextChange = true;
                 SetValue(IntegerValueProperty, value);
 
-                int initialTextLength = Text.Length - CaretIndex;
+                int charsAfterCaret = Text.Length - CaretIndex;
                 Text = value.Value.ToString();
-                CaretIndex = Math.Max(0, Text.Length - initialTextLength);
+                CaretIndex = Math.Max(0, Text.Length - charsAfterCaret);
 
                 // Once IntegerValue has been set, Text events can update the value as normal.
                 disableUpdatesThroughTextChange = false;
@@ -207,9 +207,9 @@ namespace TreehouseUI
         {
             disableUpdatesThroughTextChange = true;
             SetValue(IntegerControl.IntegerValueProperty, newValue);
-            int initialTextLength = Text.Length - CaretIndex;
+            int charsAfterCaret = Text.Length - CaretIndex;
             Text = newValue.ToString();
-            CaretIndex = Math.Max(0, Text.Length - initialTextLength);
+            CaretIndex = Math.Max(0, Text.Length - charsAfterCaret);
             disableUpdatesThroughTextChange = false;
         }
     }
