@@ -59,7 +59,7 @@ namespace TreehouseUI
 
         // Returns NaN if the change is invalid, and
         // the value that would be set otherwise.
-        private double IsValidChange()
+        private double ValueOfChange()
         {
             double result = double.NaN;
 
@@ -105,7 +105,7 @@ namespace TreehouseUI
 
         protected override void OnTextChanged(TextChangedEventArgs e)
         {
-            double value = IsValidChange();
+            double value = ValueOfChange();
 
             if (double.IsNaN(value))
             {
