@@ -122,7 +122,7 @@ namespace TreehouseUI
         {
             // Before the adorner is added to a layer, Parent is null and the move only takes
             // effect on the next layout.
-            AdornerLayer layer = (AdornerLayer)(object)this.Parent;
+            AdornerLayer layer = (AdornerLayer)this.Parent;
             if (layer != null)
             {
                 layer.Update(this.AdornedElement);
