@@ -44,7 +44,6 @@ namespace TreehouseUI
                 SetValue(ValueProperty, value);
                 if (value != null)
                 {
-                    String separatorCharacter = Application.Current.FindResource("dateSeparatorCharacter").ToString();
                     Text =value.DateString;
                 }
             }
@@ -57,7 +56,6 @@ namespace TreehouseUI
             TreehouseModel.Date newValue = (TreehouseModel.Date)e.NewValue;
             if (newValue != null)
             {
-                String separatorCharacter = Application.Current.FindResource("dateSeparatorCharacter").ToString();
                 control.Text = newValue.DateString;               
             }
         }
