@@ -1067,7 +1067,7 @@ namespace TreehouseUI
 
             double widestPoint = 0;
             levelOffsetWidths = new List<OffsetWidth>();
-            double widestNodeCenter = 0;
+            double averageChildCenter = 0;
             List<Rect> rects = new List<Rect>();
             // The loop stops as soon as the subtree is collapsed, so a collapsed subtree reports
             // only its own node and expand button in the size it returns.
@@ -1164,7 +1164,7 @@ namespace TreehouseUI
                 }
                 // Each child's center contributes its share of an average. With two children whose
                 // centers sit at 40 and 160, this adds 20 and 80, so the average is 100.
-                widestNodeCenter += (curRect.X + children[0].Offset + (children[0].Width / 2)) / usedSubTrees.Count;
+                averageChildCenter += (curRect.X + children[0].Offset + (children[0].Width / 2)) / usedSubTrees.Count;
                 reqSize.Height = Math.Max(reqSize.Height, curRect.Bottom);
             }
             // When the root is wider than its children, the children shift right by half the
@@ -1197,7 +1197,7 @@ namespace TreehouseUI
             reqSize.Height = Math.Max(root.DesiredSize.Height, reqSize.Height);
             // Centers the root over the average child center, but never moves it left of zero.
             // With that average at 100 and a root 60 wide, X = 100 - 30 = 70.
-            curRect.X = Math.Max(widestNodeCenter, root.DesiredSize.Width / 2) - root.DesiredSize.Width / 2;
+            curRect.X = Math.Max(averageChildCenter, root.DesiredSize.Width / 2) - root.DesiredSize.Width / 2;
             curRect.Y = 0;
             curRect.Width = root.DesiredSize.Width;
             curRect.Height = root.DesiredSize.Height;
