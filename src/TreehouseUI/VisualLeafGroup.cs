@@ -650,20 +650,20 @@ namespace TreehouseUI
 
             // Cells have a fixed width of 130 and a gap of 18. Column 1 therefore starts at 1 *
             // (130 + 18) + 18 = 166.
-            Size largest = new Size(105, 96);
+            Size cellSize = new Size(105, 96);
 
             if (VisualSubTree.SingleInstanceHeight > 0)
-                largest.Height = VisualSubTree.SingleInstanceHeight;
-            largest.Width = 130;
+                cellSize.Height = VisualSubTree.SingleInstanceHeight;
+            cellSize.Width = 130;
 
             for (int i = 0; i < vtnList.Count; i++)
             {
                 int row = i / c;
                 int col = i % c;
                 Rect placement = new Rect(
-                    (col * (largest.Width + 18))
+                    (col * (cellSize.Width + 18))
                      + 18,
-                    0, largest.Width, vtnList[i].DesiredSize.Height);
+                    0, cellSize.Width, vtnList[i].DesiredSize.Height);
 
                 // Rows can have different heights, so Y is the sum of the heights of the nodes
                 // above in the same column plus 18 for each gap. Example: row 2 is at h(0) + h(c)
@@ -700,7 +700,7 @@ namespace TreehouseUI
 
             // The number of tree levels the grid covers. Example: one row of 96-high nodes gives a
             // height of 18 + 96 + 18 = 132, and ceil(92 / 136) = 1.
-            int maxRows = (int)(Math.Ceiling((final.Height - LevelSpacing) / (largest.Height + LevelSpacing)));
+            int maxRows = (int)(Math.Ceiling((final.Height - LevelSpacing) / (cellSize.Height + LevelSpacing)));
 
             // The list is trimmed or extended in place to exactly maxRows entries, each spanning
             // the full grid width.
