@@ -702,12 +702,11 @@ namespace TreehouseUI
 
         void ExpandClick(object sender, RoutedEventArgs e)
         {
-            // Despite its name, the flag is true when Shift is held. Shift+Click expands or
-            // collapses all descendants.
-            bool ctrlDown = ((Keyboard.Modifiers & ModifierKeys.Shift) > 0);
+            // Shift+Click expands or collapses all descendants.
+            bool shiftDown = ((Keyboard.Modifiers & ModifierKeys.Shift) > 0);
 
             TopTree.ParentView.SetFocusNode(VisualNode);
-            if (ctrlDown)
+            if (shiftDown)
             {
                 if (collapsed)
                 {
@@ -830,27 +829,25 @@ namespace TreehouseUI
                         Point curTopPoint = curTree.tree.TopConnectorPoint;
                         drawingContext.DrawLine(VisualSubTree.ConnectorPen, curTopPoint, new Point(curTopPoint.X, midpoint));
 
-                        var nextTree = curTree;
-
                         // Adjacent non-group subtrees that share a document are different
                         // configurations of it. A second pen links them 50 units below the top of
                         // the first node.
-                        if (lastDrawnSubtree != null && lastDrawnSubtree.isGroup == false && nextTree.isGroup == false)
+                        if (lastDrawnSubtree != null && lastDrawnSubtree.isGroup == false && curTree.isGroup == false)
                         {
                             VisualTreeNode firstNode = ((lastDrawnSubtree.tree as ParentSubTree).VisualNode);
-                            VisualTreeNode laterNode = ((nextTree.tree as ParentSubTree).VisualNode);
+                            VisualTreeNode laterNode = ((curTree.tree as ParentSubTree).VisualNode);
                             if (firstNode.Configuration.Document == laterNode.Configuration.Document)
                             {
-                                Point test = firstNode.GetLayoutPoint(VisualTreeNode.LayoutLocation.TOP_RIGHT, 1, false);
-                                Point test1 = laterNode.GetLayoutPoint(VisualTreeNode.LayoutLocation.TOP_LEFT, 1, false);
-                                test.Y = test.Y - firstNode.NodeMargin.Top;
+                                Point firstTopRight = firstNode.GetLayoutPoint(VisualTreeNode.LayoutLocation.TOP_RIGHT, 1, false);
+                                Point laterTopLeft = laterNode.GetLayoutPoint(VisualTreeNode.LayoutLocation.TOP_LEFT, 1, false);
+                                firstTopRight.Y = firstTopRight.Y - firstNode.NodeMargin.Top;
 
                                 drawingContext.DrawLine(VisualSubTree.ConfigConnectorPen,
-                                    new Point(test.X, test.Y + 50), new Point(test1.X, test.Y + 50));
+                                    new Point(firstTopRight.X, firstTopRight.Y + 50), new Point(laterTopLeft.X, firstTopRight.Y + 50));
                             }
                         }
 
-                        lastDrawnSubtree = nextTree;
+                        lastDrawnSubtree = curTree;
                     }
                 }
             }
@@ -1068,10 +1065,9 @@ namespace TreehouseUI
             Size reqSize = new Size(0, 0);
 
 
-            const double vertSpacing = 40;
             double widestPoint = 0;
             levelOffsetWidths = new List<OffsetWidth>();
-            double widestNodeCenter = 0;
+            double averageChildCenter = 0;
             List<Rect> rects = new List<Rect>();
             // The loop stops as soon as the subtree is collapsed, so a collapsed subtree reports
             // only its own node and expand button in the size it returns.
@@ -1099,7 +1095,7 @@ namespace TreehouseUI
                         levelOffsetWidths.Add(new OffsetWidth(children[level].Offset, children[level].Width + levelHorSpacing));
                     }
                     curRect.X = 0;
-                    curRect.Y = root.DesiredSize.Height + vertSpacing;
+                    curRect.Y = root.DesiredSize.Height + LevelSpacing;
 
                     if (arrange)
                     {
@@ -1132,7 +1128,7 @@ namespace TreehouseUI
                         }
                     }
                     curRect.X = offset;
-                    curRect.Y = root.DesiredSize.Height + vertSpacing;
+                    curRect.Y = root.DesiredSize.Height + LevelSpacing;
 
                     if (arrange)
                     {
@@ -1168,7 +1164,7 @@ namespace TreehouseUI
                 }
                 // Each child's center contributes its share of an average. With two children whose
                 // centers sit at 40 and 160, this adds 20 and 80, so the average is 100.
-                widestNodeCenter += (curRect.X + children[0].Offset + (children[0].Width / 2)) / usedSubTrees.Count;
+                averageChildCenter += (curRect.X + children[0].Offset + (children[0].Width / 2)) / usedSubTrees.Count;
                 reqSize.Height = Math.Max(reqSize.Height, curRect.Bottom);
             }
             // When the root is wider than its children, the children shift right by half the
@@ -1201,7 +1197,7 @@ namespace TreehouseUI
             reqSize.Height = Math.Max(root.DesiredSize.Height, reqSize.Height);
             // Centers the root over the average child center, but never moves it left of zero.
             // With that average at 100 and a root 60 wide, X = 100 - 30 = 70.
-            curRect.X = Math.Max(widestNodeCenter, root.DesiredSize.Width / 2) - root.DesiredSize.Width / 2;
+            curRect.X = Math.Max(averageChildCenter, root.DesiredSize.Width / 2) - root.DesiredSize.Width / 2;
             curRect.Y = 0;
             curRect.Width = root.DesiredSize.Width;
             curRect.Height = root.DesiredSize.Height;

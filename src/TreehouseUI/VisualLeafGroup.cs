@@ -508,17 +508,17 @@ namespace TreehouseUI
             if (!Collapsed || leaves.Count == 1)
             {
                 int i = 0;
-                foreach (VisualTreeNode vsb in leaves)
+                foreach (VisualTreeNode vtn in leaves)
                 {
                     if (i++ == 0)
-                        singleNode = vsb;
-                    vsb.Measure(infinity);
+                        singleNode = vtn;
+                    vtn.Measure(infinity);
                     // The first measured node sets the shared single-node size once, for all
                     // groups; ArrangePartGrid uses this height for every grid cell.
                     if (VisualSubTree.SingleInstanceHeight < 0)
-                        VisualSubTree.SingleInstanceHeight = vsb.DesiredSize.Height - vsb.NodeMargin.Top;
+                        VisualSubTree.SingleInstanceHeight = vtn.DesiredSize.Height - vtn.NodeMargin.Top;
                     if (VisualSubTree.SingleInstanceWidth < 0)
-                        VisualSubTree.SingleInstanceWidth = vsb.DesiredSize.Width - vsb.NodeMargin.Right;
+                        VisualSubTree.SingleInstanceWidth = vtn.DesiredSize.Width - vtn.NodeMargin.Right;
                 }
                 // The grid size is computed without arranging, and the border is sized to it less
                 // one thickness, so its stroke stays inside the grid bounds.
@@ -650,20 +650,20 @@ namespace TreehouseUI
 
             // Cells have a fixed width of 130 and a gap of 18. Column 1 therefore starts at 1 *
             // (130 + 18) + 18 = 166.
-            Size largest = new Size(105, 96);
+            Size cellSize = new Size(105, 96);
 
             if (VisualSubTree.SingleInstanceHeight > 0)
-                largest.Height = VisualSubTree.SingleInstanceHeight;
-            largest.Width = 130;
+                cellSize.Height = VisualSubTree.SingleInstanceHeight;
+            cellSize.Width = 130;
 
             for (int i = 0; i < vtnList.Count; i++)
             {
                 int row = i / c;
                 int col = i % c;
                 Rect placement = new Rect(
-                    (col * (largest.Width + 18))
+                    (col * (cellSize.Width + 18))
                      + 18,
-                    0, largest.Width, vtnList[i].DesiredSize.Height);
+                    0, cellSize.Width, vtnList[i].DesiredSize.Height);
 
                 // Rows can have different heights, so Y is the sum of the heights of the nodes
                 // above in the same column plus 18 for each gap. Example: row 2 is at h(0) + h(c)
@@ -700,7 +700,7 @@ namespace TreehouseUI
 
             // The number of tree levels the grid covers. Example: one row of 96-high nodes gives a
             // height of 18 + 96 + 18 = 132, and ceil(92 / 136) = 1.
-            int maxRows = (int)(Math.Ceiling((final.Height - 40) / (largest.Height + 40)));
+            int maxRows = (int)(Math.Ceiling((final.Height - LevelSpacing) / (cellSize.Height + LevelSpacing)));
 
             // The list is trimmed or extended in place to exactly maxRows entries, each spanning
             // the full grid width.
@@ -726,11 +726,11 @@ namespace TreehouseUI
             Point p = new Point(this.Location.X, this.Location.Y + .5);
 
             ParentSubTree vt = parentTree.ParentTree;
-            int convert = 1;
+            int step = 1;
             // level counts how many steps to walk up the tree, starting from the parent's parent;
             // -1 walks to the root, giving top-level coordinates. The parent's own location is not
             // added.
-            for ( ; vt != null && (convert < level || level < 0) ; vt = vt.ParentTree, convert++)
+            for ( ; vt != null && (step < level || level < 0) ; vt = vt.ParentTree, step++)
             {
                 p.X += vt.Location.X;
                 p.Y += vt.Location.Y;
